@@ -1,0 +1,62 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.Security;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using DorsaNia.mHome.Api;
+
+namespace mControl
+{
+	/// <summary>
+	///		Summary description for LicActivate.
+	/// </summary>
+	public class LicActivate : System.Web.UI.Page
+	{
+		protected System.Web.UI.WebControls.TextBox	txtCode;
+		protected System.Web.UI.WebControls.Label		lblDesc;
+		protected System.Web.UI.WebControls.Button		autoBtn;
+
+		#region Web Form code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		///		Required method for Designer support - do not modify
+		///		the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.autoBtn.Click += new System.EventHandler(this.btnActivate_Click);
+		}
+		#endregion
+
+		private void btnActivate_Click(object sender, System.EventArgs e)
+		{
+			int sts = API.Command.SendActivationKey( txtCode.Text );
+
+			txtCode.Text="";
+			
+			if( sts == 0 )
+			{
+				lblDesc.Text = "<BR>Success, activation key has been verified.<BR><BR>Automation functionality has been restored.";
+				// reset the session counter.
+				Session["counter"] = 0;
+			}
+			else
+			{
+				lblDesc.Text = "<BR>Failed, please re-check your activation key and try again.<BR><BR>For further assistance please contact support@vendor.example";
+				// reset the session counter.
+				Session["counter"] = null;
+			}
+		}
+	}
+}

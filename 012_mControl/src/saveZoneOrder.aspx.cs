@@ -1,0 +1,69 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace mControl {
+	public class saveZoneOrder : System.Web.UI.Page
+	{
+		protected System.Web.UI.WebControls.Button Button1;
+
+		private void Page_Load(object sender, System.EventArgs e)
+		{
+			try {
+				string zOrder;
+				int nZones;
+
+				zOrder = Request.QueryString["s"].ToString();
+				nZones = int.Parse(Request.QueryString["nzones"].ToString());
+				string url = Request.QueryString["url"].ToString();
+				API.Command.saveZoneOrder(zOrder, nZones);
+				if(isLocalUrl(url)) {
+					Response.Redirect(url, false);
+				} else {
+					Response.Redirect("Error.aspx", false);
+				}
+			} catch(Exception) {
+				Response.Redirect("Error.aspx");
+			}
+		}
+
+		private static bool isLocalUrl(string url)
+		{
+			string u = url.Trim();
+			if(u.StartsWith("//") || u.StartsWith("/\\") || u.StartsWith("\\")) {
+				return false;
+			}
+			if(u.StartsWith("/")) {
+				return true;
+			}
+			Uri parsed;
+			return !Uri.TryCreate(u, UriKind.Absolute, out parsed);
+		}
+
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new System.EventHandler(this.Page_Load);
+
+		}
+		#endregion
+
+	}
+}

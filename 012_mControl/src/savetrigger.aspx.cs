@@ -1,0 +1,54 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace mControl {
+	public class saveTrigger : System.Web.UI.Page
+	{
+
+		private void Page_Load(object sender, System.EventArgs e)
+		{
+			try {
+				string trigid = Request.QueryString["id"].ToString();
+				string macid = Request.QueryString["mac"].ToString();
+				string devtrigtype = Request.QueryString["trigtype"].ToString();
+				string condition = Request.QueryString["cond"].ToString();
+				string url = Request.QueryString["url"].ToString();
+
+				API.Command.saveTrigger(trigid, macid, devtrigtype, condition);
+
+				if(url == "Default.aspx") 
+					Response.Redirect("Default.aspx",false);
+				else
+					Response.Redirect("ActionList.aspx?mac=" + macid + "&scroller=T" ,false);
+			} catch (Exception ex) {
+				Response.Write(ex.ToString());
+				Response.Redirect("Error.aspx?msg=" + ex.Message);
+			}
+		}
+
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e) {
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent() {    
+			this.Load += new System.EventHandler(this.Page_Load);
+
+		}
+		#endregion
+
+	}
+}

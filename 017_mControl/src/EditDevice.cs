@@ -1,0 +1,50 @@
+namespace mControl
+{
+	using System;
+	using System.ComponentModel;
+	using System.Web;
+	using System.Web.SessionState;
+	using System.Web.UI;
+	using System.Web.UI.WebControls;
+	using System.Web.UI.HtmlControls;
+
+	/// <summary>
+	/// Summary description for WebForm1.
+	/// </summary>
+	public class EditDevice : System.Web.UI.Page
+	{
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new System.EventHandler(this.EditDevice_Load);
+		}
+		#endregion
+
+		private void EditDevice_Load(object sender, System.EventArgs e)
+		{
+
+		}
+
+		public string deleteOp()
+		{
+			string dev = Request.QueryString["dev"].ToString();
+			if ( (dev != "@@ADDDEVICE@@") && (API.Command.isDeleteDeviceAllowed(dev)) )
+				return "true";
+			else
+				return "false";
+		}
+	}
+}

@@ -1,0 +1,51 @@
+namespace mControl
+{
+	using System;
+	using System.ComponentModel;
+	using System.Web;
+	using System.Web.SessionState;
+	using System.Web.UI;
+	using System.Web.UI.WebControls;
+	using System.Web.UI.HtmlControls;
+
+	/// <summary>
+	/// Summary description for delAct.
+	/// </summary>
+	public class delAct : System.Web.UI.Page
+	{
+		private void Page_Load(object sender, System.EventArgs e)
+		{
+			try
+			{
+				string act = Request.QueryString["action"].ToString();
+				string mac = Request.QueryString["mac"].ToString();
+			
+				API.Command.deleteAction(act);
+				Response.Redirect("ActionList.aspx?mac=" + mac + "&scroller=A", false);
+			}
+			catch(Exception ex)
+			{
+			}
+		}
+
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new System.EventHandler(this.Page_Load);
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,75 @@
+namespace mControl
+{
+	using System;
+	using System.Web;
+	using System.Web.UI.WebControls;
+	using System.Web.UI.HtmlControls;
+	using System.Data.OleDb;
+	using System.Xml.XPath;
+
+	public class saveZone : System.Web.UI.Page
+	{
+	
+		private void Page_Load(object sender, System.EventArgs e)
+		{
+			// Put user code to initialize the page here
+			try
+			{
+				string strZone= Request.QueryString["zname"].ToString();
+				string strZoneId = Request.QueryString["zone"].ToString();
+				string strUrl = Request.QueryString["url"].ToString();
+
+				int zone = API.Command.saveZone(strZoneId, strZone);
+				if (strUrl == "@@@" || !IsLocalUrl(strUrl))
+				{
+					Response.Redirect("EditZone.aspx?zone="+zone, false);
+				}
+				else
+				{
+					Response.Redirect(strUrl, false);
+				}
+			}
+			catch
+			{
+				Response.Redirect("Error.aspx");
+			}
+		}
+		private static bool IsLocalUrl(string url)
+		{
+			foreach (char c in url)
+			{
+				if (char.IsControl(c) || c == '\\')
+				{
+					return false;
+				}
+			}
+			if (url.StartsWith("//"))
+			{
+				return false;
+			}
+			int colon = url.IndexOf(':');
+			int delim = url.IndexOfAny(new char[] { '/', '?', '#' });
+			return colon < 0 || (delim >= 0 && delim < colon);
+		}
+
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new System.EventHandler(this.Page_Load);
+		}
+		#endregion
+	}
+}

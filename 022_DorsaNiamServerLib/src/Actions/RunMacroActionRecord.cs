@@ -1,0 +1,68 @@
+#region Includes
+
+using System;
+using DorsaNia.mServer.Api;
+using DorsaNia.mHome.Api;
+
+#endregion
+
+namespace DorsaNia.mServer.Lib.Actions
+{
+    internal class RunMacroActionRecord : ActionRecord
+    {
+        //-------------------------------------------------------------------------
+        //
+        //-------------------------------------------------------------------------
+        #region Construction & Destruciton
+
+        public RunMacroActionRecord(int id, string name, int order) : base(id, name, order)
+        {
+        }
+
+        #endregion
+
+        //-------------------------------------------------------------------------
+        //
+        //-------------------------------------------------------------------------
+        #region ActionRecord Overrides
+
+        public override EMacroActionType ActionType => EMacroActionType.RunMacro;
+
+        public override void ExecuteAction(object o)
+        {
+            // Runs the macro parsed from Command, tagged as started by a timer rather than by a
+            // device trigger.
+            _macro.Run(ETrigConditionType.TimerAction);
+        }
+
+        protected override void ParseCommand()
+        {
+            try
+            {
+                // Command must parse as an integer; a format or overflow error goes to
+                // ParsingError through the same catch as an unknown id.
+                var macroId = Convert.ToInt32(Command);
+                if (!mServerManager.MacrosList.ContainsKey(macroId))
+                {
+                    throw new ArgumentException($"The specified macro doesn't exist (macroId={Command})");
+                }
+                // If the stored entry is not a MacroRecord, the as-cast leaves _macro null, and
+                // ExecuteAction and Name then throw.
+                _macro = mServerManager.MacrosList[macroId] as MacroRecord;
+            }
+            catch (Exception ex)
+            {
+                ParsingError(ex);
+            }
+        }
+
+        public override string Name => $"Macro - {_macro.Name}";
+
+        #endregion
+
+        //-------------------------------------------------------------------------
+        //
+        //-------------------------------------------------------------------------
+        MacroRecord _macro;
+    }
+}
