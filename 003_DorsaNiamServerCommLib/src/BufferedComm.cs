@@ -95,11 +95,11 @@ namespace DorsaNia.mServer.CommLib
 					}
 					catch(UnauthorizedAccessException)
 					{
-						return EPortStatus.Reserved;
+						return EPortStatus.Unavailable;
 					}
 				}
 			}
-			return EPortStatus.Unknown;
+			return EPortStatus.Absent;
 		}
 
 		/// <summary>

@@ -280,13 +280,13 @@ namespace DorsaNia.mServer.Api
 				if(param.Persistent && SrvUtil.mServer.IsRunning)
 				{
 					string cfName = GetParamCfgEntryKey(param.Name);
-					IConfigItem row = SrvUtil.mServer.GetConfigItem(ECfgGroup.Driver, cfName);
+					IConfigItem row = SrvUtil.mServer.GetConfigItem(ECfgGroup.ModuleOpts, cfName);
 					
 					// The first time through, the current value is written as a new read-write
 					// driver config item.
 					if(row == null)
 					{
-						SrvUtil.mServer.AddConfigItem(ECfgGroup.Driver, ECfgItemAccess.ReadWrite, ECfgItemType.Text,
+						SrvUtil.mServer.AddConfigItem(ECfgGroup.ModuleOpts, ECfgItemAccess.Installer, ECfgItemType.Text,
 							this.BaseName + " " + param.Name + ":", cfName, param.Val, param.Note, string.Empty);
 					}
 					else

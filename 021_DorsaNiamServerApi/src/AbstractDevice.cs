@@ -211,7 +211,7 @@ namespace DorsaNia.mServer.Api
 				
 				if(!DeviceModule.IsValidAddress(splitAddr))
 				{
-					throw new AuServerException(AuServerError.InvalidDeviceAddress, 
+					throw new AuServerException(AuServerError.INVALID_ADDRESS, 
 						string.Format("Device [{0}] has an invalid address [{1}]", Name, value));
 				}
 
@@ -309,7 +309,7 @@ namespace DorsaNia.mServer.Api
 								// gets an immediate LEVEL event first.
 								if(eventProperLevel <= 0 && _currentLevel > 0)
 								{
-									if(this.DeviceModule.ModuleClass == EModuleClass.Dimmer)
+									if(this.DeviceModule.ModuleClass == EModuleClass.MLVLSWITCH)
 									{
 										devEvent = new DeviceChangeEvent("LEVEL", _currentLevel.ToString());
 										_onTriggerEvent(this, devEvent);
@@ -622,7 +622,7 @@ namespace DorsaNia.mServer.Api
 				_options = value;
 
 				// options scope for dimmers controllers		
-				if(DeviceModule.ModuleClass == EModuleClass.Dimmer)
+				if(DeviceModule.ModuleClass == EModuleClass.MLVLSWITCH)
 				{
 					Int16 preDimLevel = 0;
 					Int16 presetOn = 0;

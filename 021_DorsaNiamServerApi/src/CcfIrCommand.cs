@@ -78,7 +78,7 @@ namespace DorsaNia.mServer.Api
       _pairsList = null;
 
       if (!ValidCcfCmd(_ccfNativeStr))
-        throw new AuServerException(AuServerError.INVALID_PARAM, "Invalid CCF command: " + command);
+        throw new AuServerException(AuServerError.INVALID_PARAMETER, "Invalid CCF command: " + command);
 
       try { AnalyzeCode(); }
       catch { throw new ArgumentException("Error parsing the CCF command."); }

@@ -3,7 +3,7 @@ using System;
 namespace DorsaNia.mServer.Api
 {
   [Serializable()]
-  public struct ConfigParam
+  public class ConfigParam
   {
     private string _name;
     private string _val;

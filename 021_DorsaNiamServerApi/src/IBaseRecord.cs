@@ -5,6 +5,12 @@ using DorsaNia.mHome.Api;
 
 namespace DorsaNia.mServer.Api {
   /// <summary>
+  /// Marks a persisted record (zone, device, macro, trigger, condition, action, command, config).
+  /// </summary>
+  public interface IBaseRecord {
+  }
+
+  /// <summary>
   /// macro commands are coming in from the persisted entities
   /// it has a code, name, and order
   /// </summary>

@@ -5,13 +5,13 @@ namespace DorsaNia.mServer.Api
 {
   public struct SPartitionInfo
   {
-    [DefaultValue(EArmingStatus.NEVER_ARMED)]
+    [DefaultValue(EArmingStatus.Disarmed)]
     public EArmingStatus armLogicalStatus;
 
-    [DefaultValue(EArmUpState.ARM_UP_STAY)]
+    [DefaultValue(EArmUpState.Empty)]
     public EArmUpState armUpState;
 
-    [DefaultValue(EArmState.DISARMED)]
+    [DefaultValue(EArmState.No_Alarm_Active)]
     public EArmState armPhysicalState;
 
     [DefaultValue("")]

@@ -6,10 +6,10 @@ namespace DorsaNia.mServer.Api
 {
   public struct SZoneInfo
   {
-    [DefaultValue(EZoneStatus.SEALED)]
+    [DefaultValue(EZoneStatus.Normal)]
     public EZoneStatus status;
 
-    [DefaultValue(EZoneDefinition.STANDARD)]
+    [DefaultValue(EZoneDefinition.Empty)]
     public EZoneDefinition defn;
 
     [DefaultValue(0)]
