@@ -44,7 +44,7 @@ namespace mControl
 				string[] fileList = API.Command.GetCamFilesList("IPCAMDRV", 0, "ALL");
 				// [0] = Base directory
 				// [1..n] = file/ea.File
-				string request_mcontrolpath = request.PhysicalPath.Substring(0, request.PhysicalPath.LastIndexOf('\\')).ToLower();
+				string request_mcontrolpath = request.PhysicalPath.Substring(0, request.PhysicalPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
 				
 				debugMsg = "//FILES & PATH " + fileList[0]+"\n//FILES & PATH "+request_mcontrolpath + "\n";
 

@@ -20,5 +20,8 @@ namespace DorsaNia.mServer.Api
         bool IsNewUpdateAvail();
         void PerformWebUpdate();
         string GetCurrentCSS();
+
+		// User access controls
+		EUserAccessLevel GetUserAccessLevel(string userId, string pin);
 	}
 }

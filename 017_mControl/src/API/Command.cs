@@ -14,7 +14,7 @@ using System.Security.Principal;
 using System.Security.Permissions;
 using System.Threading;
 using DorsaNia.mHome.Api;
-using DorsaNia.mHome.ApiExt;
+using DorsaNia.mServer.Api;
 
 namespace API
 {
@@ -229,7 +229,7 @@ namespace API
             // very unfotunate special-handling lump needs to be here in order to 
             // avoid an indefinite block on Ctrl-C of client from mServer.exe end
             // ref: http://support.microsoft.com/default.aspx?scid=kb;en-us;319798
-            if (args.Reason == AuServerEventReason.ServerExited)
+            if (args.Reason == AuServerEventReason.SHUTTING_DOWN)
             {
                 _bServerDown = true;
                 try
@@ -330,7 +330,7 @@ namespace API
                 _auServer.PerformWebUpdate();
         }
 
-        private static string craftConfigJS()
+        public static string craftConfigJS()
         {
             if (GetIAuServer())
             {
@@ -339,7 +339,7 @@ namespace API
             }
             return cfg_data_js;
         }
-        private static string craftDataJS()
+        public static string craftDataJS()
         {
             if (_mustGetJs && GetIAuServer())
             {
@@ -714,14 +714,14 @@ namespace API
         /// <returns></returns>
         internal static bool ValidateUserLogin(string sessionID, string user, string pin)
         {
-            return (GetIAuServer() && EUserAccessLevel.None != _auServer.GetUserAccessLevel(user, pin));
+            return (GetIAuServer() && EUserAccessLevel.Deny != _auServer.GetUserAccessLevel(user, pin));
         }
 
         public static string identifyClient(HttpRequest request)
         {
             string newClientPlatform = "mce";
             string phyPath = request.Headers.GetValues("User-Agent")[0].ToUpper();
-            int length = request.PhysicalPath.LastIndexOf('\\');
+            int length = request.PhysicalPath.LastIndexOf(Path.DirectorySeparatorChar);
             string webDirName = request.PhysicalPath.Substring(0, length);
             string dataSetName = string.Format(@"{0}/mControlDataSet.xml", webDirName);
             string manualOverride = "/mControlDatabase/overridePL";
@@ -797,7 +797,7 @@ namespace API
             {
                 // first form absolute directory path
                 XsltArgumentList args = new XsltArgumentList();
-                int length = request.PhysicalPath.LastIndexOf('\\');
+                int length = request.PhysicalPath.LastIndexOf(Path.DirectorySeparatorChar);
                 string webDirName = request.PhysicalPath.Substring(0, length);
                 string client = clientPlatform;
                 string currStyle = validateCSSPlatform(client, webDirName);

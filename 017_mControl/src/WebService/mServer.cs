@@ -95,7 +95,7 @@ namespace mControl.WebService
 					switch(msg.Reason)
 					{
 						// automation state change  (device_id #id#  status #state#)
-						case DorsaNia.mHome.Api.AuServerEventReason.AE_DEVICE_STATUS_CHANGE:
+						case DorsaNia.mHome.Api.AuServerEventReason.DEVICE_CHANGE_STATUS:
 							type = "event-change";
 							content = string.Format("{0}#{1}",
 								_xmlDoc.GetElementsByTagName("id").Item(0).InnerText,
@@ -103,7 +103,7 @@ namespace mControl.WebService
 							break;
 
 						// IR command received  (adapter #data#)
-						case DorsaNia.mHome.Api.AuServerEventReason.AE_COMMAND_RECEIVED:
+						case DorsaNia.mHome.Api.AuServerEventReason.MESSAGE_IR:
 							type = "event-ir";
 							content = string.Format("{0}#{1}",
 								_xmlDoc.GetElementsByTagName("adapter").Item(0).InnerText,
@@ -111,8 +111,8 @@ namespace mControl.WebService
 							break;
 
 						// device enrollment  (enroll or unenroll #adapter_event#)
-						case DorsaNia.mHome.Api.AuServerEventReason.AE_BEGIN_ENROLLMENT:
-						case DorsaNia.mHome.Api.AuServerEventReason.AE_BEGIN_UNENROLLMENT:
+						case DorsaNia.mHome.Api.AuServerEventReason.MESSAGE_ENROLL:
+						case DorsaNia.mHome.Api.AuServerEventReason.MESSAGE_UNENROLL:
 							type = "enrolled-list";
 							// Not XML data
 							content = _xmlDoc.GetElementsByTagName("adapter-msg").Item(0).InnerText;
