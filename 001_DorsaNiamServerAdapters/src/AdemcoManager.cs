@@ -22,7 +22,7 @@ namespace DorsaNia.mServer.Adapters
 
             public bool IsAvailable
             {
-               get { return (PortStatus(CommPortName) == EPortStatus.CommPortCreated); }
+               get { return (PortStatus(CommPortName) == EPortStatus.Available); }
             }
 
             public void ReportUnavailable()
@@ -43,7 +43,7 @@ namespace DorsaNia.mServer.Adapters
                 // Both COMPort and BAUD are required; a zero baud or an empty port name stops
                 // startup.
                 if (CommPortName.Length == 0 || _baud == 0)
-                    throw new AuServerException(AuServerError.InvalidDriverParameters, String.Format("{0} - missing PORT and/or BAUD parameters.", _mngr.PluginName));
+                    throw new AuServerException(AuServerError.INVALID_PARAMETER, String.Format("{0} - missing PORT and/or BAUD parameters.", _mngr.PluginName));
             }
 
             // NOTE - this function is called in the thread context of the serial port manager (not main thread)
@@ -284,7 +284,7 @@ namespace DorsaNia.mServer.Adapters
                    try
                    {
                        InitTheSystem();
-                       State = EAdapterState.Running;
+                       State = EAdapterState.Initialized;
                    }
                    catch (Exception e)
                    {
@@ -352,15 +352,15 @@ namespace DorsaNia.mServer.Adapters
            //-----
            for (Int32 i=0; i < TOTAL_PARTITIONS; i++)
            {
-               _partitions[i].armLogicalStatus = EArmingStatus.NotInitialized;
-               _partitions[i].armUpState = EArmUpState.NotInitialized;
-               _partitions[i].armPhysicalState = EArmState.NotInitialized;             // init to Unknown state
+               _partitions[i].armLogicalStatus = EArmingStatus.Empty;
+               _partitions[i].armUpState = EArmUpState.Empty;
+               _partitions[i].armPhysicalState = EArmState.Empty;             // init to Unknown state
            }
            //-----
            for (Int32 i=0; i < TOTAL_ZONES; i++)
            {
-              _zones[i].defn = EZoneDefinition.NotInitialized;
-              _zones[i].status = EZoneStatus.NotInitialized;
+              _zones[i].defn = EZoneDefinition.Empty;
+              _zones[i].status = EZoneStatus.Empty;
            }
         }
 
@@ -524,21 +524,21 @@ namespace DorsaNia.mServer.Adapters
                        switch (strFrame[j])
                        {
                            case 'A':
-                               _partitions[i].armLogicalStatus = EArmingStatus.ARMED;
+                               _partitions[i].armLogicalStatus = EArmingStatus.Armed_Away;
                                break;
 
                            case 'H':
-                               _partitions[i].armLogicalStatus = EArmingStatus.STAY_HOME;
+                               _partitions[i].armLogicalStatus = EArmingStatus.Armed_Stay;
                                break;
 
                            case 'D':
-                               _partitions[i].armLogicalStatus = EArmingStatus.DISARMED;
+                               _partitions[i].armLogicalStatus = EArmingStatus.Disarmed;
                                break;
 
                            case 'N':
-                               _partitions[i].armLogicalStatus = EArmingStatus.NotInitialized;
-                               _partitions[i].armUpState = EArmUpState.NotInitialized;
-                               _partitions[i].armPhysicalState = EArmState.NotInitialized;
+                               _partitions[i].armLogicalStatus = EArmingStatus.Empty;
+                               _partitions[i].armUpState = EArmUpState.Empty;
+                               _partitions[i].armPhysicalState = EArmState.Empty;
                                break;
                            }
                        }
@@ -564,7 +564,7 @@ namespace DorsaNia.mServer.Adapters
                         {
                             for (Int32 iZone = 0; iZone < TOTAL_ZONES;)
                             {
-                               EZoneStatus zState = EZoneStatus.NotInitialized;
+                               EZoneStatus zState = EZoneStatus.Empty;
                                // Each zone digit is a bit set: 0x01 means the zone is armed, 0x04
                                // alarm, 0x08 bypass and 0x02 trouble, checked in that priority.
                                // For example, '5' (0x05) gives ARM_ALARM.
@@ -572,13 +572,13 @@ namespace DorsaNia.mServer.Adapters
                                Boolean bMarmed = ((bts & 0x01) != 0);
 
                                if ((bts & 0x04) != 0)
-                                  zState = (bMarmed) ? EZoneStatus.ARM_ALARM : EZoneStatus.DISARM_ALARM;
+                                  zState = (bMarmed) ? EZoneStatus.Violated : EZoneStatus.Violated;
                                else if ((bts & 0x08) != 0)
-                                  zState = (bMarmed) ? EZoneStatus.ARM_BYPASS : EZoneStatus.DISARM_BYPASS;
+                                  zState = (bMarmed) ? EZoneStatus.Bypassed : EZoneStatus.Bypassed;
                                else if ((bts & 0x02) != 0)
-                                  zState = (bMarmed) ? EZoneStatus.ARM_TROUBLE : EZoneStatus.DISARM_TROUBLE;
+                                  zState = (bMarmed) ? EZoneStatus.Trouble : EZoneStatus.Trouble;
                                else
-                                  zState = (bMarmed) ? EZoneStatus.ARM_NORMAL : EZoneStatus.DISARM_NORMAL;
+                                  zState = (bMarmed) ? EZoneStatus.Normal : EZoneStatus.Normal;
 
                                _zones[iZone].status = zState;
                                iZone++;
@@ -627,24 +627,24 @@ namespace DorsaNia.mServer.Adapters
                         switch (byEventType)
                         {
                             case EHaiEventType.Arm:                            // Arm
-                               _partitions[iTargetNumber].armLogicalStatus = EArmingStatus.ARMED;
-                               _partitions[iTargetNumber].armPhysicalState = EArmState.ReadyToArm;
-                               _partitions[iTargetNumber].armUpState = EArmUpState.ArmedUp;
+                               _partitions[iTargetNumber].armLogicalStatus = EArmingStatus.Armed_Away;
+                               _partitions[iTargetNumber].armPhysicalState = EArmState.No_Alarm_Active;
+                               _partitions[iTargetNumber].armUpState = EArmUpState.Armed_Fully;
                                break;
 
                             case EHaiEventType.Arm_Stay_Home:                  // Arm Stay
-                               _partitions[iTargetNumber].armLogicalStatus = EArmingStatus.STAY_HOME;
-                               _partitions[iTargetNumber].armPhysicalState = EArmState.ReadyToArm;
-                               _partitions[iTargetNumber].armUpState = EArmUpState.ArmedUp;
+                               _partitions[iTargetNumber].armLogicalStatus = EArmingStatus.Armed_Stay;
+                               _partitions[iTargetNumber].armPhysicalState = EArmState.No_Alarm_Active;
+                               _partitions[iTargetNumber].armUpState = EArmUpState.Armed_Fully;
                                break;
 
                             case EHaiEventType.Alarm_Cancel:                   // or, Disarm
                             case EHaiEventType.Disarm:                         // or, Disarm
-                               _partitions[iTargetNumber].armLogicalStatus = EArmingStatus.DISARMED;
+                               _partitions[iTargetNumber].armLogicalStatus = EArmingStatus.Disarmed;
                                // Only Alarm_Cancel resets the physical state to ready; a plain
                                // Disarm leaves it as it was.
-                               if (byEventType == EHaiEventType.Alarm_Cancel) _partitions[iTargetNumber].armPhysicalState = EArmState.ReadyToArm;
-                               _partitions[iTargetNumber].armUpState = EArmUpState.ArmedDown;
+                               if (byEventType == EHaiEventType.Alarm_Cancel) _partitions[iTargetNumber].armPhysicalState = EArmState.No_Alarm_Active;
+                               _partitions[iTargetNumber].armUpState = EArmUpState.Ready_To_Arm;
                                break;
 
                             default:
@@ -681,72 +681,72 @@ namespace DorsaNia.mServer.Adapters
                       switch (byEventType)
                       {
                          case EHaiEventType.Audible_Panic_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState.Panic;
-                            _zones[iTargetNumber].defn = EZoneDefinition.PanicAlarm;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Police_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Police_Alarm;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Day_Night_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState.Night;
-                            _zones[iTargetNumber].defn = EZoneDefinition.NightZone;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Burglar_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Burglar_Interior_Night;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Duress_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState._Duress;
-                            _zones[iTargetNumber].defn = EZoneDefinition.DuressAlarm;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Police_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Police_No_Indication;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Entry_Exit_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState.Night;
-                            _zones[iTargetNumber].defn = EZoneDefinition.EntryExit;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Burglar_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Burglar_Entry_Exit_1;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Fire_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState.Fire;
-                            _zones[iTargetNumber].defn = EZoneDefinition.Fire;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Fire_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Fire_Alarm;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Interior_Follower_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState.Night;
-                            _zones[iTargetNumber].defn = EZoneDefinition.Interior;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Burglar_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Burglar_Interior_Follower;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Perimeter_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState.Night;
-                            _zones[iTargetNumber].defn = EZoneDefinition.ExteriorDoorWindow;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Burglar_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Burglar_Perimeter_Instant;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Silent_Panic_Alarm:
-                            _partitions[iPartNumber].armPhysicalState = EArmState.Panic;
-                            _zones[iTargetNumber].defn = EZoneDefinition.SilentPanicAlarm;
-                            _zones[iTargetNumber].status = EZoneStatus.ALARM;
+                            _partitions[iPartNumber].armPhysicalState = EArmState.Police_Alarm;
+                            _zones[iTargetNumber].defn = EZoneDefinition.Police_No_Indication;
+                            _zones[iTargetNumber].status = EZoneStatus.Violated;
                             break;
 
                          case EHaiEventType.Other_Alarm_Restores:
                          case EHaiEventType.Other_Trouble_Restore:
                          case EHaiEventType.Other_Unbypass:
                          case EHaiEventType.Day_Night_Restore:
-                            _zones[iTargetNumber].status = EZoneStatus.NORMAL;
+                            _zones[iTargetNumber].status = EZoneStatus.Normal;
                             bPropertyChanged = true;
                             break;
 
                          case EHaiEventType.Other_Bypass:
-                            _zones[iTargetNumber].status = EZoneStatus.BYPASS;
+                            _zones[iTargetNumber].status = EZoneStatus.Bypassed;
                             break;
 
                          case EHaiEventType.Other_Trouble:
                          case EHaiEventType.Faults:
-                            _zones[iTargetNumber].status = EZoneStatus.TROUBLE;
+                            _zones[iTargetNumber].status = EZoneStatus.Trouble;
                             break;
 
                          case EHaiEventType.Fault_Restore:
-                            _zones[iTargetNumber].status = EZoneStatus.NORMAL;
+                            _zones[iTargetNumber].status = EZoneStatus.Normal;
                             break;
 
                       } // switch

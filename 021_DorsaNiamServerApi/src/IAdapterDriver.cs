@@ -29,6 +29,8 @@ namespace DorsaNia.mServer.Api
       Initialized = 2,
       ShuttingDown = 3,
       ShutDown = 4,
+      // the adapter's port or host is absent or failed; the server runs on without it
+      Offline = 5,
    }
 
    public enum EConditionBaseClass
