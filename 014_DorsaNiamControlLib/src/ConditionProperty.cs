@@ -47,7 +47,7 @@ namespace DorsaNia.mControl.Lib
 		/// </summary>
 		private void CheckNumericCond()
 		{
-		if (_propType != EComponentType.Number)
+		if (_propType != EComponentType.NUM)
 			_lower = _upper = null;
 		else
 		{
@@ -122,7 +122,7 @@ namespace DorsaNia.mControl.Lib
 		public EComponentType PropType { get { return _propType; } }
 		public string      AllowedPropVals { get { return _propVals; } }
 
-		public bool        IsNumeric { get { return _propType == EComponentType.Number; } }
+		public bool        IsNumeric { get { return _propType == EComponentType.NUM; } }
 		public object      LowerVal { get { return _lower; } }
 		public object      UpperVal { get { return _upper; } }
 		public Type        NumericType { get { return _valType; } }

@@ -29,4 +29,14 @@ namespace DorsaNia.mControl.Lib
 	{
 		int Id { get; }
 	} // IWithId
+
+
+	public interface IBaseRecordNoOrder: IWithId, IWithName
+	{
+	} // IBaseRecordNoOrder
+
+
+	public interface IBaseRecord: IBaseRecordNoOrder, IWithOrder
+	{
+	} // IBaseRecord
 } // DorsaNia.mControl.Lib
