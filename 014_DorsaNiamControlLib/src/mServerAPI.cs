@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -48,9 +49,18 @@ namespace DorsaNia.mControl.Lib
 		public void Initialize()
 		{
 			_auServer = (IAuServerExt)Activator.GetObject(typeof(IAuServerExt), GetServerUrl());
-			int retries = 3;
-			while (!_auServer.Ping(_clientName) && (retries--) > 0)
-				Thread.Sleep(100);
+			try
+			{
+				int retries = 3;
+				while (!_auServer.Ping(_clientName) && (retries--) > 0)
+					Thread.Sleep(100);
+			}
+			catch (RemotingException)
+			{
+				// Mono's TCP channel reports a refused connection as a RemotingException; the
+				// callers look for the SocketException that .NET's channel raises.
+				throw new SocketException((int)SocketError.ConnectionRefused);
+			}
 
 			_data = new MControlData(_auServer.GetXmlDataSet());
 			_evRepeater = new BroadcastEventWrapper(new MessageArrivedHandler(OnServerMessage));
