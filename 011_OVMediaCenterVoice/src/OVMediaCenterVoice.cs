@@ -89,6 +89,7 @@ namespace OVMediaCenterVoice
         public virtual extern int UnloadAllGrammarFiles();
         [DispId(20), MethodImpl(MethodImplOptions.InternalCall)]
         public virtual extern int UnloadGrammarFile([In, MarshalAs(UnmanagedType.BStr)] string i_sGrammarFileName);
+        public virtual extern event _IMediaCenterVoiceEvents_GotCommandEventHandler GotCommand;
     }
 
     /// <summary>
