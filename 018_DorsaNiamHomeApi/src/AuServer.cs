@@ -62,6 +62,10 @@ namespace DorsaNia.mHome.Api
         PROTECTION_DATE_CHANGE  = 0x00010308,
         PROTECTION_WEBACT_FAIL  = 0x00010309,
         PROTECTION_WEBDEACT_FAIL = 0x0001030A,
+        /// <summary>
+        /// Not an error for the caller of protCheck: the server runs unlicensed; the extra code holds the remaining days.
+        /// </summary>
+        UnlicensedMode          = 0x0001030B,
     }
 
     /// <summary>

@@ -66,6 +66,7 @@ namespace DorsaNia.mHome.Api
         MESSAGE_ENROLL          = 0x0056,
         MESSAGE_UNENROLL        = 0x0057,
         MESSAGE_CAMERA          = 0x0058,
+        CORE_COMMUNICATION_ERR  = 0x0059,
 
         MESSAGE_EXTERNAL        = 0x0080,
         UNKNOWN_REASON = 0xFFFF,

@@ -14,7 +14,9 @@ namespace DorsaNia.mHome.Api
         NUM = 1,
         CHECK = 2,
         LIST = 3,
-        DEVLIST = 4
+        DEVLIST = 4,
+        Static = 5,
+        RegExpBinaryList = 6
     }
 
     /// <summary>

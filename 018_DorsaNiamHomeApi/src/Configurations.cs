@@ -10,7 +10,7 @@ namespace DorsaNia.mHome.Api
         /// <summary>
         /// Values are character codes, matching the char accessRight parameter of AddConfigItem.
         /// </summary>
-        Master  = 'M', Installer   = 'I', Owner     = 'O', Guest  = 'G', 
+        Master  = 'M', Installer   = 'I', Owner     = 'O', Guest  = 'G', Secret = 'S',
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ namespace DorsaNia.mHome.Api
             /// <summary>
             /// MACRO uses 0xFE, apart from the sequential values 1 to 5.
             /// </summary>
-            DELAY  = 0x01, DEVICE = 0x02, IR = 0x03, EMAIL  = 0x04, RUNAPP = 0x05, MACRO  = 0xFE
+            DELAY  = 0x01, DEVICE = 0x02, IR = 0x03, EMAIL  = 0x04, RUNAPP = 0x05, MACRO  = 0xFE, Wakeup = 0xFF
         };
 
         /// <summary>

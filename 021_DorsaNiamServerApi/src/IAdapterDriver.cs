@@ -19,6 +19,7 @@ namespace DorsaNia.mServer.Api
       WARN = 8,
       ERROR = 16,
       XEPTION = 32,
+      LogToConsole = 64,
       FAIL = 32768,
    }
 

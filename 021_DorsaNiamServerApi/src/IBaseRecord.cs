@@ -5,9 +5,10 @@ using DorsaNia.mHome.Api;
 
 namespace DorsaNia.mServer.Api {
   /// <summary>
-  /// Marks a persisted record (zone, device, macro, trigger, condition, action, command, config).
+  /// A persisted record (zone, device, macro, trigger, condition, action, command, config); its id
+  /// and order are what BaseRecord.GetNextID/GetNextOrder read.
   /// </summary>
-  public interface IBaseRecord {
+  public interface IBaseRecord : IWithId, IWithOrder {
   }
 
   /// <summary>

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using DorsaNia.mServer.Api;
 using DorsaNia.mHome;
 using DorsaNia.mHome.Api;
-using DorsaNia.mHome.ApiExt;
 
 namespace DorsaNia.mServer.Lib
 {
@@ -99,7 +98,7 @@ namespace DorsaNia.mServer.Lib
 			{
 				Interlocked.Exchange(ref _updateTrackNum, 0);
 				if (_hasUpdateEvents)
-					mServerManager._notifyClients(AuServerEventReason.RESOURCE_UPDATED);
+					mServerManager._notifyClients(AuServerEventReason.CHANGE_BULK);
 			}
 		}
 
@@ -149,7 +148,7 @@ namespace DorsaNia.mServer.Lib
 			}
 			else
 				mServerManager.Log("Couldn't hold the remoting API LOCK after " + LOCK_WAIT + " milliseconds." +
-					"\n Please contact DorsaNia and send them this log file.", ELogMsgType.EXCEPTION);
+					"\n Please contact DorsaNia and send them this log file.", ELogMsgType.XEPTION);
 
 			return false;
 		}
@@ -212,7 +211,7 @@ namespace DorsaNia.mServer.Lib
 
 		public void SendCommand(int devId, string command)
 		{
-			Command.SendCommand(devId, command, 1, ELogMsgType.COMMAND, string.Empty);
+			Command.SendCommand(devId, command, 1, ELogMsgType.INFO, string.Empty);
 		}
 
 		#region Add, update and delete functions
@@ -770,7 +769,7 @@ namespace DorsaNia.mServer.Lib
 
 		public string GetCurrentCSS()
 		{
-			var cfg = mServerManager._getConfigItem(ECfgGroup.SERVER, "UI_STYLESHEET");
+			var cfg = mServerManager._getConfigItem(ECfgGroup.Preferences, "UI_STYLESHEET");
 			return cfg.Value;
 		}
 
@@ -811,7 +810,7 @@ namespace DorsaNia.mServer.Lib
 			var user = Db.UserAccount.GetUserByGuid(new System.Guid(userId));
 			if (user != null && user.PinOK(pin))
 				return user.AccessLevel;
-			return EUserAccessLevel.NONE;
+			return EUserAccessLevel.Deny;
 		}
 		#endregion
 

@@ -19,14 +19,14 @@ namespace DorsaNia.mServer.Lib {
 			try {
 				modlClass = (EModuleClass)Enum.Parse(typeof(EModuleClass), className, true);
 			} catch(Exception) {
-				throw new mHome.Api.AuServerException(mHome.Api.AuServerError.InvalidModuleClass, "Error parsing module class type: " + className);
+				throw new mHome.Api.AuServerException(mHome.Api.AuServerError.NOT_SUPPORTED, "Error parsing module class type: " + className);
 			}
 			bool isUsed = string.Compare(use, "Y", true) == 0;
 			if(modlClass == DorsaNia.mHome.Api.EModuleClass.THERMOSTAT) {
 				return new ThemostatModule(baseName, modlClass, assemblyName, driverClass, isUsed, parameters, otherParamsParams);
 			} else if(modlClass == DorsaNia.mHome.Api.EModuleClass.CAMERA) {
 				return new CameraModule(baseName, modlClass, assemblyName, driverClass, isUsed, parameters, otherParamsParams);
-			} else if(modlClass == DorsaNia.mHome.Api.EModuleClass.ALARM_MODULE_OMNI) {
+			} else if(modlClass == DorsaNia.mHome.Api.EModuleClass.ALARMSYS) {
 				return new AlarmModule(baseName, modlClass, assemblyName, driverClass, isUsed, parameters, otherParamsParams);
 			} else {
 				return new KnownModule(baseName, modlClass, assemblyName, driverClass, isUsed, parameters, otherParamsParams);
@@ -100,7 +100,7 @@ namespace DorsaNia.mServer.Lib {
 					prms.Add("MPROTOCOL", "NULL");
 					prms.Add("DEFAULTIMAGE", "Blank.gif");
 					Hashtable others = new Hashtable(ApiUtil.NonGenCaseLessComparer);
-					_nullModule = createModule("UNKNOWN", EModuleClass.UNKNOWN.ToString(), string.Empty, string.Empty, "Y", prms, others);
+					_nullModule = createModule("UNKNOWN", EModuleClass.UNDEFINED.ToString(), string.Empty, string.Empty, "Y", prms, others);
 				}
 				return _nullModule;
 			}
@@ -149,14 +149,14 @@ namespace DorsaNia.mServer.Lib {
 
 			// GENERIC_ON_OFF modules are treated as dimmable too.
 			bool isDimmer =
-				ModuleClass == EModuleClass.DIMMER
-					|| ModuleClass == EModuleClass.GENERIC_ON_OFF;
-			this._flags = (this._isUsed ? EModuleCaps.Used : 0)
+				ModuleClass == EModuleClass.MLVLSWITCH
+					|| ModuleClass == EModuleClass.BINSWITCH;
+			this._flags = (this._isUsed ? EModuleCaps.Enabled : 0)
 							| (isDimmer ? EModuleCaps.IsDimmable : 0)
-							| (_supportsPresetOn ? EModuleCaps.SupportsPresetOn : 0)
-							| (_supportsRampRate ? EModuleCaps.SupportsRampRate : 0)
-							| (_grpTrigSupported ? EModuleCaps.HasGroupTriggers : 0)
-							| (string.IsNullOrEmpty(_condPrmsGrpName) ? 0 : EModuleCaps.HasCondParams);
+							| (_supportsPresetOn ? EModuleCaps.HasPresetOn : 0)
+							| (_supportsRampRate ? EModuleCaps.HasRampRate : 0)
+							| (_grpTrigSupported ? EModuleCaps.HasGrpTrigger : 0)
+							| (string.IsNullOrEmpty(_condPrmsGrpName) ? 0 : EModuleCaps.HasConditionParams);
 		}
 		#endregion
 
@@ -253,8 +253,8 @@ namespace DorsaNia.mServer.Lib {
 
 		public bool IsSwitchModule {
 			get {
-				return ModuleClass == EModuleClass.GENERIC_ON_OFF || ModuleClass == EModuleClass.DIMMER
-					|| ModuleClass == EModuleClass.DRY_CONTACT || ModuleClass == EModuleClass.RELAY_2_STATE;
+				return ModuleClass == EModuleClass.BINSWITCH || ModuleClass == EModuleClass.MLVLSWITCH
+					|| ModuleClass == EModuleClass.SENSOR || ModuleClass == EModuleClass.RELAY;
 			}
 		}
 		public bool IsDimmable {
@@ -308,7 +308,7 @@ namespace DorsaNia.mServer.Lib {
 
 		public bool HasConditionParams {
 			get {
-				return (_flags & EModuleCaps.HasCondParams) != 0;
+				return (_flags & EModuleCaps.HasConditionParams) != 0;
 			}
 		}
 		public string CondPropsGrpName {
@@ -369,7 +369,7 @@ namespace DorsaNia.mServer.Lib {
 				IModuleComponent comp = addrGrp.Components[i];
 				string part = string.Empty;
 				switch(comp.CompType) {
-					case EComponentType.TextList: {
+					case EComponentType.LIST: {
 						string[] vals = comp.CompVals.ToUpper().Split('|');
 						foreach(string val in vals) {
 							// The first listed value that prefixes the address wins, so when one
@@ -382,7 +382,7 @@ namespace DorsaNia.mServer.Lib {
 						}
 						break;
 					}
-					case EComponentType.RegExpText: {
+					case EComponentType.TEXT: {
 						Regex expr = new Regex(comp.CompVals);
 						Match mtch = expr.Match(address);
 						// A pattern match only counts when it starts at the beginning of the
@@ -394,7 +394,7 @@ namespace DorsaNia.mServer.Lib {
 						part = mtch.Captures[0].Value;
 						break;
 					}
-					case EComponentType.BinaryNumber:
+					case EComponentType.NUM:
 						// Takes off one character without adding a part, so the result has one
 						// fewer element than there are components.
 						address = address.Substring(1);
@@ -433,7 +433,7 @@ namespace DorsaNia.mServer.Lib {
 				}
 				IModuleComponent comp = components[i];
 				switch(comp.CompType) {
-					case EComponentType.RegExpText:
+					case EComponentType.TEXT:
 					case EComponentType.RegExpBinaryList:
 						if(comp.CompVals.Length > 0) {
 							Regex expr = new Regex(comp.CompVals);
@@ -443,7 +443,7 @@ namespace DorsaNia.mServer.Lib {
 							}
 						}
 						break;
-					case EComponentType.TextList: {
+					case EComponentType.LIST: {
 						isMatch = false;
 						string[] choices = comp.CompVals.Split('|');
 						foreach(string choice in choices) {
@@ -457,12 +457,12 @@ namespace DorsaNia.mServer.Lib {
 						}
 						break;
 					}
-					case EComponentType.BinaryChoice:
+					case EComponentType.CHECK:
 						if("0" != parts[i] && "1" != parts[i]) {
 							return false;
 						}
 						break;
-					case EComponentType.BinaryNumberRange:
+					case EComponentType.NUM:
 						ModuleComponent impl = comp as ModuleComponent;
 						try {
 							// The part is converted to the component's value type and has to fall

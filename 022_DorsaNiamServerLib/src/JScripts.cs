@@ -75,7 +75,7 @@ namespace DorsaNia.mServer.Lib
 			// Logging only happens at debug level 2 or higher, so normal runs produce no message
 			// here.
 			if(mServerManager._debugLevel >= 2)
-	        	mServerManager.Log("Creating JavaScript configuration for the browser.", ELogMsgType.Information);
+	        	mServerManager.Log("Creating JavaScript configuration for the browser.", ELogMsgType.INFO);
 
             IPooledBuffer sb = BuffersManager.GetBuffer();
             
@@ -101,7 +101,7 @@ namespace DorsaNia.mServer.Lib
         
         public static string GetJsDataSet() {
 			if(mServerManager._debugLevel >= 2)
-	        	mServerManager.Log("Creating JavaScript data for the browser.", ELogMsgType.Information);
+	        	mServerManager.Log("Creating JavaScript data for the browser.", ELogMsgType.INFO);
 
 			IPooledBuffer sb = BuffersManager.GetBuffer();
 			
@@ -190,7 +190,7 @@ namespace DorsaNia.mServer.Lib
         }
 
         private static void PrepGeneralJs(IPooledBuffer jsBuffer) {
-			IConfigItem uiStyle = mServerManager._getConfigItem( ECfgGroup.Appearance, "UI_STYLESHEET" );
+			IConfigItem uiStyle = mServerManager._getConfigItem( ECfgGroup.Preferences, "UI_STYLESHEET" );
 
             jsBuffer.Append(String.Format("var UniqueInstanceName = '{0}';\n", GetValidJsText(mServerManager.GetInstanceName())));
             jsBuffer.Append(String.Format("var CurrentVersion = '{0}';\n", mServerManager.GetVersion().ToString()));
@@ -283,7 +283,7 @@ namespace DorsaNia.mServer.Lib
                     // The options buffer is reused for every device and cleared first, so devices
                     // that are not cameras get an empty options string.
                     modOpts.Clear();
-                    if(itm.DeviceModule != null && itm.DeviceModule.ModuleClass == EModuleClass.Camera) {
+                    if(itm.DeviceModule != null && itm.DeviceModule.ModuleClass == EModuleClass.CAMERA) {
                         // Camera options must hold at least three parts separated by '|'; fewer
                         // makes the index below throw, which aborts the whole data set.
                         opts = itm.Options.Split( '|' );
@@ -649,7 +649,7 @@ namespace DorsaNia.mServer.Lib
 					arrayName +"["+ index +"]["+ i +"] = new myModuleFieldRecord(\n" +
 					JSFormatter.PrepLineTxt(comp.Label, false) +
 					JSFormatter.PrepLineTxt(comp.CompType.ToString(), false) +
-					(comp.CompType == EModuleFieldType.Static ?
+					(comp.CompType == EComponentType.Static ?
 					 JSFormatter.PrepLineRegx(comp.CompVals, false) : JSFormatter.PrepLineTxt(comp.CompVals, false)) +
 		            JSFormatter.PrepLineTxt(comp.InvalidValueMsg, true) +
 		            ");\n\n"

@@ -17,7 +17,7 @@ namespace DorsaNia.mServer.Lib
             // Parsing ignores case; an unknown type name throws from Enum.Parse.
             ptype = (EComponentType)Enum.Parse(typeof(EComponentType), mainType, true);
 
-            if(ptype != EComponentType.Numeric)
+            if(ptype != EComponentType.NUM)
                 return;
 
             lower = upper = null;
@@ -138,7 +138,7 @@ namespace DorsaNia.mServer.Lib
 
         public bool IsNumeric
         {
-            get { return this._ptype == EComponentType.Numeric; }
+            get { return this._ptype == EComponentType.NUM; }
         }
 
         public object LowerVal

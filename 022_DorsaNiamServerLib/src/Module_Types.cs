@@ -32,7 +32,7 @@ namespace DorsaNia.mServer.Lib
                 // Blank entries, such as from "A||B" or a trailing '|', become Invalid
                 // placeholders, so positions match the configured list.
                 if (str.Trim().Length == 0)
-                    _hvacModes[j++] = EHvacMode.Invalid;
+                    _hvacModes[j++] = EHvacMode.UNKNOWN;
                 else
                     _hvacModes[j++] = (EHvacMode)Enum.Parse(typeof(EHvacMode), str, true);
             }
@@ -42,7 +42,7 @@ namespace DorsaNia.mServer.Lib
             foreach (string str in strFModes)
             {
                 if (str.Trim().Length == 0)
-                    _fanModes[j++] = EFanMode.Invalid;
+                    _fanModes[j++] = EFanMode.UNKNOWN;
                 else
                     _fanModes[j++] = (EFanMode)Enum.Parse(typeof(EFanMode), str, true);
             }
@@ -73,14 +73,14 @@ namespace DorsaNia.mServer.Lib
             // Each flag is a distinct bit, so adding them equals OR-ing them; the result is OR-ed
             // into flags the base class may already have set.
             _flags |= (EModuleCaps)
-				((useActiveX ? (int)EModuleCaps.ModuleUseActiveXBit : 0) +
-				(canDetectMotion ? (int)EModuleCaps.ModuleHasMotionBit : 0) +
-				(audio ? (int)EModuleCaps.ModuleHasSpeakerBit : 0) +
-                (pan ? (int)EModuleCaps.ModuleCanPanBit : 0) +
-                (tilt ? (int)EModuleCaps.ModuleCanTiltBit : 0) +
-                (zoom ? (int)EModuleCaps.ModuleCanZoomBit : 0) +
-                (sendJPeg ? (int)EModuleCaps.ModuleCanSendJPegBit : 0) +
-                (sendMJPeg ? (int)EModuleCaps.ModuleCanSendMJpegBit : 0));
+				((useActiveX ? (int)EModuleCaps.UsesActiveX : 0) +
+				(canDetectMotion ? (int)EModuleCaps.DetectsMotion : 0) +
+				(audio ? (int)EModuleCaps.HasAudio : 0) +
+                (pan ? (int)EModuleCaps.CanPan : 0) +
+                (tilt ? (int)EModuleCaps.CanTilt : 0) +
+                (zoom ? (int)EModuleCaps.CanZoom : 0) +
+                (sendJPeg ? (int)EModuleCaps.CanJPeg : 0) +
+                (sendMJPeg ? (int)EModuleCaps.CanMJPeg : 0));
 		}
 	}
 

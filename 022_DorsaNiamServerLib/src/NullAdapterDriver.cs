@@ -56,7 +56,7 @@ namespace DorsaNia.mServer.Lib
 		{
 			// do an empty startup
 			// Always startup and do nothing. Because Could not find the adapter on file system; or adapter was disabled.
-			State = EAdapterState.Running;
+			State = EAdapterState.Initialized;
 		}
 
 		protected override void InternalShutdown()

@@ -319,8 +319,8 @@ namespace DorsaNia.mServer.Lib {
             suns = rts.sett;
         }
         public static void SetSunRiseSetTimes() {
-            var configLongitude = mServerManager._getConfigItem(ECfgGroup.DEPLOYMENT, "LONGITUDE");
-            var configLatitude = mServerManager._getConfigItem(ECfgGroup.DEPLOYMENT, "LATITUDE");
+            var configLongitude = mServerManager._getConfigItem(ECfgGroup.SunRiseSet, "LONGITUDE");
+            var configLatitude = mServerManager._getConfigItem(ECfgGroup.SunRiseSet, "LATITUDE");
             
             string strLongitude = configLongitude.Value;
             // The setting is expected as "degrees:minutes". For example, "-73:30" gives -73.5.

@@ -41,6 +41,15 @@ namespace DorsaNia.mServer.Lib
         }
 
         /// <summary>
+        /// A missing key reads as null (the default value), since callers test the lookup for null.
+        /// </summary>
+        public new TValue this[TKey key]
+        {
+            get { TValue value; TryGetValue(key, out value); return value; }
+            set { base[key] = value; }
+        }
+
+        /// <summary>
         /// Lazy: items are tested as the caller enumerates, so changing the list during that pass
         /// throws.
         /// </summary>

@@ -100,20 +100,20 @@ namespace DorsaNia.mServer.Lib.Actions
         #region IAction Members
         public override String Name
         {
-            get { throw new AuServerException(AuServerError.VirtualPureFunctionCall, "Get property 'Name' must be overriden in action descendants."); }
+            get { throw new AuServerException(AuServerError.MUST_OVERRIDE, "Get property 'Name' must be overriden in action descendants."); }
         }
 
         public virtual EMacroActionType ActionType
         {
-            get { throw new AuServerException(AuServerError.VirtualPureFunctionCall, "Get property 'ActionType' must be overriden in action descendants."); }
+            get { throw new AuServerException(AuServerError.MUST_OVERRIDE, "Get property 'ActionType' must be overriden in action descendants."); }
         }
         protected virtual void ParseCommand()
         {
-            throw new AuServerException(AuServerError.VirtualPureFunctionCall, "Function 'ParseCommand()' must be overriden in action descendants.");
+            throw new AuServerException(AuServerError.MUST_OVERRIDE, "Function 'ParseCommand()' must be overriden in action descendants.");
         }
         public virtual void ExecuteAction(object o)
         {
-            throw new AuServerException(AuServerError.VirtualPureFunctionCall, "Function 'ExecuteAction()' must be overriden in action descendants.");
+            throw new AuServerException(AuServerError.MUST_OVERRIDE, "Function 'ExecuteAction()' must be overriden in action descendants.");
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace DorsaNia.mServer.Lib.Actions
         #region IAction members
         public override EMacroActionType ActionType
         {
-            get { return EMacroActionType.Delay; }
+            get { return EMacroActionType.DELAY; }
         }
         #endregion
 
@@ -230,7 +230,7 @@ namespace DorsaNia.mServer.Lib.Actions
         #endregion
 
         #region IAction Members
-        public override EMacroActionType ActionType { get { return EMacroActionType.MacroOperation; } }
+        public override EMacroActionType ActionType { get { return EMacroActionType.MACRO; } }
         #endregion
 
         #region ActionRecord Metheds
@@ -254,7 +254,7 @@ namespace DorsaNia.mServer.Lib.Actions
                 _macro = mServerManager.MacrosList[macroId];
 
 				// Macro Operation
-                _macOp = EMacroOperation.Start;
+                _macOp = EMacroOperation.RUN;
                 if (s.Length > 1)
                 {
                     try
@@ -292,7 +292,7 @@ namespace DorsaNia.mServer.Lib.Actions
         #endregion
 
         #region IAction Members
-        public override EMacroActionType ActionType { get { return EMacroActionType.Switch; } }
+        public override EMacroActionType ActionType { get { return EMacroActionType.DEVICE; } }
         #endregion
 
         #region Constructors
@@ -309,7 +309,7 @@ namespace DorsaNia.mServer.Lib.Actions
         {
             // The execution argument is handed on only when it is a string; anything else becomes
             // null.
-            DorsaNia.mServer.Lib.Command.SendCommand(_devId, _actCmd, _repeat, ELogMsgType.Macro, o as string);
+            DorsaNia.mServer.Lib.Command.SendCommand(_devId, _actCmd, _repeat, ELogMsgType.MACRO, o as string);
         }
 
         protected override void ParseCommand()
@@ -401,7 +401,7 @@ namespace DorsaNia.mServer.Lib.Actions
 
         #region IAction Members
        internal int CmdId { get { return Convert.ToInt32(_actCmd); } }
-        public override EMacroActionType ActionType { get { return EMacroActionType.ActionIr; } }
+        public override EMacroActionType ActionType { get { return EMacroActionType.IR; } }
         #endregion
 
         #region Metods
@@ -454,7 +454,7 @@ namespace DorsaNia.mServer.Lib.Actions
         #endregion
 
         #region IAction Members
-        public override EMacroActionType ActionType { get { return EMacroActionType.Switch; } }
+        public override EMacroActionType ActionType { get { return EMacroActionType.DEVICE; } }
         #endregion
 
         #region Metods
@@ -486,7 +486,7 @@ namespace DorsaNia.mServer.Lib.Actions
         public EmailActionRecord(int id, string name, int order) : base(id, name, order) { }
 
         #region IAction Members
-        public override EMacroActionType ActionType { get { return EMacroActionType.Email; } }
+        public override EMacroActionType ActionType { get { return EMacroActionType.EMAIL; } }
         #endregion
 
         public override void ExecuteAction(object o)
@@ -562,7 +562,7 @@ namespace DorsaNia.mServer.Lib.Actions
         public RunAppRecord(int id, string name, int order) : base(id, name, order) { }
 
         #region IAction Members
-        public override EMacroActionType ActionType { get { return EMacroActionType.RunApp; } }
+        public override EMacroActionType ActionType { get { return EMacroActionType.RUNAPP; } }
         #endregion
 
         #region Methods
@@ -625,7 +625,7 @@ namespace DorsaNia.mServer.Lib.Actions
                 }
             }
             else
-                mServerManager.Log("Action disabled because 'Run Application' action type is disabled in mServer config file.", ELogMsgType.Warning);
+                mServerManager.Log("Action disabled because 'Run Application' action type is disabled in mServer config file.", ELogMsgType.WARN);
         }
         #endregion
     }

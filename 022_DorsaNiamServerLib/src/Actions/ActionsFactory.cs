@@ -18,22 +18,22 @@ namespace DorsaNia.mServer.Lib.Actions
 
             switch (atype)
             {
-                case EMacroActionType.Delay:
+                case EMacroActionType.DELAY:
                     ar = new DelayActionRecord(id, String.Empty, order);
                     break;
-                case EMacroActionType.ActionIr:
+                case EMacroActionType.IR:
                     ar = new IrActionRecord(id, String.Empty, order); 
                     break;
-                case EMacroActionType.MacroOperation:
+                case EMacroActionType.MACRO:
                     ar = new MacroActionOperation(id, String.Empty, order);
                     break;
-                case EMacroActionType.Email:
+                case EMacroActionType.EMAIL:
                     ar = new EmailActionRecord(id, String.Empty, order);
                     break;
-                case EMacroActionType.RunApp:
+                case EMacroActionType.RUNAPP:
                     ar = new RunAppRecord(id, String.Empty, order);
                     break;
-                case EMacroActionType.Switch:
+                case EMacroActionType.DEVICE:
                     // A switch command starts with the device id before the first '|'; the
                     // device's module class picks camera or switch handling.
                     int deviceId = Int32.Parse(command.Substring(0, command.IndexOf('|')));
@@ -44,14 +44,14 @@ namespace DorsaNia.mServer.Lib.Actions
                     {
                         EModuleClass aclass = d.DeviceModule.ModuleClass;
 
-                        if(aclass == EModuleClass.Camera)
+                        if(aclass == EModuleClass.CAMERA)
                             ar = new CameraActionRecord(id, String.Empty, order);
                         else
                             ar = new SwitchActionRecord(id, String.Empty, order);
                     }
                     break;
                 default:
-                    throw new AuServerException(AuServerError.UnknownAction, "Unknown action type 0x" + ((uint)atype).ToString("X"));
+                    throw new AuServerException(AuServerError.UNKNOWN_ACTIONTYPE, "Unknown action type 0x" + ((uint)atype).ToString("X"));
             }
 
             // Init runs ParseCommand, so a malformed command yields a disabled record rather than

@@ -26,13 +26,13 @@ namespace DorsaNia.mServer.Lib.Actions
         //-------------------------------------------------------------------------
         #region ActionRecord Overrides
 
-        public override EMacroActionType ActionType => EMacroActionType.RunMacro;
+        public override EMacroActionType ActionType => EMacroActionType.MACRO;
 
         public override void ExecuteAction(object o)
         {
-            // Runs the macro parsed from Command, tagged as started by a timer rather than by a
-            // device trigger.
-            _macro.Run(ETrigConditionType.TimerAction);
+            // Runs the macro parsed from Command, tagged as started by the built-in macro-action
+            // trigger.
+            _macro.ExecMacroOperation(EMacroOperation.RUN, mServerManager.TriggersList[SrvUtil.DEFAULT_MACROACTION_TRIGGER]);
         }
 
         protected override void ParseCommand()

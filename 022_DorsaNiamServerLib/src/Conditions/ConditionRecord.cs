@@ -106,19 +106,19 @@ namespace DorsaNia.mServer.Lib.Conditions
         public virtual string Name
         {
             //abstract
-            get { throw new AuServerException(AuServerError.ABSTRACT_METHOD_CALL, "Get property 'Name' must be overriden in ConditionRecord descendants."); }
+            get { throw new AuServerException(AuServerError.MUST_OVERRIDE, "Get property 'Name' must be overriden in ConditionRecord descendants."); }
         }
 
         public virtual EConditionBaseClass ConditionBase
         {
             //abstract
-            get { throw new AuServerException(AuServerError.ABSTRACT_METHOD_CALL, "Get property 'ConditionBase' must be overriden in condition descendants."); }
+            get { throw new AuServerException(AuServerError.MUST_OVERRIDE, "Get property 'ConditionBase' must be overriden in condition descendants."); }
         }
 
         public virtual ETrigConditionType ConditionType
         {
             //abstract
-            get { throw new AuServerException(AuServerError.ABSTRACT_METHOD_CALL, "Get property 'ConditionType' must be overriden in ConditionRecord descendants."); }
+            get { throw new AuServerException(AuServerError.MUST_OVERRIDE, "Get property 'ConditionType' must be overriden in ConditionRecord descendants."); }
         }
 
         public bool IsTrueNow { get { return this._isTrueNow; } }
@@ -140,7 +140,7 @@ namespace DorsaNia.mServer.Lib.Conditions
                 if (this is DeviceStatusCondition)
                 {
                     AbstractAdapterDriver adapter = mServerManager._getAdapter(((DeviceStatusCondition)this).TrigDevice.Adapter);
-                    deviceIsOK = adapter.State == EAdapterState.Started;
+                    deviceIsOK = adapter.State == EAdapterState.Initialized;
                 }
 
                 if (deviceIsOK && mServerManager._isRunning && this._trigger != null && this._trigger.Enabled)

@@ -24,7 +24,7 @@ namespace DorsaNia.mServer.Lib.Conditions
                 // DEVICE_CHANGE.
                 if (String.Compare(condTypeStr, "DEVICE", true) == 0 || String.Compare(condTypeStr, "SWITCH", true) == 0)
                 {
-                    condType = ETrigConditionType.DEVICE_CHANGE;
+                    condType = ETrigConditionType.DEVICECHANGE;
                 }
                 else
                 {
@@ -37,7 +37,7 @@ namespace DorsaNia.mServer.Lib.Conditions
             ConditionRecord cond;
             switch (condType)
             {
-                case ETrigConditionType.TIME_OF_DAY:
+                case ETrigConditionType.TIMEOFDAY:
                     cond = new TimeOfDayCondition();
                     break;
                 case ETrigConditionType.SUNRISE:
@@ -46,33 +46,33 @@ namespace DorsaNia.mServer.Lib.Conditions
                 case ETrigConditionType.SUNSET:
                     cond = new SunSetCondition();
                     break;
-                case ETrigConditionType.ONE_TIME:
+                case ETrigConditionType.ONETIMEONLY:
                     cond = new OneTimeCondition();
                     break;
-                case ETrigConditionType.TIME_RANGE:
+                case ETrigConditionType.TIMERANGE:
                     cond = new TimeRangeCondition();
                     break;
-                case ETrigConditionType.RECURRING_TIMER:
+                case ETrigConditionType.RECURRINGTIMER:
                     cond = new RecurringTimerCondition();
                     break;
-                case ETrigConditionType.DEVICE_CHANGE:
+                case ETrigConditionType.DEVICECHANGE:
                     cond = new DeviceChangeCondition();
                     break;
-                case ETrigConditionType.DEVICE_STATUS:
+                case ETrigConditionType.DEVICESTATUS:
                     cond = new DeviceStatusCondition();
                     break;
-                case ETrigConditionType.IR_CODE:
+                case ETrigConditionType.IR:
                     cond = new IrCodeCondition();
                     break;
-                case ETrigConditionType.MCE_EVENT:
+                case ETrigConditionType.MCE:
                     cond = new MceEventCondition();
                     break;
-                case ETrigConditionType.EXTERNAL_EVENT:
+                case ETrigConditionType.EXTERNAL:
                     cond = new ExternalEventCondition();
                     break;
                 default:
                     // Types in the enum that have no case here end up at this throw.
-                    throw new AuServerException(AuServerError.NOT_IMPLEMENTED, condType.ToString() + " condition type not implemented yet.");
+                    throw new AuServerException(AuServerError.NOT_SUPPORTED, condType.ToString() + " condition type not implemented yet.");
             }
 
             // Initialize attaches the condition to its trigger before Parse runs, so Parse can

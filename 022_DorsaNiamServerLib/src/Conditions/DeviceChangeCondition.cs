@@ -39,7 +39,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 
         protected string TrigCmd { get { return this._trigCmd; } set { this._trigCmd = value; } }
 
-        public override ETrigConditionType ConditionType { get { return ETrigConditionType.DEVICE_CHANGE; } }
+        public override ETrigConditionType ConditionType { get { return ETrigConditionType.DEVICECHANGE; } }
 
         protected void CheckDeviceNotNull()
         {
@@ -69,7 +69,7 @@ namespace DorsaNia.mServer.Lib.Conditions
             {
                 // Unlike the time conditions, bad text throws here instead of disabling the
                 // trigger.
-                throw new AuServerException(AuServerError.ILLEGAL_CONTROL_IN_PROPERTY, String.Format("Function 'Parse()' in 'DeviceChangeCondition' has illegal condition [{0}].",this.Condition), ex);
+                throw new AuServerException(AuServerError.INVALID_PARAMETER, String.Format("Function 'Parse()' in 'DeviceChangeCondition' has illegal condition [{0}].",this.Condition), ex);
             }
         }
 

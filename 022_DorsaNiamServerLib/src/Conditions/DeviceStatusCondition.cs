@@ -8,7 +8,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 	{
 		public override ETrigConditionType ConditionType
 		{
-			get { return ETrigConditionType.DeviceStatus; }
+			get { return ETrigConditionType.DEVICESTATUS; }
 		}
 		public override bool AutoReset
 		{
@@ -54,10 +54,10 @@ namespace DorsaNia.mServer.Lib.Conditions
 							{
 								switch (_op)
 								{
-									case EComparisonOp.GreaterThan:
-									case EComparisonOp.GreaterThanEqual:
-									case EComparisonOp.LessThan:
-									case EComparisonOp.LessThanEqual:
+									case EComparisonOp.GT:
+									case EComparisonOp.GE:
+									case EComparisonOp.LT:
+									case EComparisonOp.LE:
 										throw new ArgumentException("Can't have this operation with non-numeric property value.");
 								}
 							}
@@ -71,7 +71,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 			}
 			catch (Exception e)
 			{
-				throw new AuServerException(AuServerError.ErrorProcessingMacro,"Function 'Parse()' in 'DeviceChangeCondition' has illegal condition.",e);
+				throw new AuServerException(AuServerError.INVALID_PARAMETER,"Function 'Parse()' in 'DeviceChangeCondition' has illegal condition.",e);
 			}
 		}
 
@@ -94,24 +94,24 @@ namespace DorsaNia.mServer.Lib.Conditions
 					{
 						switch (_op)
 						{
-							case EComparisonOp.Equal:
+							case EComparisonOp.EQ:
 								trigStatus = (TrigCmd.Equals(de.Value));
 								break;
-							case EComparisonOp.NotEqual:
+							case EComparisonOp.NE:
 								trigStatus = (!TrigCmd.Equals(de.Value));
 								break;
-							case EComparisonOp.LessThan:
+							case EComparisonOp.LT:
 								// TrigCmd is the left operand, so LessThan holds when the stored
 								// value sorts before the event value.
 								trigStatus = (TrigCmd.CompareTo(de.Value) < 0);
 								break;
-							case EComparisonOp.LessThanEqual:
+							case EComparisonOp.LE:
 								trigStatus = (TrigCmd.CompareTo(de.Value) <= 0);
 								break;
-							case EComparisonOp.GreaterThan:
+							case EComparisonOp.GT:
 								trigStatus = (TrigCmd.CompareTo(de.Value) > 0);
 								break;
-							case EComparisonOp.GreaterThanEqual:
+							case EComparisonOp.GE:
 								trigStatus = (TrigCmd.CompareTo(de.Value) >= 0);
 								break;
 						}
@@ -120,10 +120,10 @@ namespace DorsaNia.mServer.Lib.Conditions
 					{
 						switch (_op)
 						{
-							case EComparisonOp.Equal:
+							case EComparisonOp.EQ:
 								trigStatus = (TrigCmd.Equals(de.Value));
 								break;
-							case EComparisonOp.NotEqual:
+							case EComparisonOp.NE:
 								trigStatus = (!TrigCmd.Equals(de.Value));
 								break;
 						}

@@ -17,7 +17,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 	{
 		public override ETrigConditionType ConditionType
 		{
-			get { return ETrigConditionType.ExternalEvent; }
+			get { return ETrigConditionType.EXTERNAL; }
 		}
 		
 		protected override void Parse()
@@ -77,7 +77,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 						writer.Close();
 						string trigStatus = writer.ToString().Trim();
 						if (mServerManager._debugLevel >= 5)
-							mServerManager.Log(string.Format("XML/XSL transform result of condition [{0}] is [{1}]", this.Name, trigStatus), ELogMsgType.ist_Information);
+							mServerManager.Log(string.Format("XML/XSL transform result of condition [{0}] is [{1}]", this.Name, trigStatus), ELogMsgType.INFO);
 						// bool.Parse throws on anything other than true or false after trimming;
 						// that lands in the catch below.
 						UpdateStatus(bool.Parse(trigStatus));

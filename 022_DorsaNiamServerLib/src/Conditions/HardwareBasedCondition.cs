@@ -7,6 +7,6 @@ namespace DorsaNia.mServer.Lib.Conditions
     /// </summary>
     internal abstract class HardwareBasedCondition : ConditionRecord
     {
-        public override EConditionBaseClass ConditionBase { get { return EConditionBaseClass.HARDWARE_BASED; } }
+        public override EConditionBaseClass ConditionBase { get { return EConditionBaseClass.DEVICE_BASED; } }
     }
 }

@@ -12,7 +12,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 	{
 		public override ETrigConditionType ConditionType
 		{
-			get { return ETrigConditionType.IRCode; }
+			get { return ETrigConditionType.IR; }
 		}
 		
 		/// <summary>
@@ -27,7 +27,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 			}
 			catch (Exception e)
 			{
-				throw new AuServerException(AuServerError.ErrorProcessingMacro, "Function 'Parse()' in 'IrCodeCondition' has illegal condition.", e);
+				throw new AuServerException(AuServerError.INVALID_PARAMETER, "Function 'Parse()' in 'IrCodeCondition' has illegal condition.", e);
 			}
 		}
 
@@ -41,7 +41,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 					if (_acrec == null)
 						_acrec = mServerManager.CommandsList[int.Parse(Condition)];
 
-					if (_acrec != null && _acrec.ActionType == EMacroActionType.Remote)
+					if (_acrec != null && _acrec.ActionType == EMacroActionType.IR)
 					{
 						// The parsed IR command is kept on the command record, so later
 						// evaluations reuse it.

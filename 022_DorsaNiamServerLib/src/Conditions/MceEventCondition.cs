@@ -8,7 +8,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 	{
 		public override ETrigConditionType ConditionType
 		{
-			get { return ETrigConditionType.MceEvent; }
+			get { return ETrigConditionType.MCE; }
 		}
 		
 		protected override void Parse()
@@ -25,7 +25,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 			}
 			catch (Exception e)
 			{
-				throw new AuServerException(AuServerError.ErrorProcessingMacro, "Function 'Parse()' in 'MceEventCondition' has illegal condition.", e);
+				throw new AuServerException(AuServerError.INVALID_PARAMETER, "Function 'Parse()' in 'MceEventCondition' has illegal condition.", e);
 			}
 		}
 		

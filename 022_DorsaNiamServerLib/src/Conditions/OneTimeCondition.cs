@@ -6,7 +6,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 {
     class OneTimeCondition : TimeBasedCondition
     {
-        public override ETrigConditionType ConditionType { get { return ETrigConditionType.ONE_TIME; } }
+        public override ETrigConditionType ConditionType { get { return ETrigConditionType.ONETIMEONLY; } }
 
         protected override void Parse()
         {

@@ -17,7 +17,7 @@ namespace DorsaNia.mServer.Lib.Conditions
         /// </summary>
         static readonly TimeSpan max24H = TimeSpan.FromSeconds(86399);
 
-        public override ETrigConditionType ConditionType { get { return ETrigConditionType.RECURRING_TIMER; } }
+        public override ETrigConditionType ConditionType { get { return ETrigConditionType.RECURRINGTIMER; } }
 
         /// <summary>
         /// The format is "days|start|interval|count". The interval must be at least 1 s and the

@@ -6,7 +6,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 {
     class TimeOfDayCondition : TimeBasedCondition
     {
-        public override ETrigConditionType ConditionType { get { return ETrigConditionType.TIME_OF_DAY; } }
+        public override ETrigConditionType ConditionType { get { return ETrigConditionType.TIMEOFDAY; } }
 
         /// <summary>
         /// The format is "days|time|optional random delay in minutes".

@@ -13,7 +13,7 @@ namespace DorsaNia.mServer.Lib.Conditions
         DateTime _lowerT;
         DateTime _upperT;
 
-        public override ETrigConditionType ConditionType { get { return ETrigConditionType.TIME_RANGE; } }
+        public override ETrigConditionType ConditionType { get { return ETrigConditionType.TIMERANGE; } }
 
         public override bool AutoReset { get { return false; } }
 
@@ -38,7 +38,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 
                 switch (this._type)
                 {
-                    case EConditionTimeRangeType.INTERVAL:
+                    case EConditionTimeRangeType.TIME:
                         this.ConditionTime = ParseTimeString(cndStrings[2]);
                         break;
                     case EConditionTimeRangeType.SUNRISE:

@@ -120,9 +120,9 @@ namespace DorsaNia.mServer.Lib.Db
                 // IR codes, whether sent by an action or matched by a trigger, are stored in
                 // CcfIrCommand's native form, so an equal code compares equal however it was
                 // entered. All other codes are stored as given.
-                if ((OfType.Equals(ECmdRecType.Action) && ActionType.Equals(EMacroActionType.SendIrCommand))
+                if ((OfType.Equals(ECmdRecType.Action) && ActionType.Equals(EMacroActionType.IR))
                                  ||
-                    (OfType.Equals(ECmdRecType.Trigger) && ConditionType.Equals(ETrigConditionType.Ir)) )
+                    (OfType.Equals(ECmdRecType.Trigger) && ConditionType.Equals(ETrigConditionType.IR)) )
                 {
                     CcfIrCommand cmd = new CcfIrCommand(value);
                     _cmdCode = cmd.CcfNativeStr;

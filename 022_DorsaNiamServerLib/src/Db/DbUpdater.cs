@@ -411,7 +411,7 @@ namespace DorsaNia.mServer.Lib.Db
                                     row["time"].ToString());                    
                     oa.CommandText = string.Format(triggerInsertSql, trigid, 
                                                    SqlEscape(string.Format(triggerNameFormat, macroName, trigrder)), 
-                                                   macroid, trigrder, ((ETrigConditionType)ETrigConditionType.TIME).ToString(), SqlEscape(sb.ToString()));
+                                                   macroid, trigrder, ((ETrigConditionType)ETrigConditionType.TIMEOFDAY).ToString(), SqlEscape(sb.ToString()));
                     oa.ExecuteNonQuery();
                     trigid++;
                     trigrder++;
@@ -474,18 +474,18 @@ namespace DorsaNia.mServer.Lib.Db
                     string strActionType;
                     if (string.Compare(strType, "DELAY") == 0)
                     {
-                        strActionType = ((EMacroActionType)EMacroActionType.SUB_TIMER_DELAY).ToString();
+                        strActionType = ((EMacroActionType)EMacroActionType.DELAY).ToString();
                         // A delay is stored as "delay|0".
                         sb.AppendFormat("{0}|{1}", row["delay"].ToString(), 0);
                     }
                     else if (string.Compare(strType, "DEVICE") == 0)
                     {
-                        strActionType = ((EMacroActionType)EMacroActionType.DEVICE_COMMAND).ToString();
+                        strActionType = ((EMacroActionType)EMacroActionType.DEVICE).ToString();
                         sb.AppendFormat("{0}|{1}", row["deviceID"].ToString(), row["command"].ToString());
                     }
                     else if (string.Compare(strType, "IR") == 0)
                     {
-                        strActionType = ((EMacroActionType)EMacroActionType.CUSTOM_IR_CMD).ToString();
+                        strActionType = ((EMacroActionType)EMacroActionType.IR).ToString();
                         // An IR action gets a repeat count of 1, as in "device|command|1".
                         sb.AppendFormat("{0}|{1}|{2}", row["deviceID"].ToString(), row["command"].ToString(), 1/*REPEAT_TIMES*/);
                     }
@@ -948,7 +948,7 @@ namespace DorsaNia.mServer.Lib.Db
                                     PerformSqlUpdates(oc, oa, a, wrk.newQueriesAfter);
                                 // update db version
                                 if (!UpdateDbVersion(oa, a, wrk.dbVer))
-                                    throw new AuServerException(AuServerError.DatabaseUpdateFailed, "Fatal Error! Failed to update the database to version " + GetVersionString(wrk.dbVer));
+                                    throw new AuServerException(AuServerError.FAIL_DBUPDATE, "Fatal Error! Failed to update the database to version " + GetVersionString(wrk.dbVer));
                                 // The commit comes after the version row update, so the new schema
                                 // and its version number are saved together or not at all.
                                 if (wrk.dbVer >= EDbVer.v1_3x)

@@ -68,7 +68,7 @@ namespace DorsaNia.mServer.Lib.Db
 					_info.AppendFormat("{0},{1}{2}{3}", partID, Convert.ToChar(pInfo.armLogicalStatus), Convert.ToChar(pInfo.armUpState), Convert.ToChar(pInfo.armPhysicalState));
 					for (int ii = 0; ii < zones.Length; ii++)
 					{
-						if (zones[ii].partition == partID && zones[ii].defn != EZoneDefinition.Unchanged)
+						if (zones[ii].partition == partID && zones[ii].defn != EZoneDefinition.Empty)
 						{
 							// Each zone in this partition is written as a three-digit 1-based
 							// number, e.g. zone index 4 gives "|005,…".
@@ -123,23 +123,23 @@ namespace DorsaNia.mServer.Lib.Db
 
 								if (partitions[ii].armPhysicalState != _pInfo[ii].armPhysicalState)
 								{
-									if (partitions[ii].armPhysicalState == EArmState.Unarmed)
+									if (partitions[ii].armPhysicalState == EArmState.No_Alarm_Active)
 									{
 										AnnounceChange("ALARM", "NONE", forAll);
 									}
-									else if (partitions[ii].armPhysicalState > EArmState.Unarmed)
+									else if (partitions[ii].armPhysicalState > EArmState.No_Alarm_Active)
 									{
 										// A fire alarm while armed, or while armed up at least
 										// home, is reported as BURGLAR; continue skips the OTHER
 										// check for it.
-										if ((partitions[ii].armLogicalStatus != EArmingStatus.Disarmed || partitions[ii].armUpState >= EArmUpState.ArmedHome)	&& 
-											partitions[ii].armPhysicalState == EArmState.FireAlarm)
+										if ((partitions[ii].armLogicalStatus != EArmingStatus.Disarmed || partitions[ii].armUpState >= EArmUpState.Armed_with_Exit_Timer_working)	&& 
+											partitions[ii].armPhysicalState == EArmState.Fire_Alarm)
 										{
 											AnnounceChange("ALARM", "BURGLAR", forAll);
 											continue;
 										}
 
-										if (partitions[ii].armPhysicalState >= EArmState.Panic && partitions[ii].armPhysicalState != EArmState.FireAlarm)
+										if (partitions[ii].armPhysicalState >= EArmState.Medical_Alarm && partitions[ii].armPhysicalState != EArmState.Fire_Alarm)
 											AnnounceChange("ALARM", "OTHER", forAll);
 									}
 								}

@@ -76,7 +76,7 @@ namespace DorsaNia.mServer.Lib.Db
                             _tempScale = ETemperatureScale.Fahrenheit;
                             break;
                         case 'C':
-                            _tempScale = ETemperatureScale.Celsius;
+                            _tempScale = ETemperatureScale.Centigrade;
                             break;
                     }
                 }
@@ -136,7 +136,7 @@ namespace DorsaNia.mServer.Lib.Db
                     drv.SendCommand(this, "GET FAN", 1);
                 if (_forceQuery || CurrentTemp == -999)
                     drv.SendCommand(this, "GET TEMP", 1);
-                if (_forceQuery || (CurrentSp == EHvacSetPoint.mControl && GetTempValue(CurrentSp) == -999))
+                if (_forceQuery || (CurrentSp == EHvacSetPoint.CURRENT_SP && GetTempValue(CurrentSp) == -999))
                     drv.SendCommand(this, "GET SP", 1);
             }
             catch (Exception ex) { mServerManager.LogEx(ex); }
@@ -202,13 +202,13 @@ namespace DorsaNia.mServer.Lib.Db
                 {
                     switch (sp)
                     {
-                        case EHvacSetPoint.sHeat:
+                        case EHvacSetPoint.HEAT_SP:
                             HeatSpTemp = newTemp;
                             break;
-                        case EHvacSetPoint.sCool:
+                        case EHvacSetPoint.COOL_SP:
                             CoolSpTemp = newTemp;
                             break;
-                        case EHvacSetPoint.Current:
+                        case EHvacSetPoint.CURRENT_TEMP:
                             CurrentTemp = newTemp;
                             break;
                         default:
@@ -270,7 +270,7 @@ namespace DorsaNia.mServer.Lib.Db
                 {
                     // Change to HEAT mode first
                     AdapterDriver.SendCommand(this, "SETMODE HEAT", 1);
-                    HvacMode = EHvacMode.Heat;
+                    HvacMode = EHvacMode.HEAT;
                     modeChanged = true;
                     // Change the Heat SetPoint
                     AdapterDriver.SendCommand(this, "SETSPH " + newMode.HeatSp, 1);
@@ -280,7 +280,7 @@ namespace DorsaNia.mServer.Lib.Db
                 {
                     // Change to COOL mode first
                     AdapterDriver.SendCommand(this, "SETMODE COOL", 1);
-                    HvacMode = EHvacMode.Cool;
+                    HvacMode = EHvacMode.COOL;
                     modeChanged = true;
                     // Change the Cool SetPoint
                     AdapterDriver.SendCommand(this, "SETSPC " + newMode.CoolSp, 1);
@@ -381,7 +381,7 @@ namespace DorsaNia.mServer.Lib.Db
         {
             get
             {
-                return GetTempValue(EHvacSetPoint.Current);
+                return GetTempValue(EHvacSetPoint.CURRENT_TEMP);
             }
             set
             {
@@ -412,7 +412,7 @@ namespace DorsaNia.mServer.Lib.Db
         {
             get
             {
-                return GetTempValue(EHvacSetPoint.sHeat);
+                return GetTempValue(EHvacSetPoint.HEAT_SP);
             }
             set
             {
@@ -426,7 +426,7 @@ namespace DorsaNia.mServer.Lib.Db
                         if (de is IThermostat && de.Address == this.Address && de.DProtocol == this.DProtocol)
                         {
                             // Found the thermostat
-                            (de as ThermostatRecord)._tempScale = (value >= 40 ? ETemperatureScale.Fahrenheit : ETemperatureScale.Celsius);
+                            (de as ThermostatRecord)._tempScale = (value >= 40 ? ETemperatureScale.Fahrenheit : ETemperatureScale.Centigrade);
                             (de as ThermostatRecord)._setPoints[1] = value;
                         }
                     }
@@ -443,7 +443,7 @@ namespace DorsaNia.mServer.Lib.Db
         {
             get
             {
-                return GetTempValue(EHvacSetPoint.sCool);
+                return GetTempValue(EHvacSetPoint.COOL_SP);
             }
             set
             {
@@ -457,7 +457,7 @@ namespace DorsaNia.mServer.Lib.Db
                         if (de is IThermostat && de.Address == this.Address && de.DProtocol == this.DProtocol)
                         {
                             // Found the thermostat
-                            (de as ThermostatRecord)._tempScale = (value >= 44 ? ETemperatureScale.Fahrenheit : ETemperatureScale.Celsius);
+                            (de as ThermostatRecord)._tempScale = (value >= 44 ? ETemperatureScale.Fahrenheit : ETemperatureScale.Centigrade);
                             (de as ThermostatRecord)._setPoints[2] = value;
                         }
                     }
@@ -503,22 +503,22 @@ namespace DorsaNia.mServer.Lib.Db
             {
                 // For X10 the SP means the control
                 if (DProtocol.StartsWith("X10"))
-                    return EHvacSetPoint.mControl;
+                    return EHvacSetPoint.CURRENT_SP;
                 // Decide set point based on mode
                 switch (_sysMode)
                 {
-                    case EHvacMode.Heat:
-                        return EHvacSetPoint.sHeat;
-                    case EHvacMode.Cool:
-                        return EHvacSetPoint.sCool;
-                    case EHvacMode.Auto:
+                    case EHvacMode.HEAT:
+                        return EHvacSetPoint.HEAT_SP;
+                    case EHvacMode.COOL:
+                        return EHvacSetPoint.COOL_SP;
+                    case EHvacMode.AUTO:
                         // Decide automatically
                         if (_setPoints[0] < _setPoints[1])
-                            return EHvacSetPoint.sHeat;
+                            return EHvacSetPoint.HEAT_SP;
                         else
-                            return EHvacSetPoint.sCool;
+                            return EHvacSetPoint.COOL_SP;
                     default:
-                        return EHvacSetPoint.sCool;
+                        return EHvacSetPoint.COOL_SP;
                 }
             }
         }

@@ -119,7 +119,7 @@ namespace DorsaNia.mServer.Lib.Db
             // trigger with no conditions never fires.
             if (Macro.Enabled &&
                 _myConditions.Count > 0 &&
-                Macro.State.Equals(EMacroState.Ready))
+                Macro.State.Equals(EMacroState.READY))
             {
                 // This is always true here because of the Count check above; it goes false at the
                 // first condition that is not true now.
@@ -141,13 +141,13 @@ namespace DorsaNia.mServer.Lib.Db
                     Trace.WriteLine("Here 1.0");
                     // Only a Fire-type caller waits its delay, and it waits before the macro
                     // starts, on the calling thread.
-                    if(callerCond.ConditionType == ETrigConditionType.Fire)
+                    if(callerCond.ConditionType == ETrigConditionType.DEVICECHANGE)
                     {
                         Trace.WriteLine("Here 1.1");
                         callerCond.DelayBeforeMacroRun();
                     }
                     Trace.WriteLine("Here 2");
-                    Macro.ExecMacroOperation(EMacroOperation.Run, this);
+                    Macro.ExecMacroOperation(EMacroOperation.RUN, this);
                 }
             }
         }

@@ -60,7 +60,7 @@ namespace DorsaNia.mServer.Lib.Db
 			UserAccount ua;
 			ua = GetUserByName(name);
 			if (ua != null)
-				throw new AuServerException(AuServerError.UserAccountAlreadyExists,	    
+				throw new AuServerException(AuServerError.USER_ALREADY_XIST,	    
 					string.Format(@"User ""{0}"" already exists.", name));
 
 			// A new Guid is made on every creation, including when loading, so ids differ after
@@ -101,7 +101,7 @@ namespace DorsaNia.mServer.Lib.Db
 				UserAccount ua = CreateNewUser(name, pin, image, level);
 				if (ua != null)
 				{	// Notify all clients
-					mServerManager._notifyClients(AuServerEventReason.UserAccountAdded, ua.ToXml());
+					mServerManager._notifyClients(AuServerEventReason.INSERT_USER, ua.ToXml());
 					return ua._name;
 				}
 			}
@@ -120,7 +120,7 @@ namespace DorsaNia.mServer.Lib.Db
 				UserAccount ua = RemoveUser(name);
 				if (ua != null)
 				{	// Notify all clients
-					mServerManager._notifyClients(AuServerEventReason.UserAccountAdded, ua.ToXml());
+					mServerManager._notifyClients(AuServerEventReason.DELETE_USER, ua.ToXml());
 					return ua._name;
 				}
 			}

@@ -110,7 +110,7 @@ namespace DorsaNia.mServer.Lib.Pro
                 {
                     // A COM error here means the licence component is not available; it is logged
                     // as critical and rethrown.
-                    mServerManager.Log(DllErrorMessage, ELogMsgType.Critical);
+                    mServerManager.Log(DllErrorMessage, ELogMsgType.FAIL);
                     throw;
                 }
                 catch (Exception)
@@ -163,7 +163,7 @@ namespace DorsaNia.mServer.Lib.Pro
 
                 // Only a successful Prepare enables the other calls; otherwise every field is
                 // reset to placeholder values.
-                if (lpStat == lpLicStatus.lpOK)
+                if (lpStat == lpLicStatus.lpLicencePassed)
                 {
                     m_enableFurtherCalls = true;
 
@@ -263,7 +263,7 @@ namespace DorsaNia.mServer.Lib.Pro
             {
                 lock (_syncLock)
                 {
-                    throw new AuServerException(AuServerError.ErrorActivation, (int)m_lastStatus, "Error opening licence-file. Code:\n  '" + GetErrorMessage(m_lastStatus) + "'");
+                    throw new AuServerException(AuServerError.PROTECTION_NOK, (int)m_lastStatus, "Error opening licence-file. Code:\n  '" + GetErrorMessage(m_lastStatus) + "'");
                 }
             }
         }
@@ -277,7 +277,7 @@ namespace DorsaNia.mServer.Lib.Pro
 
             lpLicStatus lpStat = Validate(m_mainModule);
 
-            if (lpStat != lpLicStatus.lpOK)
+            if (lpStat != lpLicStatus.lpLicencePassed)
             {
                 LogLicProtError(lpStat);
             }
@@ -378,16 +378,16 @@ namespace DorsaNia.mServer.Lib.Pro
             lpLicStatus lpDisableStatus = ValidateYesNo(m_mainModule);
 
             if (!IsSysDateChanged)
-                if (lpStat == lpLicStatus.lpOK || lpStat == lpLicStatus.lpLicenceDemoMode)
-                    return lpDisableStatus == lpLicStatus.lpOK || lpDisableStatus == lpLicStatus.lpLicenceDemoMode || lpDisableStatus == lpLicStatus.lpModuleIsNo;
+                if (lpStat == lpLicStatus.lpLicencePassed || lpStat == lpLicStatus.lpLicenceDemoMode)
+                    return lpDisableStatus == lpLicStatus.lpLicencePassed || lpDisableStatus == lpLicStatus.lpLicenceDemoMode || lpDisableStatus == lpLicStatus.lpModuleIsNo;
 
             return false;
         }
 
         internal void CheckModuleTag(string expectedTag)
         {
-            if (expectedTag == _moduleTag) throw new AuServerException(AuServerError.ErrorLicenceExpired, string.Empty);
-            throw new AuServerException(AuServerError.ErrorIntegrityCheck, "Tag value is not as expected");
+            if (expectedTag == _moduleTag) throw new AuServerException(AuServerError.PROTECTION_LIC_EXPIRED, string.Empty);
+            throw new AuServerException(AuServerError.PROTECTION_LIC_TMPERED, "Tag value is not as expected");
         }
 
         #endregion Trial Logic
@@ -401,7 +401,7 @@ namespace DorsaNia.mServer.Lib.Pro
             {
                 lpLicStatus lpStatus = m_licWrapper.ApplyActivationKey(activationKey);
                 
-                if (lpStatus == lpLicStatus.lpOK)
+                if (lpStatus == lpLicStatus.lpLicencePassed)
                 {
                     mServerManager.Log("Activation Key was applied successfully");
                     //re-initialize to get the new Expiry date
@@ -457,7 +457,7 @@ namespace DorsaNia.mServer.Lib.Pro
                 m_lastActivatedOn = ApiUtil.ElapsedMilliseconds;
                 // The delay slows down repeated calls once the limit has been reached.
                 Thread.Sleep(1500);
-                throw new AuServerException(AuServerError.ErrorMaxActivation, "Max activation attempts exceeded. Please call Contoso Support.");
+                throw new AuServerException(AuServerError.PROTECTION_WEBACT_FAIL, "Max activation attempts exceeded. Please call Contoso Support.");
             }
 
             m_licWrapper.UseLocalIEProxy = true;
@@ -469,7 +469,7 @@ namespace DorsaNia.mServer.Lib.Pro
 
             lpLicStatus lpStat = TryWebActivation(proj, mdlName, regCode, string.Empty);
 
-            if (lpStat != lpLicStatus.lpOK)
+            if (lpStat != lpLicStatus.lpLicencePassed)
             {
                 string webSrvURL = mServerManager.GetConfigString("mAuServer.WebService", string.Empty);
 
@@ -482,8 +482,8 @@ namespace DorsaNia.mServer.Lib.Pro
                 }
             }
 
-            if (lpStat != lpLicStatus.lpOK)
-                throw new AuServerException(AuServerError.ErrorMaxActivation, (int)lpStat, "Error in registering the application. Code:\n  '" + GetErrorMessage(m_lastStatus) + "'\n  " + m_licWrapper.WebServiceURL);
+            if (lpStat != lpLicStatus.lpLicencePassed)
+                throw new AuServerException(AuServerError.PROTECTION_WEBACT_FAIL, (int)lpStat, "Error in registering the application. Code:\n  '" + GetErrorMessage(m_lastStatus) + "'\n  " + m_licWrapper.WebServiceURL);
 
             Uninitialize();
             Initialize(m_showError);
@@ -535,7 +535,7 @@ namespace DorsaNia.mServer.Lib.Pro
                         {
                             m_lastDeactivatedOn = ApiUtil.ElapsedMilliseconds;
                             Thread.Sleep(1500);
-                            throw new AuServerException(AuServerError.ErrorMaxDeactivation, "Max deactivation attempts exceeded. Please call Contoso Support.");
+                            throw new AuServerException(AuServerError.PROTECTION_WEBDEACT_FAIL, "Max deactivation attempts exceeded. Please call Contoso Support.");
                         }
 
                         m_licWrapper.UseLocalIEProxy = true;
@@ -544,7 +544,7 @@ namespace DorsaNia.mServer.Lib.Pro
                         m_licWrapper.ShowWAStartPage = m_licWrapper.ShowWAProgressPage = m_licWrapper.ShowWAResultPage = false;
 
                         lpLicStatus lpStat2 = TryWebDeactivation(proj, mdlName);
-                        if (lpStat2 != lpLicStatus.lpOK)
+                        if (lpStat2 != lpLicStatus.lpLicencePassed)
                         {
                             string webSrvURL = mServerManager.GetConfigString("mAuServer.WebService", string.Empty);
                             if (m_licWrapper.WebServiceURL != webSrvURL)
@@ -554,8 +554,8 @@ namespace DorsaNia.mServer.Lib.Pro
                             }
                         }
 
-                        if (lpStat2 != lpLicStatus.lpOK)
-                            throw new AuServerException(AuServerError.ErrorMaxDeactivation, (int)lpStat2, "Error in de-registering the application. Code:\n  '" + GetErrorMessage(m_lastStatus) + "'\n  " + m_licWrapper.WebServiceURL);
+                        if (lpStat2 != lpLicStatus.lpLicencePassed)
+                            throw new AuServerException(AuServerError.PROTECTION_WEBDEACT_FAIL, (int)lpStat2, "Error in de-registering the application. Code:\n  '" + GetErrorMessage(m_lastStatus) + "'\n  " + m_licWrapper.WebServiceURL);
 
                         Uninitialize();
                         Initialize(m_showError);
@@ -575,7 +575,7 @@ namespace DorsaNia.mServer.Lib.Pro
             // The status is stored even when it is OK, so later error messages report the most
             // recent call.
             m_lastStatus = lpStat;
-            if (lpStat == lpLicStatus.lpOK) return;
+            if (lpStat == lpLicStatus.lpLicencePassed) return;
 
             lock (_syncLock)
             {                
@@ -583,7 +583,7 @@ namespace DorsaNia.mServer.Lib.Pro
                 // Errors are written only at debug level 1 or higher, and only when Initialize was
                 // asked to show errors.
                 if (mServerManager._debugLevel >= 1 && m_showError)
-                    mServerManager.Log(lpMsg, ELogMsgType.Error);
+                    mServerManager.Log(lpMsg, ELogMsgType.ERROR);
             }
         }
     }

@@ -85,8 +85,8 @@ namespace DorsaNia.mServer
 		/// </summary>
 		internal static void Log(string message, ELogMsgType type) { if (m_Logger != null) m_Logger.AddToLog(message, type); }
 		public static void Log(string message) { if (m_Logger != null) m_Logger.AddToLog(message); }
-		internal static void LogDbg(string message) { if (m_Logger != null) m_Logger.AddToLog(message, ELogMsgType.Debug); }
-		internal static void LogErr(string message) { if (m_Logger != null) m_Logger.AddToLog(message, ELogMsgType.Error); }
+		internal static void LogDbg(string message) { if (m_Logger != null) m_Logger.AddToLog(message, ELogMsgType.DEBUG); }
+		internal static void LogErr(string message) { if (m_Logger != null) m_Logger.AddToLog(message, ELogMsgType.ERROR); }
 		internal static void LogEx(Exception ex) { if (m_Logger != null) m_Logger.LogException(ex); }
 		internal static void LogEx(string msg, Exception ex) { if (m_Logger != null) m_Logger.LogException(msg, ex); }
 		/// <summary>
@@ -115,7 +115,7 @@ namespace DorsaNia.mServer
 		private static void CheckService() 
 		{
 			if (m_ServiceManager == null)
-				throw new AuServerException(AuServerError.ServiceNotRunning, "Automation server is not started");
+				throw new AuServerException(AuServerError.AUSERVER_NOT_STARTED, "Automation server is not started");
 		}
 
 		private static void InformUser(Int32 remdays)
@@ -134,14 +134,14 @@ namespace DorsaNia.mServer
 					if (regKey[0] == '.')
 						Log(string.Format("This product is already activated. License ID={0}, Ver={1}.", regKey.Substring(1), GetLicFileVersion()));
 					else
-						Log("This product must be activated within " + regKey.Substring(1) + " day(s).", ELogMsgType.Important);
+						Log("This product must be activated within " + regKey.Substring(1) + " day(s).", ELogMsgType.WARN);
 					break;
 				case 0 :
 					DisplayDemoExpired();
 					break;
 				default:
 					Log("This product is unlicensed.");
-					Log("Evaluation period for mServer will expire in " + remdays + " day(s).", ELogMsgType.Important);
+					Log("Evaluation period for mServer will expire in " + remdays + " day(s).", ELogMsgType.WARN);
 					break;
 			}
 		}
@@ -218,7 +218,7 @@ namespace DorsaNia.mServer
 
 		public static int GetAppBuildNumber()
 		{
-			return GetFileBuildNumber(Assembly.GetExecutingAssembly().GetName().CodeBase.Substring(8).Replace('/', '\\'));
+			return GetFileBuildNumber(Assembly.GetExecutingAssembly().Location);
 		}
 
 		private static DateTime GetAppBuildDate()
@@ -248,7 +248,7 @@ namespace DorsaNia.mServer
 			try
 			{
 				// The path holds the runtime's major.minor version, such as "4.0".
-				string str = string.Format("http://www.dorsania.com/mcontrol//net-{0}/mControlRelInf.xml", 
+				string str = string.Format(GetConfigString("mAuServer.WebUpdateURL", "http://www.dorsania.com/mcontrol//net-{0}/mControlRelInf.xml"), 
 												Environment.Version.ToString(2));
 				if (_debugLevel >= 5)
 					LogDbg("Checking update from: " + str);
@@ -341,7 +341,7 @@ namespace DorsaNia.mServer
 		internal static void MessageFromClient(AuServerEventMsg msg)
 		{
 			if (_debugLevel >= 5)
-				Log("Message from client: " + msg.ToString(), ELogMsgType.Debug);
+				Log("Message from client: " + msg.ToString(), ELogMsgType.DEBUG);
 			m_ServiceManager.MessageFromClient(msg);
 		}
 
@@ -492,7 +492,7 @@ namespace DorsaNia.mServer
 			DirectoryInfo indi = new DirectoryInfo(path);
 			if (!indi.Exists) indi.Create();
 			path = Path.Combine(indi.FullName, "mControl");
-			string flt			= GetConfigString("mAuServer.LogFilter", ((ELogMsgType) 32830).ToString()).ToUpper();
+			string flt			= GetConfigString("mAuServer.LogFilter", ((ELogMsgType) 32830).ToString());
 			Int32 fileMaxSizeInKB = Convert.ToInt32(GetConfigString("mAuServer.LogFileSize", "512"));
 			Int32 keepCount = Convert.ToInt32(GetConfigString("mAuServer.LogFilesCount", "10"));
 			Int32 logBufSize;
@@ -593,9 +593,9 @@ namespace DorsaNia.mServer
 			// DeviceRecord as the default.
 			if (device == null)
 			{
-				if (km.ModuleClass == EModuleClass.Thermostat)
+				if (km.ModuleClass == EModuleClass.THERMOSTAT)
 					device = new Lib.Db.ThermostatRecord(driver, km);
-				else if (km.ModuleClass == EModuleClass.GenericAlarm)
+				else if (km.ModuleClass == EModuleClass.ALARMSYS)
 					device = new Lib.Db.GenericAlarmDevice(driver, km);
 				else 
 					device = new Lib.Db.DeviceRecord(driver, km);
@@ -641,19 +641,19 @@ namespace DorsaNia.mServer
 
 		public string AppVersion { get { return GetVersion().ToString(); } }
 		public Int32 AppBuildNumber { get { return GetAppBuildNumber(); } }
-		internal static string GetInstanceName() { IConfigItem ci = _getConfigItem(ECfgGroup.API, "INSTANCE_NAME"); return ci.Value; }
+		internal static string GetInstanceName() { IConfigItem ci = _getConfigItem(ECfgGroup.Preferences, "INSTANCE_NAME"); return ci.Value; }
 		public string UniqueName { get { return GetInstanceName(); } }
-		public void LogInfo(string message) { Log(message, ELogMsgType.Information); }
-		public void LogDebug(string message) { Log(message, ELogMsgType.Debug); }
-		public void LogWarning(string message) { Log(message, ELogMsgType.Warning); }
-		public void LogError(string message) { Log(message, ELogMsgType.Error); }
+		public void LogInfo(string message) { Log(message, ELogMsgType.INFO); }
+		public void LogDebug(string message) { Log(message, ELogMsgType.DEBUG); }
+		public void LogWarning(string message) { Log(message, ELogMsgType.WARN); }
+		public void LogError(string message) { Log(message, ELogMsgType.ERROR); }
 		public void LogException(Exception ex) { LogEx(ex); }
 		public void LogException(string msg, System.Exception ex) { LogEx(msg, ex); }
 
 		/// <summary>
 		/// Items with Internal access are hidden from plug-ins and come back as null.
 		/// </summary>
-		public Api.IConfigItem GetConfigItem(ECfgGroup g, string key) { IConfigItem ci = _getConfigItem(g, key); return ci != null && ci.Access == ECfgItemAccess.Internal ? null : ci; }
+		public Api.IConfigItem GetConfigItem(ECfgGroup g, string key) { IConfigItem ci = _getConfigItem(g, key); return ci != null && ci.Access == ECfgItemAccess.Master ? null : ci; }
 		public Int32 AddConfigItem(ECfgGroup group, ECfgItemAccess accessRight, ECfgItemType dataType, string title, string key, string val, string description, string selectList)
 		{ return AddConfigItem((Int32) group, (char) accessRight, (char) dataType, title, key, val, description, selectList); }
 	}
