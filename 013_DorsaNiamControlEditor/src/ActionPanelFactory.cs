@@ -14,22 +14,22 @@ namespace DorsaNia.mControlEditor
             
             switch (actype)
             {
-                case EMacroActionType.maction_delay:
+                case EMacroActionType.DELAY:
                     panel = new DelayActionPanel();
                     break;
-                case EMacroActionType.maction_device:
+                case EMacroActionType.DEVICE:
                     panel = new DeviceActionPanel();
                     break;
-                case EMacroActionType.maction_email:
+                case EMacroActionType.EMAIL:
                     panel = new EmailActionPanel();
                     break;
-                case EMacroActionType.maction_ir:
+                case EMacroActionType.IR:
                     panel = new IrActionPanel();
                     break;
-                case EMacroActionType.maction_macro:
+                case EMacroActionType.MACRO:
                     panel = new MacroActionPanel();
                     break;
-                case EMacroActionType.maction_runApp:
+                case EMacroActionType.RUNAPP:
                     panel = new RunAppActionPanel();
                     break;
             }                        

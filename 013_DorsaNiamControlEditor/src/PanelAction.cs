@@ -27,12 +27,12 @@ namespace DorsaNia.mControlEditor
 
             // Each cast throws InvalidCastException if the factory returns a different panel class
             // for that type.
-            pnlActionDelay = (DelayActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.eDelay);
-            pnlActionDevice = (DeviceActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.eDevice);
-            pnlActionEmail = (EmailActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.eEmail);
-            pnlActionIR = (IrActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.eIR);
-            pnlActionMacro = (MacroActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.eMacro);
-            pnlActionRunApp = (RunAppActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.eRunApp);
+            pnlActionDelay = (DelayActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.DELAY);
+            pnlActionDevice = (DeviceActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.DEVICE);
+            pnlActionEmail = (EmailActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.EMAIL);
+            pnlActionIR = (IrActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.IR);
+            pnlActionMacro = (MacroActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.MACRO);
+            pnlActionRunApp = (RunAppActionPanel)ActionPanelFactory.CreatePanel(EMacroActionType.RUNAPP);
 
             Controls.Add(pnlActionDelay);
             Controls.Add(pnlActionDevice);

@@ -8,10 +8,6 @@ using System.IO;
 using System.Xml.Schema;
 using System.Threading;
 using System.Reflection;
-using mControlLib;
-using mRecipeXmlWriter;
-using mRecipeXmlReader;
-using mControlCommon;
 
 
 namespace DorsaNia.mControlEditor
@@ -433,9 +429,6 @@ namespace DorsaNia.mControlEditor
 			this.dgZones.Name = "dgZones";
 			this.dgZones.Size = new System.Drawing.Size(742, 282);
 			this.dgZones.TabIndex = 1;
-			this.dgZones.TableStyles.AddRange(new System.Windows.Forms.DataGridTableStyle[] {
-																								this.tsZone,
-																								this.tsDevice});
 			// 
 			// tsZone
 			// 
@@ -467,6 +460,10 @@ namespace DorsaNia.mControlEditor
 																										this.dataGridTextBoxColumn16});
 			this.tsDevice.HeaderForeColor = System.Drawing.SystemColors.ControlText;
 			this.tsDevice.MappingName = DEVICE;
+			// Mono refuses a second table style while both MappingNames are still empty.
+			this.dgZones.TableStyles.AddRange(new System.Windows.Forms.DataGridTableStyle[] {
+																								this.tsZone,
+																								this.tsDevice});
 			this.tsDevice.ReadOnly = true;
 			// 
 			// dataGridTextBoxColumn10
@@ -745,10 +742,6 @@ namespace DorsaNia.mControlEditor
 			this.dgMacros.Name = "dgMacros";
 			this.dgMacros.Size = new System.Drawing.Size(742, 281);
 			this.dgMacros.TabIndex = 0;
-			this.dgMacros.TableStyles.AddRange(new System.Windows.Forms.DataGridTableStyle[] {
-																								  this.tsMacros,
-																								  this.tsActions,
-																								  this.tsTriggers});
 			// 
 			// tsMacros
 			// 
@@ -769,6 +762,10 @@ namespace DorsaNia.mControlEditor
 			this.tsTriggers.DataGrid = this.dgMacros;
 			this.tsTriggers.HeaderForeColor = System.Drawing.SystemColors.ControlText;
 			this.tsTriggers.MappingName = TRIGGER;
+			this.dgMacros.TableStyles.AddRange(new System.Windows.Forms.DataGridTableStyle[] {
+																								  this.tsMacros,
+																								  this.tsActions,
+																								  this.tsTriggers});
 			this.tsTriggers.ReadOnly = true;
 			// 
 			// splitter3

@@ -126,8 +126,6 @@ namespace DorsaNia.mControlEditor
             }
         }
 
-        private delegate int AddNodeToTreeView(TreeNode node);
-
         private void PopulateTreeSection(string pNodeName, TreeView treeview)
         {
             XmlNodeList xlMacro = _xmlDoc.SelectNodes("/mControlDatabase/" + pNodeName, _nsmgr);
@@ -888,70 +886,70 @@ namespace DorsaNia.mControlEditor
             // Reasons not listed leave pAction null, so the message is dropped without parsing.
             switch (e.Reason)
             {
-            case AuServerEventReason.MSGTYPE_SERVER_SHUTTINGDOWN:
+            case AuServerEventReason.SHUTTING_DOWN:
                 // Disconnect runs first so the trees and bindings are cleared before the modal box
                 // appears.
                 DisconnectFromMServer();
                 MessageBox.Show(Owner, "The mServer has been shutdown. No further automation is possible");
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_INSERT_DEVICE:
+            case AuServerEventReason.INSERT_DEVICE:
                 pAction = Process_InsertDevice;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_INSERT_ZONE:
+            case AuServerEventReason.INSERT_ZONE:
                 pAction = Process_InsertZone;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_INSERT_MACRO:
+            case AuServerEventReason.INSERT_MACRO:
                 pAction = Process_InsertMacro;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_INSERT_ACTION:
+            case AuServerEventReason.INSERT_ACTION:
                 pAction = Process_InsertAction;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_INSERT_TRIGGER:
+            case AuServerEventReason.INSERT_TRIGGER:
                 pAction = Process_InsertTrigger;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_INSERT_CONDITION:
+            case AuServerEventReason.INSERT_CONDITION:
                 pAction = Process_InsertCondition;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_DELETE_DEVICE:
+            case AuServerEventReason.DELETE_DEVICE:
                 pAction = Process_DeleteDevice;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_DELETE_ZONE:
+            case AuServerEventReason.DELETE_ZONE:
                 pAction = Process_DeleteZone;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_DELETE_MACRO:
+            case AuServerEventReason.DELETE_MACRO:
                 pAction = Process_DeleteMacro;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_DELETE_ACTION:
+            case AuServerEventReason.DELETE_ACTION:
                 pAction = Process_DeleteAction;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_DELETE_TRIGGER:
+            case AuServerEventReason.DELETE_TRIGGER:
                 pAction = Process_DeleteTrigger;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_DELETE_CONDITION:
+            case AuServerEventReason.DELETE_CONDITION:
                 pAction = Process_DeleteCondition;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_CHANGE_ZONE:
+            case AuServerEventReason.CHANGE_ZONE:
                 pAction = Process_ChangeZone;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_CHANGE_DEVICE:
+            case AuServerEventReason.CHANGE_DEVICE:
                 pAction = Process_ChangeDevice;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_CHANGE_MACRO:
+            case AuServerEventReason.CHANGE_MACRO:
                 pAction = Process_ChangeMacro;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_CHANGE_ACTION:
+            case AuServerEventReason.CHANGE_ACTION:
                 pAction = Process_ChangeAction;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_CHANGE_TRIGGER:
+            case AuServerEventReason.CHANGE_TRIGGER:
                 pAction = Process_ChangeTrigger;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_CHANGE_CONDITION:
+            case AuServerEventReason.CHANGE_CONDITION:
                 pAction = Process_ChangeCondition;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_CHANGE_BULK:
+            case AuServerEventReason.CHANGE_BULK:
                 pAction = Process_ChangeBulk;
                 break;
-            case AuServerEventReason.MSGTYPE_UPDATE_INSERT_COMMAND:
+            case AuServerEventReason.INSERT_COMMAND:
                 pAction = Process_InsertCommand;
                 break;
             default:

@@ -77,7 +77,7 @@ namespace DorsaNia.mControlEditor
                 string[] options = element["options"].InnerText.Split('|');
                 if (module != null)
                 {
-                    if (module.Class == EModuleClass.ecDim.ToString())
+                    if (module.Class == EModuleClass.MLVLSWITCH.ToString())
                     {
                         // The combo items carry a "%" suffix, so the stored number is matched as
                         // for example "50" becoming "50%"; a value not in the list leaves no
@@ -706,9 +706,9 @@ namespace DorsaNia.mControlEditor
 
         #region Add/Update/Remove Methods
 
-        private void AddNewMacro(object args)
+        private void AddNewMacro(params object[] args)
         {
-            object[] oArray = (object[])args;
+            object[] oArray = args;
             LoadTableRow(MACRO, oArray);
 
         }
@@ -878,7 +878,7 @@ namespace DorsaNia.mControlEditor
                 ctrl.Visible = false;
             }
 
-            if (module.Class == EModuleClass.ecDim.ToString())
+            if (module.Class == EModuleClass.MLVLSWITCH.ToString())
             {
                 this.gbAdvanced.Visible = true;
                 this.plAdvanced.Visible = true;

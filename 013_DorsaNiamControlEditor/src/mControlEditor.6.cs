@@ -378,7 +378,7 @@ namespace DorsaNia.mControlEditor
             return new string(days);
         }
 
-        void LoadTableRow(string tblName, object[] elements)
+        void LoadTableRow(string tblName, params object[] elements)
         {
             try
             {

@@ -91,12 +91,12 @@ namespace DorsaNia.mControlEditor
 			// For module classes other than OnOff and DiDo the list stays empty, so target gets no
 			// selection and AddDeviceChangeTrigger reports that the device does not support
 			// triggers.
-			if (m.Class == EModuleClass.OnOff.ToString())
+			if (m.Class == EModuleClass.BINSWITCH.ToString())
 			{
 				reference.Add("ON");
 				reference.Add("OFF");
 			}
-			if (m.Class == EModuleClass.DiDo.ToString())
+			if (m.Class == EModuleClass.SENSOR.ToString())
 			{
 				reference.Add("Dim");
 				reference.Add("Bright");
@@ -261,7 +261,7 @@ namespace DorsaNia.mControlEditor
 				return;
 			}
 			// The device-change payload is "deviceId|command", for example "12|ON".
-			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.DeviceChange.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { ((Device)pnlCondition.ConditionDevice.SelectedItem).Id.ToString(), "|", pnlCondition.ConditionCommand.SelectedItem }));
+			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.DEVICECHANGE.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { ((Device)pnlCondition.ConditionDevice.SelectedItem).Id.ToString(), "|", pnlCondition.ConditionCommand.SelectedItem }));
 		}
 
 		private void AddDeviceStatusTrigger(XmlNode xNode, string id)
@@ -275,21 +275,21 @@ namespace DorsaNia.mControlEditor
 				MessageBox.Show(this, "Please add an IR command in mControl", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return;
 			}
-			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.IREvent.ToString(), Convert.ToInt32(xNode[ID].InnerText), ((IRCommand)pnlCondition.ConditionIrCommand.SelectedItem).ID);
+			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.IR.ToString(), Convert.ToInt32(xNode[ID].InnerText), ((IRCommand)pnlCondition.ConditionIrCommand.SelectedItem).ID);
 		}
 
 		private void AddMCETrigger(XmlNode xNode, string id)
 		{
 			// The MCE payload is "media type|action|PC name". A null selection becomes an empty
 			// field.
-			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.MCEEvent.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { pnlCondition.ConditionMediaType.SelectedItem, "|", pnlCondition.ConditionMceAction.SelectedItem, "|", pnlCondition.ConditionPCName.Text }));
+			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.MCE.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { pnlCondition.ConditionMediaType.SelectedItem, "|", pnlCondition.ConditionMceAction.SelectedItem, "|", pnlCondition.ConditionPCName.Text }));
 		}
 
 		private void AddOneTimeTrigger(XmlNode xNode, string id)
 		{
 			// DateTime.ToString follows the current culture, so the stored one-time text depends
 			// on the machine's regional settings.
-			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.OneTime.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlCondition.OneTimeTrigger.Value.ToString());
+			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.ONETIMEONLY.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlCondition.OneTimeTrigger.Value.ToString());
 		}
 
 		private void AddTimeOfDayTrigger(XmlNode xNode, string id)
@@ -297,7 +297,7 @@ namespace DorsaNia.mControlEditor
 			string days = GetDays();
 			// The time-of-day payload is "days|short time|randomness". The short time is also
 			// formatted in the current culture.
-			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.TimeOfDay.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { days, "|", pnlCondition.TriggerTime.Value.ToShortTimeString(), "|", pnlCondition.ConditionRandomness.SelectedItem }));
+			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.TIMEOFDAY.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { days, "|", pnlCondition.TriggerTime.Value.ToShortTimeString(), "|", pnlCondition.ConditionRandomness.SelectedItem }));
 		}
 
 		private void AddTimeRangeTrigger(XmlNode xNode, string id)
@@ -314,12 +314,12 @@ namespace DorsaNia.mControlEditor
 		{
 			// Sunrise and sunset share the layout "days|offset|randomness" that
 			// LoadSunTriggerInfo(XmlNode) splits on '|'.
-			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.SunriseTOD.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { GetDays(), "|", pnlCondition.ConditionOffset.SelectedItem, "|", pnlCondition.ConditionRandomness.SelectedItem }));
+			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.SUNRISE.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { GetDays(), "|", pnlCondition.ConditionOffset.SelectedItem, "|", pnlCondition.ConditionRandomness.SelectedItem }));
 		}
 
 		private void AddSunsetTrigger(XmlNode xNode, string id)
 		{
-			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.SunsetTOD.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { GetDays(), "|", pnlCondition.ConditionOffset.SelectedItem, "|", pnlCondition.ConditionRandomness.SelectedItem }));
+			_mServer.UpdateCondition(IdStrToInt(id), ETrigConditionType.SUNSET.ToString(), Convert.ToInt32(xNode[ID].InnerText), string.Concat(new object[] { GetDays(), "|", pnlCondition.ConditionOffset.SelectedItem, "|", pnlCondition.ConditionRandomness.SelectedItem }));
 		}
 
 		private void AddExternalCondition(XmlNode xNode, string id, string cmdId)
@@ -338,7 +338,7 @@ namespace DorsaNia.mControlEditor
 			}
 			// External conditions are saved as a command of kind 'T' rather than through
 			// UpdateCondition.
-			_mServer.UpdateCommand(IdStrToInt(cmdId), pnlCondition.ExTriggerName.Text, 'T', ETrigConditionType.External.ToString(), rtbExTrigger.Text);
+			_mServer.UpdateCommand(IdStrToInt(cmdId), pnlCondition.ExTriggerName.Text, 'T', ETrigConditionType.EXTERNAL.ToString(), rtbExTrigger.Text);
 		}
 
 		private void AddDeviceAction(XmlNode xNode, string id)
@@ -353,7 +353,7 @@ namespace DorsaNia.mControlEditor
 				MessageBox.Show(this, "This device does not support actions", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.DeviceAction.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.DEVICE.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionGommand);
 		}
 
 		private void AddDelayAction(XmlNode xNode, string id)
@@ -366,7 +366,7 @@ namespace DorsaNia.mControlEditor
 				this.hourIsValid = false;
 				this.minuteIsValid = false;
 				this.secondIsValid = false;
-				_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.Delay.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+				_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.DELAY.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
 			}
 		}
 
@@ -382,17 +382,17 @@ namespace DorsaNia.mControlEditor
 				MessageBox.Show(this, "Please connect the GC-100 to mControl", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.IRAction.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.IR.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
 		}
 
 		private void AddMacroAction(XmlNode xNode, string id)
 		{
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.MacroAction.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.MACRO.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
 		}
 
 		private void AddRunAppAction(XmlNode xNode, string id)
 		{
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.RunAppAction.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.RUNAPP.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
 		}
 
 		private void AddSendMailAction(XmlNode xNode, string id)
@@ -421,7 +421,7 @@ namespace DorsaNia.mControlEditor
 				MessageBox.Show(this, "Please specify a valid email address for the recipient", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.SendMailAction.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.EMAIL.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionGommand);
 		}
 		#endregion
 
