@@ -1,0 +1,2 @@
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="mControl.saveMacroEnab" %>
+<html><body><form runat="server"><asp:Button id="Button1" runat="server" Text="Save" /></form></body></html>
