@@ -35,6 +35,9 @@ http {
 EOF
 fastcgi-mono-server4 /applications=/:"$site"/ /socket=tcp:127.0.0.1:$fcgi /loglevels=Standard /logfile="$run/fastcgi.log" &
 fpid=$!
-trap 'kill $fpid 2>/dev/null' EXIT
+nginx -c "$run/nginx.conf" -p "$run" &
+npid=$!
+trap 'kill $fpid $npid 2>/dev/null' EXIT
+trap 'exit' TERM INT
 echo "web site: http://127.0.0.1:$port/"
-nginx -c "$run/nginx.conf" -p "$run"
+wait
