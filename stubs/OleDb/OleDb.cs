@@ -33,7 +33,6 @@ namespace System.Data.OleDb
 
 		/// <summary>Full path of the database file.</summary>
 		public string DataSource { get { return _dataSource; } }
-		public ConnectionState State { get { return Sqlite.State; } }
 
 		public void Open()
 		{
@@ -41,18 +40,16 @@ namespace System.Data.OleDb
 			catch (SqliteException ex) { throw new OleDbException(ex.Message, ex); }
 		}
 
-		public void Close() { Sqlite.Close(); }
 		public void Dispose() { Sqlite.Dispose(); }
 		public OleDbTransaction BeginTransaction() { return new OleDbTransaction(Sqlite.BeginTransaction()); }
 	}
 
-	public sealed class OleDbTransaction : IDisposable
+	public sealed class OleDbTransaction
 	{
 		internal readonly SqliteTransaction Sqlite;
 		internal OleDbTransaction(SqliteTransaction t) { Sqlite = t; }
 		public void Commit() { Sqlite.Commit(); }
 		public void Rollback() { Sqlite.Rollback(); }
-		public void Dispose() { Sqlite.Dispose(); }
 	}
 
 	public sealed class OleDbParameter
@@ -83,9 +80,7 @@ namespace System.Data.OleDb
 		private readonly OleDbParameterCollection _parameters = new OleDbParameterCollection();
 
 		public OleDbCommand() { }
-		public OleDbCommand(string cmdText) { CommandText = cmdText; }
 		public OleDbCommand(string cmdText, OleDbConnection connection) { CommandText = cmdText; Connection = connection; }
-		public OleDbCommand(string cmdText, OleDbConnection connection, OleDbTransaction transaction) : this(cmdText, connection) { Transaction = transaction; }
 
 		public string CommandText { get; set; }
 		public OleDbConnection Connection { get; set; }
@@ -108,15 +103,6 @@ namespace System.Data.OleDb
 			using (SqliteCommand cmd = ToSqlite())
 			{
 				try { return cmd.ExecuteNonQuery(); }
-				catch (SqliteException ex) { throw new OleDbException(ex.Message, ex); }
-			}
-		}
-
-		public object ExecuteScalar()
-		{
-			using (SqliteCommand cmd = ToSqlite())
-			{
-				try { return cmd.ExecuteScalar(); }
 				catch (SqliteException ex) { throw new OleDbException(ex.Message, ex); }
 			}
 		}
