@@ -154,8 +154,8 @@ namespace mControl
             get
             {
                 // The server's WebServerURL item wins over the entry-point URL; a null or empty
-                // value falls back to _url.
-                string url = (string)mControl.Code.LibLink._mServer.SystemItemsHash["WebServerURL"];
+                // value, or no server, falls back to _url.
+                string url = mControl.Code.LibLink.IsConnected ? (string)mControl.Code.LibLink._mServer.SystemItemsHash["WebServerURL"] : null;
                 if (!String.IsNullOrEmpty(url))
                 {
                     return url;

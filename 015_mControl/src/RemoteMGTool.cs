@@ -339,8 +339,9 @@ namespace mControl
             // check to see the value item is supposed to contain a device from the Zone selection
             DeviceItem tmpDev = DeviceObject.getFirstItem();
             // A new device is shown only if it belongs to the zone on screen, judged by the first
-            // row's ZoneID. The placeholder carries the zone ID, so an empty zone still matches.
-            if (tmpDev.ZoneID == newDevice.ZoneID)
+            // row's ZoneID. The placeholder carries the zone ID, so an empty zone still matches;
+            // with no zone on screen the list is empty and nothing is shown.
+            if (tmpDev != null && tmpDev.ZoneID == newDevice.ZoneID)
             {
                 // clear the placeholder if the zone had no devices
                 if (tmpDev.ModClass == "GENERIC")

@@ -5,6 +5,7 @@ using System.Configuration.Install;
 using System.Reflection;
 using System.ComponentModel;
 using DorsaNia.mControl.Lib;
+using mControlRegApp;
 
 // This class is instantiated by MsiExec.exe when the application is
 // installed or uninstalled.

@@ -90,7 +90,7 @@ namespace DorsaNia.mControl.MSASAddIn
                                 (bool)values[i])
                             {
                                 _lastAction = tags[i];
-                                MediaStatusSink.NotifyServer(new AuServerEventMsg(AuServerEventReason.MSAS_NOTIFICATION, GetServerString()));
+                                MediaStatusSink.NotifyServer(new AuServerEventMsg(AuServerEventReason.MESSAGE_MCE, GetServerString()));
                             }
                             break;
 

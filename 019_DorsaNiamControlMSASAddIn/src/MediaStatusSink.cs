@@ -7,6 +7,7 @@ using System.Configuration;
 
 using DorsaNia.mHome.Api;
 using DorsaNia.mControl.Lib;
+using mControlRegApp;
 using Microsoft.Win32;
 
 namespace DorsaNia.mControl.MSASAddIn

@@ -124,10 +124,10 @@ namespace mControl.Code
             Application.Logger.Debug("Server message received: " + args.Message);
             switch (args.Reason)
             {
-                case AuServerEventReason.ConnectionClosed:
+                case AuServerEventReason.SHUTTING_DOWN:
                     DisconnectFromMServer();
                     break;
-                case AuServerEventReason.DeviceStatusUpdate:
+                case AuServerEventReason.DEVICE_CHANGE_STATUS:
                     try
                     {
                         // A status update in the device list
@@ -147,7 +147,7 @@ namespace mControl.Code
                     }
                     catch (Exception) { }
                     break;
-                case AuServerEventReason.DeviceAdded:
+                case AuServerEventReason.INSERT_DEVICE:
                     // A new device has been added to the database
                     XmlDocument xmlDoc_dev_add = new XmlDocument();
                     xmlDoc_dev_add.LoadXml(args.Message);
@@ -158,7 +158,7 @@ namespace mControl.Code
                     // Passes the Device object itself, which procAddDevice casts back.
                     Microsoft.MediaCenter.UI.Application.DeferredInvoke(new DeferredHandler(Devices.procAddDevice), dev);
                     break;
-                case AuServerEventReason.ZoneAdded:
+                case AuServerEventReason.INSERT_ZONE:
                     XmlDocument xmlDoc_zone_add = new XmlDocument();
                     xmlDoc_zone_add.LoadXml(args.Message);
                     XmlNode nodeRoot_zone_add = xmlDoc_zone_add.FirstChild;
@@ -168,7 +168,7 @@ namespace mControl.Code
                     Microsoft.MediaCenter.UI.Application.DeferredInvoke(new DeferredHandler(Zones.procAddZone), newZone);
 
                     break;
-                case AuServerEventReason.ZoneDeleted:
+                case AuServerEventReason.DELETE_ZONE:
                     XmlDataDocument xmlDoc_zone_del = new XmlDataDocument();
                     xmlDoc_zone_del.LoadXml(args.Message);
                     XmlNode nodeRoot_zone_del = xmlDoc_zone_del.FirstChild; // DeleteZone
