@@ -492,7 +492,7 @@ namespace DorsaNia.mServer
 			DirectoryInfo indi = new DirectoryInfo(path);
 			if (!indi.Exists) indi.Create();
 			path = Path.Combine(indi.FullName, "mControl");
-			string flt			= GetConfigString("mAuServer.LogFilter", ((ELogMsgType) 32830).ToString());
+			string flt			= GetConfigString("mAuServer.LogFilter", ((ELogMsgType) 32830).ToString()).ToUpper();
 			Int32 fileMaxSizeInKB = Convert.ToInt32(GetConfigString("mAuServer.LogFileSize", "512"));
 			Int32 keepCount = Convert.ToInt32(GetConfigString("mAuServer.LogFilesCount", "10"));
 			Int32 logBufSize;
