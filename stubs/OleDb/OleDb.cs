@@ -1,14 +1,13 @@
 // Stand-in for System.Data.OleDb (the Jet OLE DB provider), which throws under Mono.
 // Only the members this project calls; each call is handed on to SQLite through Mono.Data.Sqlite.
-// The Jet connection string's Data Source names the database file (backslashes become slashes),
-// and the only Jet SQL that SQLite does not take as is, "DELETE * FROM", is rewritten.
+// The Jet connection string's Data Source names the database file (backslashes become slashes).
+// The Jet SQL that runs here (square brackets, TRUE/FALSE, IIF, "?") SQLite 3.40 takes as is.
 // Parameters ("?") bind by position, as with OleDb; their names are ignored.
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
-using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
 namespace System.Data.OleDb
@@ -52,31 +51,16 @@ namespace System.Data.OleDb
 		public void Rollback() { Sqlite.Rollback(); }
 	}
 
-	public sealed class OleDbParameter
-	{
-		public string ParameterName;
-		public object Value;
-	}
-
 	public sealed class OleDbParameterCollection
 	{
-		internal readonly List<OleDbParameter> Items = new List<OleDbParameter>();
+		internal readonly List<object> Values = new List<object>();
 
-		public OleDbParameter AddWithValue(string parameterName, object value)
-		{
-			OleDbParameter p = new OleDbParameter();
-			p.ParameterName = parameterName;
-			p.Value = value;
-			Items.Add(p);
-			return p;
-		}
-
-		public void Clear() { Items.Clear(); }
+		public void AddWithValue(string parameterName, object value) { Values.Add(value); }
+		public void Clear() { Values.Clear(); }
 	}
 
 	public sealed class OleDbCommand : IDisposable
 	{
-		private static readonly Regex JetDeleteAll = new Regex(@"\bDELETE\s+\*\s+FROM\b", RegexOptions.IgnoreCase);
 		private readonly OleDbParameterCollection _parameters = new OleDbParameterCollection();
 
 		public OleDbCommand() { }
@@ -90,11 +74,11 @@ namespace System.Data.OleDb
 		/// <summary>The SQLite command for the current text, parameters and transaction.</summary>
 		internal SqliteCommand ToSqlite()
 		{
-			SqliteCommand cmd = new SqliteCommand(JetDeleteAll.Replace(CommandText, "DELETE FROM"), Connection.Sqlite);
+			SqliteCommand cmd = new SqliteCommand(CommandText, Connection.Sqlite);
 			if (Transaction != null)
 				cmd.Transaction = Transaction.Sqlite;
-			foreach (OleDbParameter p in _parameters.Items)
-				cmd.Parameters.Add(new SqliteParameter { Value = p.Value ?? DBNull.Value });
+			foreach (object value in _parameters.Values)
+				cmd.Parameters.Add(new SqliteParameter { Value = value ?? DBNull.Value });
 			return cmd;
 		}
 
