@@ -239,6 +239,8 @@ namespace DorsaNia.mServer.Lib
 		{
 			mServerManager.Log("Received update action [" + actionId + ", \"" + type + "\", " + macroId +
 				", \"" + command + "\"]");
+			if (actionId == -999999)
+				ThrowUpdateError("Action");
 			if (CheckAndWait(true))
 				lock (_synchLock)
 					return Command.SaveAction(actionId, type.Trim(), macroId, command.Trim());
@@ -268,6 +270,8 @@ namespace DorsaNia.mServer.Lib
 			mServerManager.Log("Received update device [" + deviceId + ", \"" + name + "\", \"" + address + 
 				"\", \"" + module + "\", \"" + image + "\", " + zoneId + ", \"" + adapter + "\", \"" + protocol + 
 				"\", \"" + notify + "\", \"" + options + "\"]");
+			if (deviceId == -999999)
+				ThrowUpdateError("Device");
 			if (CheckAndWait(true))
 				lock (_synchLock)
 					return Command.SaveDevice(deviceId, name.Trim(), address.Trim(), module.Trim(), image.Trim(), 
@@ -328,6 +332,8 @@ namespace DorsaNia.mServer.Lib
 		{
 			mServerManager.Log("Received update macro [" + macroId + ", \"" + name + "\", " + zoneId + ", \"" + 
 								image + "\", " + ApiUtil.BoolToStr(manual) + "]");
+			if (macroId == -999999)
+				ThrowUpdateError("Macro");
 			if (CheckAndWait(true))
 				lock (_synchLock)
 					return Command.SaveMacro(macroId, name.Trim(), zoneId, image.Trim(), manual);
@@ -358,6 +364,8 @@ namespace DorsaNia.mServer.Lib
 		public int UpdateZone(int zoneId, string name)
 		{
 			mServerManager.Log("Received update zone [" + zoneId + ", \"" + name + "\"]");
+			if (zoneId == -999999)
+				ThrowUpdateError("Zone");
 			if (CheckAndWait(true))
 				lock (_synchLock)
 					return Command.SaveZone(zoneId, name.Trim());
@@ -388,6 +396,8 @@ namespace DorsaNia.mServer.Lib
 		public int UpdateTrigger(int trigId, string name, int macroId)
 		{
 			mServerManager.Log("Received update trigger [" + trigId + ", \"" + name + "\", " + macroId + "]");
+			if (trigId == -999999)
+				ThrowUpdateError("Trigger");
 			if (CheckAndWait(true))
 				lock (_synchLock)
 					return Command.SaveTrigger(trigId, name.Trim(), macroId);
@@ -411,6 +421,8 @@ namespace DorsaNia.mServer.Lib
 		{
 			mServerManager.Log("Received update condition [" + condId + ", \"" + condType + "\", " + trigId + 
 				", \"" + condExpr + "\"]");
+			if (condId == -999999)
+				ThrowUpdateError("Condition");
 			if (CheckAndWait(true))
 				lock (_synchLock)
 					return Command.SaveCondition(condId, condType.Trim(), trigId, condExpr.Trim());
@@ -643,6 +655,8 @@ namespace DorsaNia.mServer.Lib
 		{
 			mServerManager.Log("Received update command [" + cmdId + ", \"" + name + "\", '" + ofType + "', \"" + 
 				typeName + "\", \"" + command + "\"]");
+			if (cmdId == -999999)
+				ThrowUpdateError("Command");
 			if (CheckAndWait(true))
 				lock (_synchLock)
 					return Command.SaveCommand(cmdId, name.Trim(), ofType, typeName.Trim(), command.Trim());
