@@ -63,27 +63,27 @@ namespace DorsaNia.mServer.Adapters
 				if (_commDrv == null)
 					throw new System.ApplicationException("Must set a device first.");
 
-				State = EAdapterState.RECONNECTING;
+				State = EAdapterState.Initializing;
 				if (_commDrv.IsOnline || _commDrv.IsAvailable)
 				{
 					try
 					{
 						InitTheSystem();
-						State = EAdapterState.RUNNING;
+						State = EAdapterState.Initialized;
 					}
 					catch (Exception e)
 					{
 						if (SrvUtil.mServer != null)
 						{
 							SrvUtil.mServer.LogException($"{_driverName} Initialization Error!", e);
-							State = EAdapterState.FAILED;
+							State = EAdapterState.Offline;
 						}
 					}
 				}
 				else
 				{
 					_commDrv.ReportUnavailable();
-					State = EAdapterState.FAILED;
+					State = EAdapterState.Offline;
 				}
 			}
 		}
@@ -260,15 +260,15 @@ namespace DorsaNia.mServer.Adapters
 							{
 								case 30:
 								case 33:
-									_partitions[_lastArmedPartition - 1].armLogicalStatus = EArmingStatus.AWAY_ARMED;
+									_partitions[_lastArmedPartition - 1].armLogicalStatus = EArmingStatus.Armed_Away;
 									_lastArmedPartition = 0;
 									break;
 								case 32:
-									_partitions[_lastArmedPartition - 1].armLogicalStatus = EArmingStatus.STAY_ARMED;
+									_partitions[_lastArmedPartition - 1].armLogicalStatus = EArmingStatus.Armed_Stay;
 									_lastArmedPartition = 0;
 									break;
 								case 31:
-									_partitions[_lastArmedPartition - 1].armLogicalStatus = EArmingStatus.INST_STAY_ARMED;
+									_partitions[_lastArmedPartition - 1].armLogicalStatus = EArmingStatus.Armed_Stay_Instant;
 									_lastArmedPartition = 0;
 									break;
 								default:
@@ -280,68 +280,68 @@ namespace DorsaNia.mServer.Adapters
 						// Partition and zone numbers from the panel are 1-based, so both are
 						// reduced by one to index the arrays.
 						ExtractPartitionAndZone(final, out part, out zone);
-						_partitions[part - 1].armPhysicalState = EArmState.SNSG_ALARM_ON;					
+						_partitions[part - 1].armPhysicalState = EArmState.Burglar_Alarm;					
 						_zones[zone - 1].partition = part;
-						_zones[zone - 1].status = EZoneStatus.ALARMED;
+						_zones[zone - 1].status = EZoneStatus.Violated;
 						break;
 					case EDscOrigCmds.ZONE_TAMPER:
 						ExtractPartitionAndZone(final, out part, out zone);
 						_zones[zone - 1].partition = part;
-						_zones[zone - 1].status = EZoneStatus.TAMPERED;
+						_zones[zone - 1].status = EZoneStatus.Trouble;
 						break;
 					case EDscOrigCmds.ZONE_ALARM_RESTORE:
 					case EDscOrigCmds.ZONE_TAMPER_RESTORE:
 						ExtractPartitionAndZone(final, out part, out zone);
 						_zones[zone - 1].partition = part;
-						_zones[zone - 1].status = EZoneStatus.CLOSED;
+						_zones[zone - 1].status = EZoneStatus.Normal;
 						break;
 					case EDscOrigCmds.ZONE_FAULT:
 						zone = Convert.ToByte(final);
-						_zones[zone - 1].status = EZoneStatus.TAMPERED;
+						_zones[zone - 1].status = EZoneStatus.Trouble;
 						break;
 					case EDscOrigCmds.ZONE_FAULT_RESTORE:
 						zone = Convert.ToByte(final);
-						_zones[zone - 1].status = EZoneStatus.CLOSED;
+						_zones[zone - 1].status = EZoneStatus.Normal;
 						break;
 					case EDscOrigCmds.ZONE_RESTORED:
 						zone = Convert.ToByte(final);
-						_zones[zone - 1].status = EZoneStatus.CLOSED;
+						_zones[zone - 1].status = EZoneStatus.Normal;
 						break;
 					case EDscOrigCmds.PARTITION_READY:
 						part = Convert.ToByte(final);
-						_partitions[part - 1].armLogicalStatus = EArmingStatus.DISARMED;
-						_partitions[part - 1].armUpState = EArmUpState.RDY_ARM_UP;
-						_partitions[part - 1].armPhysicalState = EArmState.SNSG_NORMAL;
+						_partitions[part - 1].armLogicalStatus = EArmingStatus.Disarmed;
+						_partitions[part - 1].armUpState = EArmUpState.Ready_To_Arm;
+						_partitions[part - 1].armPhysicalState = EArmState.No_Alarm_Active;
 						break;
 					case EDscOrigCmds.PARTITION_NOT_READY:
 						part = Convert.ToByte(final);
-						_partitions[part - 1].armUpState = EArmUpState.NOT_READY_TO_ARM;
+						_partitions[part - 1].armUpState = EArmUpState.Not_Ready_To_Arm;
 						break;
 					case EDscOrigCmds.PARTITION_ARMED:
 						// Only the first character is the partition; an optional arming mode
 						// follows it.
 						part = Convert.ToByte(final.Substring(0, 1));
-						_partitions[part - 1].armUpState = EArmUpState.ARMED;
-						_partitions[part - 1].armPhysicalState = EArmState.SNSG_NORMAL;
+						_partitions[part - 1].armUpState = EArmUpState.Armed_Fully;
+						_partitions[part - 1].armPhysicalState = EArmState.No_Alarm_Active;
 						if (final.Length > 1)
 						{
 							byte mode = Convert.ToByte(final.Substring(1));
 							switch (mode)
 							{
 								case 0:
-									_partitions[part - 1].armLogicalStatus = EArmingStatus.AWAY_ARMED;
+									_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed_Away;
 									break;
 								case 1:
-									_partitions[part - 1].armLogicalStatus = EArmingStatus.INST_STAY_ARMED;
+									_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed_Stay_Instant;
 									break;
 								case 2:
-									_partitions[part - 1].armLogicalStatus = EArmingStatus.STAY_ARMED;
+									_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed_Stay;
 									break;
 								case 3:
-									_partitions[part - 1].armLogicalStatus = EArmingStatus.NIGHT_ARMED;
+									_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed_to_Night;
 									break;
 								case 4:
-									_partitions[part - 1].armLogicalStatus = EArmingStatus.NIGHT_INST_ARMED;
+									_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed_to_Night_Instant;
 									break;
 								default:
 									break;
@@ -360,43 +360,43 @@ namespace DorsaNia.mServer.Adapters
 								case EDscOrigCmds.A_KEY_RESTORE:
 									break;
 								case EDscOrigCmds.F_KEY_ALARM:
-									_partitions[part - 1].armPhysicalState = EArmState.FIRE_ALARM_ON;
+									_partitions[part - 1].armPhysicalState = EArmState.Fire_Alarm;
 									break;
 								case EDscOrigCmds.A_KEY_ALARM:
-									_partitions[part - 1].armPhysicalState = EArmState.AUX_ALARM_ON;
+									_partitions[part - 1].armPhysicalState = EArmState.Aux1_Alarm;
 									break;
 								case EDscOrigCmds.P_KEY_ALARM:
 								case EDscOrigCmds.DURESS_ALARM:
-									_partitions[part - 1].armPhysicalState = EArmState.SILENT_ALARM_ON;
+									_partitions[part - 1].armPhysicalState = EArmState.Police_Alarm;
 									break;
 								case EDscOrigCmds.SMOKE_2W_ALARM:
-									_partitions[part - 1].armPhysicalState = EArmState.SNSG_ALARM_ON;
+									_partitions[part - 1].armPhysicalState = EArmState.Burglar_Alarm;
 									break;
 							}
 						}
 						else
-							_partitions[part - 1].armPhysicalState = EArmState.SNSG_ALARM_ON;
+							_partitions[part - 1].armPhysicalState = EArmState.Burglar_Alarm;
 						// The remembered event is used only once, so the next partition alarm
 						// needs a fresh key event.
 						_lastSecEventCmd = EDscOrigCmds.UNKNOWN_CODE;
 						break;
 					case EDscOrigCmds.PARTITION_DISARMED:
 						part = Convert.ToByte(final);
-						_partitions[part - 1].armLogicalStatus = EArmingStatus.DISARMED;
+						_partitions[part - 1].armLogicalStatus = EArmingStatus.Disarmed;
 						break;
 					case EDscOrigCmds.EXIT_DELAY_IN_PROGRESS:
 						part = Convert.ToByte(final);
 						// A partition that starts arming while marked DISARMED is set to USER, so
 						// devices can tell it was armed outside this adapter. A mode set by an
 						// earlier ACK is left in place.
-						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.DISARMED)
-							_partitions[part - 1].armLogicalStatus = EArmingStatus.USER;
-						_partitions[part - 1].armUpState = EArmUpState.EXIT_DELAY_IN_PROGRESS;
-						_partitions[part - 1].armPhysicalState = EArmState.SNSG_EXIT_DELAY;
+						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.Disarmed)
+							_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed;
+						_partitions[part - 1].armUpState = EArmUpState.Armed_with_Exit_Timer_working;
+						_partitions[part - 1].armPhysicalState = EArmState.Entrance_Delay_is_Active;
 						break;
 					case EDscOrigCmds.ENTRY_DELAY_IN_PROGRESS:
 						part = Convert.ToByte(final);
-						_partitions[part - 1].armPhysicalState = EArmState.SNSG_EXIT_DELAY;
+						_partitions[part - 1].armPhysicalState = EArmState.Entrance_Delay_is_Active;
 						break;
 					// These key and smoke alarms carry no partition. They are remembered here and
 					// applied by the next PARTITION_IN_ALARM. Returning here skips the device
@@ -409,7 +409,7 @@ namespace DorsaNia.mServer.Adapters
 						_lastSecEventCmd = rqnum;
 						return;
 					// A restore cancels the remembered event, so a later PARTITION_IN_ALARM falls
-					// back to SNSG_ALARM_ON.
+					// back to Burglar_Alarm.
 					case EDscOrigCmds.F_KEY_RESTORE:
 					case EDscOrigCmds.A_KEY_RESTORE:
 					case EDscOrigCmds.P_KEY_RESTORE:
@@ -418,27 +418,27 @@ namespace DorsaNia.mServer.Adapters
 						return;
 					case EDscOrigCmds.USER_CLOSING:
 						part = Convert.ToByte(final.Substring(0, 1));
-						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.DISARMED)
-							_partitions[part - 1].armLogicalStatus = EArmingStatus.USER;
+						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.Disarmed)
+							_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed;
 						break;
 					case EDscOrigCmds.SPECIAL_CLOSING:
 						part = Convert.ToByte(final);
-						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.DISARMED)
-							_partitions[part - 1].armLogicalStatus = EArmingStatus.USER;
+						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.Disarmed)
+							_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed;
 						break;
 					case EDscOrigCmds.PARTIAL_CLOSING:
 						part = Convert.ToByte(final);
-						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.DISARMED)
-							_partitions[part - 1].armLogicalStatus = EArmingStatus.USER;
-						_partitions[part - 1].armUpState = EArmUpState.READY_PARTIAL_ARM;
+						if (_partitions[part - 1].armLogicalStatus == EArmingStatus.Disarmed)
+							_partitions[part - 1].armLogicalStatus = EArmingStatus.Armed;
+						_partitions[part - 1].armUpState = EArmUpState.Armed_with_a_bypass;
 						break;
 					case EDscOrigCmds.USER_OPENING:
 						part = Convert.ToByte(final.Substring(0, 1));
-						_partitions[part - 1].armLogicalStatus = EArmingStatus.DISARMED;
+						_partitions[part - 1].armLogicalStatus = EArmingStatus.Disarmed;
 						break;
 					case EDscOrigCmds.SPECIAL_OPENING:
 						part = Convert.ToByte(final);
-						_partitions[part - 1].armLogicalStatus = EArmingStatus.DISARMED;
+						_partitions[part - 1].armLogicalStatus = EArmingStatus.Disarmed;
 						break;
 					case EDscOrigCmds.LCD_UPDATE:
 						// The characters at positions 3 and 4 give the length of the display text
@@ -463,7 +463,7 @@ namespace DorsaNia.mServer.Adapters
 				// A bad message before the panel has answered a poll starts initialization again,
 				// but only in the RUNNING or FAILED states.
 				if (!_deviceFound)
-					if (State == EAdapterState.RUNNING || State == EAdapterState.FAILED)
+					if (State == EAdapterState.Initialized || State == EAdapterState.Offline)
 						InternalInit();
 			}
 		}
@@ -623,7 +623,7 @@ namespace DorsaNia.mServer.Adapters
 				// The driver needs both COMPort and BAUD. Without them construction throws and
 				// startup stops.
 				if (CommPortName.Length == 0 || _baud == 0)
-					throw new AuServerException(AuServerError.ErrMandatoryParams, $"{_mngr.PluginName} - missing PORT and/or BAUD parameters");
+					throw new AuServerException(AuServerError.MISSING_PARAMETER, $"{_mngr.PluginName} - missing PORT and/or BAUD parameters");
 			}
 
 			public override void Dispose()
@@ -860,7 +860,7 @@ namespace DorsaNia.mServer.Adapters
 
 			public bool IsSerial { get { return _isSerial; } }
 			public bool IsOnline { get { return _isSerial ? Online : _isSockOnline; } }
-			public bool IsAvailable { get { return _isSerial ? (PortStatus(CommPortName) == EPortStatus.AVAILABLE) : (_socket != null); } }
+			public bool IsAvailable { get { return _isSerial ? (PortStatus(CommPortName) == EPortStatus.Available) : (_socket != null); } }
 			public void ReportUnavailable()
 			{
 				if (_isSerial)

@@ -136,13 +136,13 @@ namespace DorsaNia.mServer.Adapters
             if (_commDrv == null)
                throw new ApplicationException("Must set a device first.");
 
-            State = EAdapterState.INITILIZING;
+            State = EAdapterState.Initializing;
             if (_commDrv.IsAvailable)
             {
                try
                {
                   InitTheSystem();
-                  State = EAdapterState.STARTED;
+                  State = EAdapterState.Initialized;
 
                }
                catch (Exception e)
@@ -150,14 +150,14 @@ namespace DorsaNia.mServer.Adapters
                   if (SrvUtil.mServer != null)
                   {
                      SrvUtil.mServer.LogException(string.Format("{0} Initialization Error!", _driverName), e);
-                     State = EAdapterState.DISABLED;
+                     State = EAdapterState.Offline;
                   }
                }
             }
             else
             {
                _commDrv.ReportUnavailable();
-               State = EAdapterState.DISABLED;
+               State = EAdapterState.Offline;
             }
          }
       }
@@ -226,15 +226,15 @@ namespace DorsaNia.mServer.Adapters
 
          for (int i = 0; i < TOTAL_PARTITIONS; i++)
          {
-            _partitions[i].armLogicalStatus = EArmingStatus.NOT_USED;
-            _partitions[i].armUpState = EArmUpState.NOT_USED;
-            _partitions[i].armPhysicalState = EArmState.NOT_USED;
+            _partitions[i].armLogicalStatus = EArmingStatus.Empty;
+            _partitions[i].armUpState = EArmUpState.Empty;
+            _partitions[i].armPhysicalState = EArmState.Empty;
          }
 
          for (int i = 0; i < TOTAL_ZONES; i++)
          {
-            _zones[i].defn = EZoneDefinition.NOT_USED;
-            _zones[i].status = EZoneStatus.NOT_USED;
+            _zones[i].defn = EZoneDefinition.Empty;
+            _zones[i].status = EZoneStatus.Empty;
          }
       }
 
@@ -280,8 +280,8 @@ namespace DorsaNia.mServer.Adapters
             if (_zones != null)
             {
                // Skips zones whose definition from the earlier "zd" request marks them disabled.
-               // Zones whose definition has not arrived yet keep NOT_USED and are still queried.
-               if (_zones[i].defn != EZoneDefinition.DISABLED)
+               // Zones whose definition has not arrived yet keep Empty and are still queried.
+               if (_zones[i].defn != EZoneDefinition.Disabled)
                {
                   GenericRequest(String.Format(_nameFormat, (byte)ENameRequest.ZONE, i + 1));
                   Thread.Sleep(MIN_RX_TICKS);
@@ -806,7 +806,7 @@ namespace DorsaNia.mServer.Adapters
             get
             {
                if (_isSerial)
-                  return PortStatus(CommPortName) == EPortStatus.AVAILABLE;
+                  return PortStatus(CommPortName) == EPortStatus.Available;
                else
                   return _socket != null;
             }
@@ -844,7 +844,7 @@ namespace DorsaNia.mServer.Adapters
 
                if ((CommPortName.Length == 0)
                   || (_baud == 0))
-                  throw new AuServerException(AuServerError.ESM_DL_CONFIGURATION,
+                  throw new AuServerException(AuServerError.MISSING_PARAMETER,
                   string.Format("{0} - missing PORT and/or BAUD parameters.", _mngr.PluginName));
 
             }
@@ -861,7 +861,7 @@ namespace DorsaNia.mServer.Adapters
                }
                catch
                {
-                  throw new AuServerException(AuServerError.ESM_DL_INVALID_DATA,
+                  throw new AuServerException(AuServerError.INVALID_PARAMETER,
                   string.Format("{0}: invalid PORT number or IP address. Check mServer XML configuration file.", _mngr.PluginName));
                }
 
@@ -879,7 +879,7 @@ namespace DorsaNia.mServer.Adapters
                }
             }
             else
-               throw new AuServerException(AuServerError.ESM_DL_INVALID_DATA,
+               throw new AuServerException(AuServerError.INVALID_PARAMETER,
                   string.Format("{0}: invalid or missing 'ConnectUsing' parameter. Check mServer XML configuration file.", _mngr.PluginName));
          }
 

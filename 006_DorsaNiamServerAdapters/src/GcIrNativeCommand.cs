@@ -46,7 +46,7 @@ namespace DorsaNia.mServer.Adapters
                 {
                     // Any parse failure, such as a non-hex word, is reported as an invalid CCF
                     // format.
-                    throw new AuServerException(AuServerError.InvalidFormat, "Error parsing the CCF command.");
+                    throw new AuServerException(AuServerError.INVALID_PARAMETER, "Error parsing the CCF command.");
                 }
             }
             finally

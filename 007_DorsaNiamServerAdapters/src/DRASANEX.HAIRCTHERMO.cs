@@ -116,7 +116,7 @@ namespace DorsaNia.mServer.Adapters
         {
             private HaiRcsThermoManager _mngr;
             private bool _busy;
-            public bool IsAvailable { get { return (PortStatus(CommPortName) == EPortStatus.AVAILABLE); } }
+            public bool IsAvailable { get { return (PortStatus(CommPortName) == EPortStatus.Available); } }
             private object _syncLock = new object();
             private bool _bKeepPortOpen = true;
             private int _baud;
@@ -138,7 +138,7 @@ namespace DorsaNia.mServer.Adapters
 
                 if (CommPortName.Length == 0 || _baud == 0)
                 {
-                    throw new AuServerException(AuServerError.PluginError,
+                    throw new AuServerException(AuServerError.MISSING_PARAMETER,
                                                 String.Format("{0}: missing PORT and/or BAUD parameters", _mngr.PluginName));
                 }
             }
@@ -494,7 +494,7 @@ namespace DorsaNia.mServer.Adapters
                     }
                     switch (settings.FanMode)
                     {
-                        case EFanMode.FAN_ON:
+                        case EFanMode.ON:
                             param[4] = 0x01;
                             break;
                         case EFanMode.AUTO:
@@ -529,7 +529,7 @@ namespace DorsaNia.mServer.Adapters
             public double OmniToRealTemp(byte temp)
             {
                 double conversion;
-                if (ETemperatureScale.FAHRENHEIT == TempScale)
+                if (ETemperatureScale.Fahrenheit == TempScale)
                 {
                     conversion = 0.5d;
                 }
@@ -547,7 +547,7 @@ namespace DorsaNia.mServer.Adapters
             public byte RealToOmniTemp(double temp)
             {
                 double coversion;
-                if (ETemperatureScale.FAHRENHEIT == TempScale)
+                if (ETemperatureScale.Fahrenheit == TempScale)
                 {
                     coversion = 2.0d;
                 }
@@ -574,8 +574,8 @@ namespace DorsaNia.mServer.Adapters
                     // Bit 0 of the display options register selects Celsius; it is valid only
                     // after the registers were read.
                     return  (_registers[(int)EHaiRegisters.DISPLAY_OPTIONS] & 0x01) != 0 ?
-                                ETemperatureScale.CELSIUS :
-                                ETemperatureScale.FAHRENHEIT;
+                                ETemperatureScale.Centigrade :
+                                ETemperatureScale.Fahrenheit;
                 }
             }
 
@@ -683,13 +683,13 @@ namespace DorsaNia.mServer.Adapters
                 switch (_registers[(int)EHaiRegisters.CURRENT_FAN_STATUS])
                 {
                     case 0: _devrec.FanMode = EFanMode.AUTO; break;
-                    case 1: _devrec.FanMode = EFanMode.FAN_ON; break;
+                    case 1: _devrec.FanMode = EFanMode.ON; break;
                 }
                 _devrec.CoolSpTemp = OmniToRealTemp(_registers[(int)EHaiRegisters.CURRENT_SP_COOL]);
                 _devrec.HeatSpTemp = OmniToRealTemp(_registers[(int)EHaiRegisters.CURRENT_SP_HEAT]);
                 _devrec.CurrentTemp = OmniToRealTemp(_registers[(int)EHaiRegisters.CURRENT_TEMP]);
                 _devrec.SpStatus = (_registers[(int)EHaiRegisters.CURRENT_HOLD_STATUS] == 0xff) ?
-                                   EHvacSetPointStatus.HOLDING : EHvacSetPointStatus.FOLLOWING_SCHEDULE;
+                                   EHvacSetPointStatus.HOLD : EHvacSetPointStatus.NORMAL;
             }
 
             public static void MessageArrived(HaiRcDevice haiDev, byte[] data)
@@ -748,7 +748,7 @@ namespace DorsaNia.mServer.Adapters
         /*here we implement it as adding the thermostat to the driver*/
         public override void DeviceAdded(AbstractDevice devrec)
         {
-            if ((_deviceFound) && (_commDrv != null) && (devrec is IThermostat) && (devrec.DeviceModule.ModuleClass == EModuleClass.HAIthermostat100))
+            if ((_deviceFound) && (_commDrv != null) && (devrec is IThermostat) && (devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT))
             {
                 if ((devrec.DriverExtension == null) || !(devrec.DriverExtension is HaiRcDevice))
                 {
@@ -819,7 +819,7 @@ namespace DorsaNia.mServer.Adapters
                 {
                     throw new ApplicationException("Must set a device first.");
                 }
-                State = EAdapterState.STARTING;
+                State = EAdapterState.Initializing;
                 if (_commDrv.IsAvailable)
                 {
                     try
@@ -827,21 +827,21 @@ namespace DorsaNia.mServer.Adapters
                         InitHaiDevices();
                         StartPollingTimer();
                         _deviceFound = true;
-                        State = EAdapterState.RUNNING;
+                        State = EAdapterState.Initialized;
                     }
                     catch (Exception ex)
                     {
                         if (SrvUtil.mServer != null) 
                         {
                             SrvUtil.mServer.LogException(String.Format("{0} Initialization Error!", _driverName), ex);
-                            State = EAdapterState.STOPPED;
+                            State = EAdapterState.Offline;
                         }
                     }
                 }
                 else
                 {   //port is not available
                     _commDrv.ReportUnavailable();
-                    State = EAdapterState.STOPPED;
+                    State = EAdapterState.Offline;
                 }
             }//lock
         }
@@ -862,7 +862,7 @@ namespace DorsaNia.mServer.Adapters
                 AbstractDevice dev = devs.Current;
                 if ((dev is IThermostat) &&
                     (dev.Adapter == PluginName) &&
-                    (dev.DeviceModule.ModuleClass == EModuleClass.HAIthermostat100))
+                    (dev.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT))
                 {
                     if ((dev.DriverExtension == null) || !(dev.DriverExtension is HaiRcDevice))
                     {
@@ -909,7 +909,7 @@ namespace DorsaNia.mServer.Adapters
                 AbstractDevice dev = devs.Current;
                 if ((dev is IThermostat) &&
                     (dev.Adapter == PluginName) &&
-                    (dev.DeviceModule.ModuleClass == EModuleClass.HAIthermostat100))
+                    (dev.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT))
                 {
                     // A device created here has no Init call, so its QueryStatus returns false
                     // until registers are read.
@@ -933,7 +933,7 @@ namespace DorsaNia.mServer.Adapters
 
             if ((devrec is IThermostat) &&
                 (devrec.DriverExtension is HaiRcDevice) &&
-                (devrec.DeviceModule.ModuleClass == EModuleClass.HAIthermostat100))
+                (devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT))
             {
                 try
                 {

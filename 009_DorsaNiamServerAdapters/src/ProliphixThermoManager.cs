@@ -46,7 +46,7 @@ namespace DorsaNia.mServer.Adapters
 
         public override void DeviceAdded(AbstractDevice devrec)
         {
-            if (devrec is IThermostat && devrec.DeviceModule.ModuleClass == EModuleClass.Thermostat)
+            if (devrec is IThermostat && devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
             {
                 if (devrec.DriverExtension == null || (!(devrec.DriverExtension is PrlxNtDevice)))
                 {
@@ -97,12 +97,12 @@ namespace DorsaNia.mServer.Adapters
             // not take this lock.
             lock (this)
             {
-                State = EAdapterState.INITIALIZING;
+                State = EAdapterState.Initializing;
                 try
                 {
                     InitMyDevices();
                     StartPollingTimer();
-                    State = EAdapterState.RUNNING;
+                    State = EAdapterState.Initialized;
                 }
                 catch (Exception ex)
                 {
@@ -110,7 +110,7 @@ namespace DorsaNia.mServer.Adapters
                     if (SrvUtil.mServer != null)
                     {
                         SrvUtil.mServer.LogException(string.Format("{0} Initialization Error!", _driverName), ex);
-                        State = EAdapterState.STOPPED;
+                        State = EAdapterState.Offline;
                     }
                 }
             }
@@ -143,7 +143,7 @@ namespace DorsaNia.mServer.Adapters
             {
                 AbstractDevice item = devenum.Current;
                 if (item is IThermostat
-                    && item.Adapter == PluginName && item.DeviceModule.ModuleClass == EModuleClass.Thermostat)
+                    && item.Adapter == PluginName && item.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
                 {
                     if (item.DriverExtension == null || (!(item.DriverExtension is PrlxNtDevice)))
                     {
@@ -197,7 +197,7 @@ namespace DorsaNia.mServer.Adapters
             while (devenum.MoveNext())
             {
                 AbstractDevice item = devenum.Current;
-                if (item is IThermostat && item.Adapter == PluginName && item.DeviceModule.ModuleClass == EModuleClass.Thermostat)
+                if (item is IThermostat && item.Adapter == PluginName && item.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
                 {
                     // Unlike InitMyDevices, an extension created here is not Init'ed. Its port
                     // stays 0 and its credentials stay empty until DeviceAdded or the midnight
@@ -218,7 +218,7 @@ namespace DorsaNia.mServer.Adapters
         public override bool SendCommand(AbstractDevice devrec, String command, int repeatCount)
         {
             if ((devrec is IThermostat) && (devrec.DriverExtension != null)
-                && devrec.DriverExtension is PrlxNtDevice && devrec.DeviceModule.ModuleClass == EModuleClass.Thermostat)
+                && devrec.DriverExtension is PrlxNtDevice && devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
             {
                 try
                 {
@@ -536,41 +536,41 @@ namespace DorsaNia.mServer.Adapters
                     {
                         switch(oidCur.Value)
                         {
-                            case "1": _devrec.HvacMode = EHvacMode.Off; break;
-                            case "2": _devrec.HvacMode = EHvacMode.Heat; break;
-                            case "3": _devrec.HvacMode = EHvacMode.Cool; break;
-                            case "4": _devrec.HvacMode = EHvacMode.Auto; break;
+                            case "1": _devrec.HvacMode = EHvacMode.OFF; break;
+                            case "2": _devrec.HvacMode = EHvacMode.HEAT; break;
+                            case "3": _devrec.HvacMode = EHvacMode.COOL; break;
+                            case "4": _devrec.HvacMode = EHvacMode.AUTO; break;
                         }
                     }
                     else if (oidCur.Register == OidHash[EPrlxOid.HvacState]) // HvacState
                     {
                         switch (oidCur.Value)
                         {
-                            case "2": _devrec.HvacState = EHvacState.IdleOff; break;
-                            case "3": _devrec.HvacState = EHvacState.Heating; break;
-                            case "4": _devrec.HvacState = EHvacState.Cooling; break;
-                            case "5": _devrec.HvacState = EHvacState.FanOnly; break;
-                            case "6": _devrec.HvacState = EHvacState.PendingToggle; break;
+                            case "2": _devrec.HvacState = EHvacState.OFF; break;
+                            case "3": _devrec.HvacState = EHvacState.HEAT; break;
+                            case "4": _devrec.HvacState = EHvacState.COOL; break;
+                            case "5": _devrec.HvacState = EHvacState.FAN_ONLY; break;
+                            case "6": _devrec.HvacState = EHvacState.PENDING_TOGGLE; break;
                             default:
-                                _devrec.HvacState = EHvacState.Unknown; break;
+                                _devrec.HvacState = EHvacState.UNKNOWN; break;
                         }
                     }
                     else if (oidCur.Register == OidHash[EPrlxOid.FanMode]) // FanMode
                     {
                         switch (oidCur.Value)
                         {
-                            case "1": _devrec.FanMode = EFanMode.Auto; break;
-                            case "2": _devrec.FanMode = EFanMode.On; break;
-                            case "3": _devrec.FanMode = EFanMode.Cir; break;
+                            case "1": _devrec.FanMode = EFanMode.AUTO; break;
+                            case "2": _devrec.FanMode = EFanMode.ON; break;
+                            case "3": _devrec.FanMode = EFanMode.CIRCULATE; break;
                         }
                     }
                     else if (oidCur.Register == OidHash[EPrlxOid.FanState]) // FanState
                     {
                         switch (oidCur.Value)
                         {
-                            case "1": _devrec.FanState = EFanState.Unknown; break;
-                            case "2": _devrec.FanState = EFanState.IdleOff; break;
-                            case "3": _devrec.FanState = EFanState.FanOn; break;
+                            case "1": _devrec.FanState = EFanState.UNKNOWN; break;
+                            case "2": _devrec.FanState = EFanState.OFF; break;
+                            case "3": _devrec.FanState = EFanState.RUNNING; break;
                         }
                     }
                 } // foreach
@@ -585,7 +585,7 @@ namespace DorsaNia.mServer.Adapters
                     // or about 22.5 C when the record uses Celsius. Any parse failure yields the
                     // -999.0 sentinel, which callers check for and skip.
                     res = Int32.Parse(tempStr) / 10.0;
-                    if (_devrec.TempScale == ETemperatureScale.Celsius)
+                    if (_devrec.TempScale == ETemperatureScale.Centigrade)
                         res = SrvUtil.ConvertToCentigrade(res);
                 }
                 catch
@@ -607,7 +607,7 @@ namespace DorsaNia.mServer.Adapters
                     // GetProliphixTemp returns.
                     if (settings.HeatSp != -999.0)
                     {
-                        if (_devrec.TempScale == ETemperatureScale.Celsius)
+                        if (_devrec.TempScale == ETemperatureScale.Centigrade)
                             settings.HeatSp = SrvUtil.ConvertToFahrenheit(settings.HeatSp);
                         // The device takes tenths of a degree Fahrenheit. For example, 21.5 C
                         // converts to 70.7 F and is sent as 707; the cast truncates rather than
@@ -617,32 +617,32 @@ namespace DorsaNia.mServer.Adapters
                     }
                     if (settings.CoolSp != -999.0)
                     {
-                        if (_devrec.TempScale == ETemperatureScale.Celsius)
+                        if (_devrec.TempScale == ETemperatureScale.Centigrade)
                             settings.CoolSp = SrvUtil.ConvertToFahrenheit(settings.CoolSp);
                         httpArgs.Add(String.Format(SET_OID, OidHash[EPrlxOid.CoolSp], (int)(settings.CoolSp * 10.0)));
                     }
 
-                    if (settings.HvacMode != EHvacMode.Unknown)
+                    if (settings.HvacMode != EHvacMode.UNKNOWN)
                     {
                         int hvacMode = 0;
                         switch (settings.HvacMode)
                         {
-                            case EHvacMode.Off: hvacMode = 1; break;
-                            case EHvacMode.Heat: hvacMode = 2; break;
-                            case EHvacMode.Cool: hvacMode = 3; break;
-                            case EHvacMode.Auto: hvacMode = 4; break;
+                            case EHvacMode.OFF: hvacMode = 1; break;
+                            case EHvacMode.HEAT: hvacMode = 2; break;
+                            case EHvacMode.COOL: hvacMode = 3; break;
+                            case EHvacMode.AUTO: hvacMode = 4; break;
                         }
                         httpArgs.Add(String.Format(SET_OID, OidHash[EPrlxOid.HvacMode], hvacMode));
                     }
 
-                    if (settings.FanMode != EFanMode.Unknown)
+                    if (settings.FanMode != EFanMode.UNKNOWN)
                     {
                         int fanMode = 0;
                         switch (settings.FanMode)
                         {
-                            case EFanMode.Auto: fanMode = 1; break;
-                            case EFanMode.On:   fanMode = 2; break;
-                            case EFanMode.Cir: fanMode = 3; break;
+                            case EFanMode.AUTO: fanMode = 1; break;
+                            case EFanMode.ON:   fanMode = 2; break;
+                            case EFanMode.CIRCULATE: fanMode = 3; break;
                         }
                         httpArgs.Add(String.Format(SET_OID, OidHash[EPrlxOid.FanMode], fanMode));
                     }

@@ -151,7 +151,7 @@ namespace DorsaNia.mServer.Adapters
             private readonly object _syncLock = new object();
 
             public bool IsAvailable
-            { get { return (PortStatus(CommPortName) == EPortStatus.Present); } }
+            { get { return (PortStatus(CommPortName) == EPortStatus.Available); } }
 
             public void ReportUnavailable()
             {
@@ -176,7 +176,7 @@ namespace DorsaNia.mServer.Adapters
                 // Both the port name and a non-zero baud rate are required; the driver cannot
                 // start without them.
                 if (CommPortName.Length == 0 || _baud == 0)
-                    throw new AuServerException(AuServerError.InternalError,
+                    throw new AuServerException(AuServerError.MISSING_PARAMETER,
                                             String.Format("{0}: missing PORT and/or BAUD parameters", _mngr.PluginName));
             }
 
@@ -521,21 +521,21 @@ namespace DorsaNia.mServer.Adapters
                     try
                     {
                         InitTheSystem();
-                        State = EAdapterState.Active;
+                        State = EAdapterState.Initialized;
                     }
                     catch (Exception ex)
                     {
                         if (SrvUtil.mServer != null)
                         {
                             SrvUtil.mServer.LogException(String.Format("{0} Initialization Error!", _driverName), ex);
-                            State = EAdapterState.Inactive;
+                            State = EAdapterState.Offline;
                         }
                     }
                 }
                 else
                 {
                     _commDrv.ReportUnavailable();
-                    State = EAdapterState.Inactive;
+                    State = EAdapterState.Offline;
                 }
             }
         }

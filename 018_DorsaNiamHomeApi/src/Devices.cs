@@ -74,7 +74,8 @@ namespace DorsaNia.mHome.Api
     public enum EHvacState
     {
         UNKNOWN = -1,
-        OFF = 0, HEAT = 1, COOL = 2, HEAT2 = 3, COOL2 = 4 
+        OFF = 0, HEAT = 1, COOL = 2, HEAT2 = 3, COOL2 = 4,
+        FAN_ONLY = 5, PENDING_TOGGLE = 6 // Proliphix: fan without heat/cool; waiting to toggle
     };
     /// <summary>
     /// Supported fan modes
@@ -82,7 +83,8 @@ namespace DorsaNia.mHome.Api
     public enum EFanMode
     {
         UNKNOWN = -1,
-        AUTO = 0, ON = 1, SCHEDULE = 2 
+        AUTO = 0, ON = 1, SCHEDULE = 2,
+        CIRCULATE = 3 // Proliphix: runs the fan part of each hour
     };
     /// <summary>
     /// Active fan status
