@@ -17,8 +17,10 @@ namespace mControl
             xmldoc.XmlResolver = null;
             Application.Logger.DebugFormat("Getting xml for path [{0}] data using remoting", path);
 
-            // By default the XmlDataSet is returned from the server
-            xmldoc.LoadXml(LibLink._mServer.GetXmlDataSet());
+            // By default the XmlDataSet is returned from the server; with no server nothing is
+            // found, and the lists show their placeholders.
+            if (LibLink.IsConnected)
+                xmldoc.LoadXml(LibLink._mServer.GetXmlDataSet());
             Application.Logger.DebugFormat("Data retrieved OK.", path);
             return xmldoc.SelectNodes(path);
         }
