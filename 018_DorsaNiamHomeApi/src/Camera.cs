@@ -13,6 +13,7 @@ namespace DorsaNia.mHome.Api
         MoveHome = 0x00, MoveLeft = 0x01, MoveRight = 0x02, MoveUp= 0x03, MoveDown= 0x04,
         MovePreset = 0x05, ZoomIn = 0x06, ZoomOut = 0x07, AudioOn = 0x08, AudioOff = 0x09,
         SetVolume = 0x0A, GetSnapshot = 0x0B, StartRecording = 0x0C, StopRecording = 0x0D,
+        GetStreaming = 0x0E, // snapshots taken from the camera's video stream
     };
 
     /// <summary>

@@ -78,7 +78,7 @@ namespace DorsaNia.mServer.Adapters
             // InternalShutdown. Temp files are cleared before the adapter reports READY.
             Avi.AVIFileInit();
             DeleteTempFiles();
-            State = EAdapterState.READY;
+            State = EAdapterState.Initialized;
         }
 
         public override void DeviceAdded(AbstractDevice devrec)
@@ -236,11 +236,11 @@ namespace DorsaNia.mServer.Adapters
 
             List<string> filelist = new List<string>(files.Length + 1);
 
-            if (timeRange == ETimeRange.ALL && imgType == EImageType.BOTH)
+            if (timeRange == ETimeRange.All && imgType == EImageType.All)
             {
                 for (i = 0; i < files.Length; i++) filelist.Add(files[i]);
             }
-            else if (imgType == EImageType.BOTH)
+            else if (imgType == EImageType.All)
             {
                 string cutoffTimeStr = GetCutoffTimeStr(timeRange);
 
@@ -253,11 +253,11 @@ namespace DorsaNia.mServer.Adapters
                         filelist.Add(files[i]);
                 }
             }
-            else if (timeRange == ETimeRange.ALL)
+            else if (timeRange == ETimeRange.All)
             {
                 for (i = 0; i < files.Length; i++)
                 {
-                    if (imgType == EImageType.IMAGE)
+                    if (imgType == EImageType.Snapshot)
                     {
                         for (int j = 0; j < SUPPORTED_IMAGES.Length; j++)
                         {
@@ -283,7 +283,7 @@ namespace DorsaNia.mServer.Adapters
                 {
                     if (string.Compare(files[i], cutoffTimeStr) <= 0) continue; // older than cutoff date
 
-                    if (imgType == EImageType.IMAGE)
+                    if (imgType == EImageType.Snapshot)
                     {
                         for (int j = 0; j < SUPPORTED_IMAGES.Length; j++)
                         {
@@ -317,7 +317,7 @@ namespace DorsaNia.mServer.Adapters
         }
         private string GetCutoffTimeStr(ETimeRange timeRange)
         {
-            if (timeRange == ETimeRange.ALL) return string.Empty; // means all or *
+            if (timeRange == ETimeRange.All) return string.Empty; // means all or *
 
             // The enum value is taken as a number of hours back from now; a value of 24 gives the
             // same time yesterday.

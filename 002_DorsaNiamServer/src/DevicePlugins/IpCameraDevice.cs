@@ -321,7 +321,7 @@ namespace DorsaNia.mServer.DevicePlugins
 			// {0} in the command.
 			if( _presetCount>0 ) // if camera supports presets
 			{
-				using( IpCamRequest rq=new IpCamRequest( ECameraRqType.PRESET, new object[]{ preset } ) )
+				using( IpCamRequest rq=new IpCamRequest( ECameraRqType.MovePreset, new object[]{ preset } ) )
 				{
 					ProcessRequest( rq );
 				}
@@ -340,7 +340,7 @@ namespace DorsaNia.mServer.DevicePlugins
 		{
 			if( SupportsPan || SupportsTilt )
 			{
-				SimpleRequest( ECameraRqType.HOME );
+				SimpleRequest( ECameraRqType.MoveHome );
 			}
 		}
 		
@@ -348,7 +348,7 @@ namespace DorsaNia.mServer.DevicePlugins
 		{
 			if( SupportsTilt )
 			{
-				SimpleRequest( ECameraRqType.UP );
+				SimpleRequest( ECameraRqType.MoveUp );
 			}
 		}
 		
@@ -356,7 +356,7 @@ namespace DorsaNia.mServer.DevicePlugins
 		{
 			if( SupportsTilt )
 			{
-				SimpleRequest( ECameraRqType.DOWN );
+				SimpleRequest( ECameraRqType.MoveDown );
 			}
 		}
 		
@@ -364,7 +364,7 @@ namespace DorsaNia.mServer.DevicePlugins
 		{
 			if( SupportsPan )
 			{
-				SimpleRequest( ECameraRqType.LEFT );
+				SimpleRequest( ECameraRqType.MoveLeft );
 			}
 		}
 		
@@ -372,7 +372,7 @@ namespace DorsaNia.mServer.DevicePlugins
 		{
 			if( SupportsPan )
 			{
-				SimpleRequest( ECameraRqType.RIGHT );
+				SimpleRequest( ECameraRqType.MoveRight );
 			}
 		}
 		
@@ -380,7 +380,7 @@ namespace DorsaNia.mServer.DevicePlugins
 		{
 			if( SupportsZoom )
 			{
-				SimpleRequest( ECameraRqType.ZOOM_IN );
+				SimpleRequest( ECameraRqType.ZoomIn );
 			}
 		}
 		
@@ -388,7 +388,7 @@ namespace DorsaNia.mServer.DevicePlugins
 		{
 			if( SupportsZoom )
 			{
-				SimpleRequest( ECameraRqType.ZOOM_OUT );
+				SimpleRequest( ECameraRqType.ZoomOut );
 			}
 		}
 
@@ -493,7 +493,7 @@ namespace DorsaNia.mServer.DevicePlugins
 				try
 				{
 					long t1;
-					using( _camRQ=new IpCamRequest( ECameraRqType.SNAPSHOT, null, new AsyncCallback( _device.SnapReadCallback ) ) )
+					using( _camRQ=new IpCamRequest( ECameraRqType.GetSnapshot, null, new AsyncCallback( _device.SnapReadCallback ) ) )
 					{
 						_device.Level++;
 						while( !_camRQ.Stop && _totalSnaps>0 && !EndLoop )
@@ -504,7 +504,7 @@ namespace DorsaNia.mServer.DevicePlugins
 							// Because of short-circuiting, _totalSnaps is only decremented when
 							// the request did not time out; the loop ends on a timeout, or when
 							// the count was already exhausted and the status is not OK.
-							if( _camRQ.RqStatus==EHttpRqStatus.TIMED_OUT || _totalSnaps--<=0 && _camRQ.RqStatus!=EHttpRqStatus.OK )
+							if( _camRQ.RqStatus==EHttpRqStatus.TIMEOUT || _totalSnaps--<=0 && _camRQ.RqStatus!=EHttpRqStatus.SUCCESS )
 								break;
 							
 							// process delay between snapshots
@@ -619,7 +619,7 @@ namespace DorsaNia.mServer.DevicePlugins
 					
 					if( _device.SupportsRecording )
 					{
-						using( _camRQ=new IpCamRequest( ECameraRqType.RECORDING, new object[]{_fps,t1}, new AsyncCallback( _device.ContinuousVideoCallback ) ) )
+						using( _camRQ=new IpCamRequest( ECameraRqType.StartRecording, new object[]{_fps,t1}, new AsyncCallback( _device.ContinuousVideoCallback ) ) )
 						{
 							_device.Level++;
 							_camRQ.FileName=_device.GetFileNameToSave( _device._recordingsExt, false );
@@ -635,7 +635,7 @@ namespace DorsaNia.mServer.DevicePlugins
 						int totalSnaps=(int)(_fps*_clipTime);
 						long period=(long)Math.Round( 1000.0/_fps );
 
-						using( _camRQ=new IpCamRequest( ECameraRqType.RECORDING, new object[]{_fps,t1}, new AsyncCallback( _device.DiscreteVideoCallback ) ) )
+						using( _camRQ=new IpCamRequest( ECameraRqType.StartRecording, new object[]{_fps,t1}, new AsyncCallback( _device.DiscreteVideoCallback ) ) )
 						{
 							_device.Level++;
 							_camRQ.FileName=_device.GetFileNameToSave( _device._recordingsExt, false );
@@ -649,7 +649,7 @@ namespace DorsaNia.mServer.DevicePlugins
 								// The clip also ends when elapsed time since the first frame, set
 								// as RqCallTicks by DiscreteVideoCallback, passes the clip length,
 								// even if frames remain.
-								if( _camRQ.RqStatus!=EHttpRqStatus.OK || totalSnaps--==0 || ApiUtil.ElapsedMilliseconds-_camRQ.RqCallTicks>t1 )
+								if( _camRQ.RqStatus!=EHttpRqStatus.SUCCESS || totalSnaps--==0 || ApiUtil.ElapsedMilliseconds-_camRQ.RqCallTicks>t1 )
 									break;
 								
 								// process delay between snapshots
@@ -704,17 +704,17 @@ namespace DorsaNia.mServer.DevicePlugins
 		/// </summary>
 		public virtual void AudioOn()
 		{
-			ProcessRequest( new IpCamRequest( ECameraRqType.AUDIO_ON ) );
+			ProcessRequest( new IpCamRequest( ECameraRqType.AudioOn ) );
 		}
 		
 		public virtual void AudioOff()
 		{
-			ProcessRequest( new IpCamRequest( ECameraRqType.AUDIO_OFF ) );
+			ProcessRequest( new IpCamRequest( ECameraRqType.AudioOff ) );
 		}
 		
 		public virtual void AudioLevel( int volume )
 		{
-			ProcessRequest( new IpCamRequest( ECameraRqType.AUDIO_LEVEL, new object[1]{volume} ) );
+			ProcessRequest( new IpCamRequest( ECameraRqType.SetVolume, new object[1]{volume} ) );
 		}
 
 		public override void UninitDevice()
@@ -751,8 +751,8 @@ namespace DorsaNia.mServer.DevicePlugins
 			bool isControlCommand=false;
 			switch( camRq.CamRequestType )
 			{
-				case ECameraRqType.RECORDING:
-				case ECameraRqType.STREAMING:
+				case ECameraRqType.StartRecording:
+				case ECameraRqType.GetStreaming:
 					break;
 				default:
 					isControlCommand=true;
@@ -777,11 +777,11 @@ namespace DorsaNia.mServer.DevicePlugins
 					cmd=String.Format( cmd, rqParams );
 				}
 				
-				string uri=String.Format( "http://{0}{1}", _camEndPoint.Address, cmd );
+				string uri=String.Format( "http://{0}{1}", _camEndPoint, cmd );
 				int numRetries=NUM_RETRIES;
 				while( !camRq.Stop && numRetries>0 )
 				{
-					camRq.RqStatus=EHttpRqStatus.OK;
+					camRq.RqStatus=EHttpRqStatus.SUCCESS;
 					camRq.request=(HttpWebRequest)HttpWebRequest.Create( uri );
 
 					// Credentials are only sent when both user and password are non-empty; the
@@ -816,7 +816,7 @@ namespace DorsaNia.mServer.DevicePlugins
 
 						if( camRq.ReadCallBack!=null ) // sanity check
 						{
-							if( camRq.CamRequestType==ECameraRqType.RECORDING && SupportsRecording )
+							if( camRq.CamRequestType==ECameraRqType.StartRecording && SupportsRecording )
 							{
 								contentType=camRq.response.ContentType;
 								if( contentType.IndexOf( "multipart/x-mixed-replace" )==-1 )
@@ -839,7 +839,7 @@ namespace DorsaNia.mServer.DevicePlugins
 								camRq.wHandle=ThreadPool.RegisterWaitForSingleObject( iar.AsyncWaitHandle, new WaitOrTimerCallback( TimeoutCallback ), camRq, CAM_RQ_TIMEOUT, true );
 	
 								// BeginRead is completing asynchronously.
-								camRq.EvDoneWaitOne( CAM_RQ_TIMEOUT+15000, (camRq.RqStatus!=EHttpRqStatus.OK) );
+								camRq.EvDoneWaitOne( CAM_RQ_TIMEOUT+15000, (camRq.RqStatus!=EHttpRqStatus.SUCCESS) );
 							}
 						}
 					}
@@ -851,7 +851,7 @@ namespace DorsaNia.mServer.DevicePlugins
 							{
 								SrvUtil.mServer.LogWarning( String.Format( "WebException - Timeout connecting to camera [{0}] - retrying", Name ) );
 							}
-							camRq.RqStatus=EHttpRqStatus.TIMED_OUT;
+							camRq.RqStatus=EHttpRqStatus.TIMEOUT;
 						}
 						else
 						{
@@ -860,7 +860,7 @@ namespace DorsaNia.mServer.DevicePlugins
 					}
 					
 					// check if we retry if timeout before giving up
-					if( camRq.RqStatus==EHttpRqStatus.TIMED_OUT )
+					if( camRq.RqStatus==EHttpRqStatus.TIMEOUT )
 					{
 						if( --numRetries>0 )
 						{
@@ -880,7 +880,7 @@ namespace DorsaNia.mServer.DevicePlugins
 			}
 			catch( Exception exc )
 			{
-				camRq.RqStatus=EHttpRqStatus.FAILED;
+				camRq.RqStatus=EHttpRqStatus.FAIL;
 				camRq.Reset();
 				// Only reached after the request is created, which happens inside the retry loop
 				// before any throwing call, so request is set when this message is built.
@@ -899,7 +899,7 @@ namespace DorsaNia.mServer.DevicePlugins
 			{
 				IpCamRequest icamRq=state as IpCamRequest;
 
-				icamRq.RqStatus=EHttpRqStatus.TIMED_OUT;
+				icamRq.RqStatus=EHttpRqStatus.TIMEOUT;
 				try
 				{
 					icamRq.request.Abort();
@@ -957,7 +957,7 @@ namespace DorsaNia.mServer.DevicePlugins
 			}
 			catch( Exception e )
 			{
-				camRq.RqStatus=EHttpRqStatus.FAILED;
+				camRq.RqStatus=EHttpRqStatus.FAIL;
 				SrvUtil.mServer.LogException( String.Format( "Exception in SnapReadCallback for [{0}] for request [{1}]", Name, camRq.CamRequestType.ToString() ), e );
 			}
 
@@ -1036,7 +1036,7 @@ namespace DorsaNia.mServer.DevicePlugins
 			}
 			catch( Exception e )
 			{
-				camRq.RqStatus=EHttpRqStatus.FAILED;
+				camRq.RqStatus=EHttpRqStatus.FAIL;
 				SrvUtil.mServer.LogException( String.Format( "Exception in DiscreteVideoCallback for [{0}] for request [{1}]", Name, camRq.CamRequestType.ToString() ), e );
 			}
 
@@ -1252,7 +1252,7 @@ namespace DorsaNia.mServer.DevicePlugins
 			}
 			catch( Exception e )
 			{
-				camRq.RqStatus=EHttpRqStatus.FAILED;
+				camRq.RqStatus=EHttpRqStatus.FAIL;
 				SrvUtil.mServer.LogException( String.Format( "Exception in ContinuousVideoCallback for [{0}] for request [{1}]", Name, camRq.CamRequestType.ToString() ), e );
 			}
 
