@@ -25,7 +25,7 @@ namespace DorsaNia.mServer.Adapters
             _x10Ctrl.OnAsynchAddressReceived += new X10Controller.AsyncAddressReceived(X10AddressReceived);
             _x10Ctrl.OnAsynchCommandReceived += new X10Controller.AsyncCommandReceived(X10CommandReceived);
             base.InternalStartup();
-            State = EAdapterState.Online;
+            State = EAdapterState.Initialized;
         }
 
         /// <summary>

@@ -154,8 +154,8 @@ namespace DorsaNia.mServer.Adapters
             CreateCm15Object( );
             if ( m_cm15aObj != null && m_deviceConnected )
             {
-                if (devrec.DeviceModule.ModuleClass == EModuleClass.Thermostat)
-                    throw new AuServerException(AuServerError.VarModuleNotSupported,
+                if (devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
+                    throw new AuServerException(AuServerError.NOT_SUPPORTED,
                         "X10 CM15 adapter doesn't suport thermostat modules; can't perform the requested operation.");
 
                 if (devrec.DeviceModule.IsSwitchModule)

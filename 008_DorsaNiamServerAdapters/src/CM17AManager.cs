@@ -12,7 +12,7 @@ namespace DorsaNia.mServer.Adapters
 			// The controller must exist before base startup runs, which presumably uses _x10Ctrl.
 			_x10Ctrl = new Cm17aController (this);
 			base.InternalStartup ();
-            State = EAdapterState.ClassInitialized;
+            State = EAdapterState.Initialized;
         }
     }
 }

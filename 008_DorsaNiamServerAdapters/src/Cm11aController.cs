@@ -161,7 +161,7 @@ namespace DorsaNia.mServer.Adapters
                     // A read timeout while serving a request is dropped so the worker thread ends
                     // quietly; any other error still propagates, and the finally clears the busy
                     // flag either way.
-                    if (aus.ErrorCode != AuServerError.CommTimeoutError)
+                    if (aus.ErrorCode != AuServerError.AUSERVER_SER_TIMEOUT)
                         throw;
                 }
             }
@@ -183,7 +183,7 @@ namespace DorsaNia.mServer.Adapters
                 Thread.Sleep(DELAY_LONG);
 
             if (result == -1)
-                throw new AuServerException(AuServerError.CommTimeoutError, 
+                throw new AuServerException(AuServerError.AUSERVER_SER_TIMEOUT, 
                     base.CommPortName + ": timeout while reading from the port." );
 
             if (DebugLevel >= 12)
@@ -343,10 +343,10 @@ namespace DorsaNia.mServer.Adapters
             ret = new byte[2];
             ret[0] = STANDARD_FUNCTION;
 
-            // Functions from ON through EXTENDEDCODE use the table byte alone as the second byte.
+            // Preset dims use the table byte alone (their level stands in the house nibble).
             // All other functions OR in the house code.
-            if ( X10Constants.X10Functions.ON <= cmdStruct.function && 
-                 cmdStruct.function <= X10Constants.X10Functions.EXTENDEDCODE )
+            if ( X10Constants.X10Functions.PDIM0 <= cmdStruct.function && 
+                 cmdStruct.function <= X10Constants.X10Functions.PDIM15_1 )
             {
                 ret[1] = fnCommand;
             }

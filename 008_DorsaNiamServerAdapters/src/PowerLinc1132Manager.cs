@@ -34,7 +34,7 @@ namespace DorsaNia.mServer.Adapters
             _x10Ctrl.OnAsynchCommandReceived += new X10Controller.AsyncCommandReceived(X10CommandReceived);
             _x10Ctrl.OnAsynchExtendedReceived += new X10Controller.AsyncExtendedReceived(X10ExtendedReceived);
             _x10Ctrl.Initialize();
-            State = EAdapterState.Online;
+            State = EAdapterState.Initialized;
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace DorsaNia.mServer.Adapters
 
         public override void InitDevice(AbstractDevice devrec)
         {
-            if (devrec.DeviceModule.ModuleClass == EModuleClass.Thermostat)
+            if (devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
             {
                 X10Module.QueryX10Thermostat(this, devrec, X10Module.ThermostatInitCommands(devrec), DebugLevel);
             }
@@ -118,7 +118,7 @@ namespace DorsaNia.mServer.Adapters
 
         public override void QueryDevice(AbstractDevice devrec)
         {
-            if (devrec.DeviceModule.ModuleClass == EModuleClass.Thermostat)
+            if (devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
             {
                 X10Module.QueryX10Thermostat(this, devrec, X10Module.ThermostatQueryCommands(devrec), DebugLevel);
             }
@@ -232,7 +232,7 @@ namespace DorsaNia.mServer.Adapters
                             catch (Exception XCept)
                             {
                                 // Retry command only if the plug-in indicates that it is OK
-                                if (XCept is AuServerException && ((AuServerException)XCept).ErrorCode == AuServerException.ErrorCodes.InvalidRequest)
+                                if (XCept is AuServerException && ((AuServerException)XCept).ErrorCode == AuServerError.INVALID_CALL)
                                 {
                                     if (retries == 0)
                                     {
@@ -267,7 +267,7 @@ namespace DorsaNia.mServer.Adapters
         {
             string sCommand = string.Empty;
 
-            if (devrec.DeviceModule.ModuleClass == EModuleClass.Thermostat)  // Must be thermostat
+            if (devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)  // Must be thermostat
             {
                 sCommand = X10Module.TranslateToThermoCommand(devrec, function);
                 if (sCommand.Length == 0) return false;

@@ -33,10 +33,10 @@ namespace DorsaNia.mServer.Adapters
         public static string TranslateToThermoCommand(AbstractDevice devrec, string function)
         // All commands are are sent via X10
         {
-            if (devrec.DeviceModule.ModuleClass != EModuleClass.HVAC ||
+            if (devrec.DeviceModule.ModuleClass != EModuleClass.THERMOSTAT ||
                 String.Compare(devrec.DProtocol, "X10PDIM", true)!= 0)
             {
-                throw new AuServerException(AuServerError.DEVICESERVERERROR, 
+                throw new AuServerException(AuServerError.NOT_SUPPORTED, 
                     "This is not an (X10) thermostat module; can't perform the requested operation.");
             }
             // Later matching is prefix-based and case-sensitive, so the function is normalised to
@@ -88,7 +88,7 @@ namespace DorsaNia.mServer.Adapters
                 string retstr = ((IParamsHolder)devrec.DeviceModule).GetParamStr(function, string.Empty);
                 if (retstr.Length == 0)
                 {
-                    throw new AuServerException(AuServerError.WRONGCOMMANDPARAM, "Unknow/unsupported command: " + function);
+                    throw new AuServerException(AuServerError.UNKNOWN_COMMAND, "Unknow/unsupported command: " + function);
                 }
 
                 // Only this module name gets its setpoint target recorded; any other HVAC module
@@ -99,19 +99,19 @@ namespace DorsaNia.mServer.Adapters
                     switch (function)
                     {
                         case "GET TEMP":
-                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.TEMP;
+                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.CURRENT_TEMP;
                             break;
                         case "GET SP":
-                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.COOL_AND_HEAT;
+                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.CURRENT_SP;
                             break;
                         case "GET SPH":
-                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.HEAT;
+                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.HEAT_SP;
                             break;
                         case "GET SPC":
-                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.COOL;
+                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.COOL_SP;
                             break;
                         case "GET SP DELTA":
-                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.COMFORT_LVL;
+                            tx.SetPointToChange = (EHvacSetPoint)EHvacSetPoint.DELTA_SP;
                             break;
                         default: 
                             break;
@@ -120,7 +120,7 @@ namespace DorsaNia.mServer.Adapters
                     // unit number and command.
                     return devrec.Address + retstr;
                 }
-                throw new AuServerException(AuServerError.UNSUPPORTEDMODULE, "Unknow/unsupported thermostat module: " + function);
+                throw new AuServerException(AuServerError.NOT_SUPPORTED, "Unknow/unsupported thermostat module: " + function);
             } //end else
             
             return string.Empty;
@@ -128,9 +128,9 @@ namespace DorsaNia.mServer.Adapters
         
         public static string DecodeThermostatMessage(AbstractDevice devrec, string message)
         {
-            if (devrec.DeviceModule.ModuleClass != EModuleClass.HVAC)
+            if (devrec.DeviceModule.ModuleClass != EModuleClass.THERMOSTAT)
             {
-                throw new AuServerException(AuServerError.DEVICESERVERERROR, 
+                throw new AuServerException(AuServerError.NOT_SUPPORTED, 
                     "This is not a thermostat module; can't perform the requested operation.");
             }
             IPooledBuffer sb = BuffersManager.GetBuffer();
@@ -141,7 +141,7 @@ namespace DorsaNia.mServer.Adapters
                     return DecodeTX16Msg(sb, devrec, message);
                 }
 
-                throw new AuServerException(AuServerError.DEVICESERVERERROR,
+                throw new AuServerException(AuServerError.NOT_SUPPORTED,
                     string.Format("Unsupported module: {0}-{1}", devrec.DeviceModule.ProtocolName, devrec.DeviceModule.BaseName));
             }
             finally { BuffersManager.ReleaseBuffer(sb); }
@@ -175,7 +175,7 @@ namespace DorsaNia.mServer.Adapters
                     case X10Constants.X10Functions.PDIM12:
                     case X10Constants.X10Functions.PDIM13:
                     case X10Constants.X10Functions.PDIM14:
-                        tx16.SetPointToChange = EHvacSetPoint.COMFORT_LVL;
+                        tx16.SetPointToChange = EHvacSetPoint.DELTA_SP;
                         break;
                 }//end switch             
             } //end if (cmdstruc.unitIdx == 3)
@@ -184,19 +184,19 @@ namespace DorsaNia.mServer.Adapters
                 switch (cmdstruc.function)
                 {
                     case X10Constants.X10Functions.PDIM1:
-                        tx16.SetPointToChange = EHvacSetPoint.TEMP;
+                        tx16.SetPointToChange = EHvacSetPoint.CURRENT_TEMP;
                         break;
                     case X10Constants.X10Functions.PDIM2:
-                        tx16.SetPointToChange = EHvacSetPoint.COOL_AND_HEAT;
+                        tx16.SetPointToChange = EHvacSetPoint.CURRENT_SP;
                         break;
                     case X10Constants.X10Functions.PDIM6:
-                        tx16.SetPointToChange = EHvacSetPoint.COMFORT_LVL;
+                        tx16.SetPointToChange = EHvacSetPoint.DELTA_SP;
                         break;
                     case X10Constants.X10Functions.PDIM8:
-                        tx16.SetPointToChange = EHvacSetPoint.HEAT;
+                        tx16.SetPointToChange = EHvacSetPoint.HEAT_SP;
                         break;
                     case X10Constants.X10Functions.PDIM9:
-                        tx16.SetPointToChange = EHvacSetPoint.COOL;
+                        tx16.SetPointToChange = EHvacSetPoint.COOL_SP;
                         break;
                 }//end switch
             } //end else if (cmdstruc.unitIdx == 4)
@@ -213,10 +213,10 @@ namespace DorsaNia.mServer.Adapters
                             case 4: tx16.HvacMode = EHvacMode.AUTO; break;
                             case 5: tx16.FanMode = EFanMode.ON; break;
                             case 6: tx16.FanMode = EFanMode.AUTO; break;
-                            case 9: tx16.SetPointToChange = EHvacSetPoint.TEMP; break;
-                            case 10: tx16.SetPointToChange = EHvacSetPoint.COOL_AND_HEAT; break;
-                            case 12: tx16.SetPointToChange = EHvacSetPoint.HEAT; break;
-                            case 13: tx16.SetPointToChange = EHvacSetPoint.COOL; break;
+                            case 9: tx16.SetPointToChange = EHvacSetPoint.CURRENT_TEMP; break;
+                            case 10: tx16.SetPointToChange = EHvacSetPoint.CURRENT_SP; break;
+                            case 12: tx16.SetPointToChange = EHvacSetPoint.HEAT_SP; break;
+                            case 13: tx16.SetPointToChange = EHvacSetPoint.COOL_SP; break;
                             case 7: Console.WriteLine("SETPOINT ON"); break;
                             case 8: Console.WriteLine("SETPOINT OFF"); break;
                         }//end inner switch
@@ -255,13 +255,13 @@ namespace DorsaNia.mServer.Adapters
                     case X10Constants.X10Functions.PDIM6:
                         tx16.FanMode = EFanMode.AUTO; break;
                     case X10Constants.X10Functions.PDIM9:
-                        tx16.SetPointToChange = EHvacSetPoint.TEMP; break;
+                        tx16.SetPointToChange = EHvacSetPoint.CURRENT_TEMP; break;
                     case X10Constants.X10Functions.PDIM10:
-                        tx16.SetPointToChange = EHvacSetPoint.COOL_AND_HEAT; break;
+                        tx16.SetPointToChange = EHvacSetPoint.CURRENT_SP; break;
                     case X10Constants.X10Functions.PDIM12:
-                        tx16.SetPointToChange = EHvacSetPoint.HEAT; break;
+                        tx16.SetPointToChange = EHvacSetPoint.HEAT_SP; break;
                     case X10Constants.X10Functions.PDIM13:
-                        tx16.SetPointToChange = EHvacSetPoint.COOL; break;
+                        tx16.SetPointToChange = EHvacSetPoint.COOL_SP; break;
                 }//end outer switch
             } //end else if (cmdstruc.unitIdx == 5)
             else if (cmdstruc.unitIdx >= 10 && cmdstruc.unitIdx <= 15)
@@ -318,10 +318,10 @@ namespace DorsaNia.mServer.Adapters
 
         public static void QueryX10Thermostat(AbstractAdapterDriver driver, AbstractDevice devrec, string[] sCommands, int debugLevel)
         {
-            if (devrec.DeviceModule.ModuleClass != EModuleClass.HVAC ||
+            if (devrec.DeviceModule.ModuleClass != EModuleClass.THERMOSTAT ||
                 String.Compare(devrec.DProtocol, "X10PDIM", true) != 0)
             {
-                throw new AuServerException(AuServerError.DEVICESERVERERROR, 
+                throw new AuServerException(AuServerError.NOT_SUPPORTED, 
                     "QueryThermostat is not supported for module: " + devrec.DeviceModule.BaseName);
             }
             
@@ -413,7 +413,7 @@ namespace DorsaNia.mServer.Adapters
             string[] cmdParts = command.ToUpper().Split(' ');
 
             //pdim thermostat command
-            if (devrec != null && devrec.DeviceModule.ModuleClass == EModuleClass.HVAC)
+            if (devrec != null && devrec.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
             {
                 // Rebuilds a thermostat reply from the last address and the first command word.
                 string msg = string.Format("{0}{1} {2}", _lastAddressedHouse.ToString(), _lastAddressedUnit.ToString(), cmdParts[0]);
