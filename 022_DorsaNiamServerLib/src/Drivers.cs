@@ -81,7 +81,7 @@ namespace DorsaNia.mServer.Lib {
 				try {
 					// Creation errors are logged and turn into a null return, so a failing module
 					// does not stop the rest of the configuration from loading.
-					return createModule(baseName, className, driverClass, assemblyName, use, parameters, others);
+					return createModule(baseName, className, assemblyName, driverClass, use, parameters, others);
 				} catch(Exception ex) {
 					mServerManager.LogEx(string.Format("Error creating module [{0} - {1}]", baseName, className), ex);
 				}
