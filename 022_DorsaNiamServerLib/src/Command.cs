@@ -87,7 +87,7 @@ namespace DorsaNia.mServer.Lib
 			buf.AppendFormat("<{0}>\n", name);
 			if (values != null)
 				foreach (object v in values)
-					buf.Append(v is IToXmlStr ? ((IToXmlStr)v).ToXml() : ((ConfigGroupRecord)v).ToXml());
+					buf.Append(v is IToXmlStr ? ((IToXmlStr)v).ToXml() : v is ConfigGroupRecord ? ((ConfigGroupRecord)v).ToXml() : ((ConfigItemRecord)v).ToXml());
 			buf.AppendFormat("</{0}>\n", name);
 		}
 

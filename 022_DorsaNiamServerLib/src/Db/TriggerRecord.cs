@@ -115,11 +115,11 @@ namespace DorsaNia.mServer.Lib.Db
             }
 
             // Macro must be set by now; a trigger built with macId -999999 has none, and these
-            // checks would throw. The macro only starts when it is enabled and Ready, and a
-            // trigger with no conditions never fires.
+            // checks would throw. The macro only starts when it is enabled and idle (stopped),
+            // and a trigger with no conditions never fires.
             if (Macro.Enabled &&
                 _myConditions.Count > 0 &&
-                Macro.State.Equals(EMacroState.READY))
+                Macro.State == (int)EMacroState.STOPPED)
             {
                 // This is always true here because of the Count check above; it goes false at the
                 // first condition that is not true now.
