@@ -6,6 +6,7 @@ namespace DorsaNia.mHome.Api
     /// <summary>
     /// 서버단에서 문제 발생시 사용되는 예외처리
     /// </summary>
+    [Serializable]
     public sealed class AuServerException : ApplicationException
     {
         /// <summary>

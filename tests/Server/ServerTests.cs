@@ -66,7 +66,7 @@ namespace mHome.Tests.Server
 			Assert.Equal(string.Empty, _fx.Server.GetRegisteredUser());
 			Assert.StartsWith("0<br>", _fx.Server.GetActivationString());
 			Assert.NotEqual(0, _fx.Server.SendActivationKey("ABCD-EFGH-IJKL"));
-			Assert.ThrowsAny<Exception>(() => _fx.Server.DoWebActivation());
+			Assert.Throws<AuServerException>(() => _fx.Server.DoWebActivation());
 			Assert.Contains("var nDelay = '-0'", _fx.Server.GetJsDataSet());
 		}
 
