@@ -136,6 +136,22 @@ namespace mHome.Tests.Server
 			_srv.DeleteMacro(mac);
 		}
 
+		[Fact]
+		public void SunTimesFollowTheConfiguredLocation()
+		{
+			Func<string> sunrise = delegate
+			{
+				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+				doc.LoadXml(_srv.GetXmlDataSet());
+				return doc.SelectSingleNode("/mControlDatabase/SystemItems/SunRiseTime").InnerText;
+			};
+			Assert.True(_srv.SetConfigItemValue(5, "LONGITUDE", "-123:10"));
+			string west = sunrise();
+			Assert.True(_srv.SetConfigItemValue(5, "LONGITUDE", "+56:50"));
+			Assert.NotEqual(west, sunrise());
+			_srv.SetConfigItemValue(5, "LONGITUDE", "-123:10");
+		}
+
 		/// <summary>Takes one mail as an SMTP server does and gives back the whole dialogue.</summary>
 		private static string Smtp(TcpClient c)
 		{
