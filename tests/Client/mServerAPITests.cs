@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -23,12 +24,30 @@ namespace mHome.Tests.Client
 			return (IAuServerExt)Activator.GetObject(typeof(IAuServerExt), "tcp://localhost:29992/mAuServerURI");
 		}
 
-		private static mServerAPI Connect(ManualResetEvent seen, AuServerEventReason reason)
+		/// <summary>
+		/// An mServerAPI connection that notes the reasons of the events it hands on.
+		/// </summary>
+		private sealed class Client : IDisposable
 		{
-			mServerAPI api = new mServerAPI("Client tests");
-			api.Initialize();
-			api.MessageArrived += delegate(AuServerEventMsg msg) { if (msg.Reason == reason) seen.Set(); };
-			return api;
+			public readonly mServerAPI Api = new mServerAPI("Client tests");
+			private readonly List<AuServerEventReason> _seen = new List<AuServerEventReason>();
+
+			public Client()
+			{
+				Api.Initialize();
+				Api.MessageArrived += delegate(AuServerEventMsg m) { lock (_seen) { _seen.Add(m.Reason); Monitor.PulseAll(_seen); } };
+			}
+
+			public bool WaitFor(AuServerEventReason reason)
+			{
+				lock (_seen)
+					while (!_seen.Remove(reason))
+						if (!Monitor.Wait(_seen, 10000))
+							return false;
+				return true;
+			}
+
+			public void Dispose() { Api.Dispose(); }
 		}
 
 		[Fact]
@@ -46,22 +65,29 @@ namespace mHome.Tests.Client
 				Assert.Equal(doc.SelectNodes("/mControlDatabase/Adapters/adapter").Count, api.AdaptersList.Count);
 				Assert.Equal(doc.SelectSingleNode("/mControlDatabase/SystemItems").ChildNodes.Count, api.SystemItemsHash.Count);
 			}
+			OtherClient().DeleteZone(zoneId);
 		}
 
 		[Fact]
 		public void AnotherClientsZoneChangesArriveAndTheListFollows()
 		{
-			ManualResetEvent added = new ManualResetEvent(false), deleted = new ManualResetEvent(false);
-			using (mServerAPI api = Connect(added, AuServerEventReason.INSERT_ZONE))
+			IAuServerExt other = OtherClient();
+			using (Client c = new Client())
 			{
-				api.MessageArrived += delegate(AuServerEventMsg msg) { if (msg.Reason == AuServerEventReason.DELETE_ZONE) deleted.Set(); };
-				int zoneId = OtherClient().AddZone("Client event zone");
-				Assert.True(added.WaitOne(10000));
-				Assert.Equal("Client event zone", api.ZonesList[zoneId].Name);
+				int a = other.AddZone("Client zone A"), b = other.AddZone("Client zone B");
+				Assert.True(c.WaitFor(AuServerEventReason.INSERT_ZONE) && c.WaitFor(AuServerEventReason.INSERT_ZONE));
+				Assert.Equal("Client zone A", c.Api.ZonesList[a].Name);
+				Assert.True(c.Api.ZonesList[b].Order > c.Api.ZonesList[a].Order);
 
-				OtherClient().DeleteZone(zoneId);
-				Assert.True(deleted.WaitOne(10000));
-				Assert.False(api.ZonesList.ContainsKey(zoneId));
+				// A reorder comes as a bulk change: the lists are loaded again.
+				Assert.True(other.SaveZoneOrder("z" + b + ",z" + a));
+				Assert.True(c.WaitFor(AuServerEventReason.CHANGE_BULK));
+				Assert.Equal(new[] { 0, 1 }, new[] { c.Api.ZonesList[b].Order, c.Api.ZonesList[a].Order });
+
+				other.DeleteZone(a);
+				Assert.True(c.WaitFor(AuServerEventReason.DELETE_ZONE));
+				Assert.False(c.Api.ZonesList.ContainsKey(a));
+				other.DeleteZone(b);
 			}
 		}
 
