@@ -59,12 +59,11 @@ namespace mHome.Tests.Adapters
 			string dir = Path.Combine(Path.GetTempPath(), "mHome-avi-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			string file = Path.Combine(dir, "cam.avi");
-			AviRecorder rec = new AviRecorder(file, 25, false, 0);
-			for (int i = 0; i < 3; i++)
-			{
-				rec.AddFrame(new Bitmap(8, 8, PixelFormat.Format24bppRgb), "cam");
-				Thread.Sleep(100);
-			}
+			// 2 frames half a second apart: the measured rate equals the 4 fps asked for
+			AviRecorder rec = new AviRecorder(file, 4, false, 0);
+			rec.AddFrame(new Bitmap(8, 8, PixelFormat.Format24bppRgb), "cam");
+			Thread.Sleep(500);
+			rec.AddFrame(new Bitmap(8, 8, PixelFormat.Format24bppRgb), "cam");
 			rec.Close();
 			for (int i = 0; i < 50 && (!File.Exists(file) || File.Exists(Path.Combine(dir, "tmp-cam.avi"))); i++)
 				Thread.Sleep(100);
@@ -72,7 +71,7 @@ namespace mHome.Tests.Adapters
 			string avi = Encoding.ASCII.GetString(File.ReadAllBytes(file));
 			Assert.StartsWith("RIFF", avi);
 			Assert.Equal("AVI ", avi.Substring(8, 4));
-			Assert.Equal(6, avi.Split(new[] { "00db" }, StringSplitOptions.None).Length - 1);   // 3 frames, 3 index entries
+			Assert.Equal(4, avi.Split(new[] { "00db" }, StringSplitOptions.None).Length - 1);   // 2 frames, 2 index entries
 			Assert.False(File.Exists(Path.Combine(dir, "tmp-cam.avi")));
 			Directory.Delete(dir, true);
 		}

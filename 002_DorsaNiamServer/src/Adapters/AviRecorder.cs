@@ -259,7 +259,6 @@ namespace DorsaNia.mServer.Adapters {
 
         // For example, 50 frames over 10000 ms rounds to 5 fps.
         int frameRate = (int)Math.Round((double)(1000 * _countFrames) / (_lastFrameTicks - _firstFrameTicks));
-        if (frameRate == videoInfo.dwRate && !_writeCompressed) return true;
 
         videoInfo.dwRate = frameRate;
 
