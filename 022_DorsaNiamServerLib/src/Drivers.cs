@@ -495,7 +495,7 @@ namespace DorsaNia.mServer.Lib {
 		}
 		internal IDictionaryEnumerator OtherParamsEnumerator {
 			get {
-				return _otherParams.GetEnumerator();
+				return (_otherParams ?? new Hashtable()).GetEnumerator();
 			}
 		}
 	}

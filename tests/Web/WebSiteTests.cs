@@ -130,6 +130,9 @@ namespace mHome.Tests.Web
 			Assert.Equal("EditZone.aspx?zone=" + zone, Redirect("saveDevOrder.aspx?s=" + dev + "&zone=" + zone + "&zname=&nchange=false&url=EditZone.aspx%3Fzone%3D" + zone));
 			Assert.Equal("EditZone.aspx?zone=" + zone, Redirect("delDev.aspx?device=" + dev + "&zone=" + zone + "&url=EditZone.aspx&order=0&maxDev=1"));
 			Assert.DoesNotContain("'Web device'", Body("EditZone.aspx?zone=" + zone));
+			Assert.Equal("CameraList.aspx", Redirect("saveCamera.aspx?dev=&name=Web+cam&add=127.0.0.1&mod=IPCAM&zone=" + zone + "&url=@@@&port=80&uname=&pwd=&jpg=snap.jpg"));
+			string cam = IdOf(Body("CameraList.aspx"), "myDevice", "Web cam");
+			Assert.Equal("CameraList.aspx", Redirect("delDev.aspx?device=" + cam + "&zone=" + zone + "&url=CameraList.aspx&order=0&maxDev=1"));
 			Assert.Equal("ManageZones.aspx", Redirect("saveZoneOrder.aspx?s=" + zone + "&url=ManageZones.aspx"));
 			Assert.Equal("ManageZones.aspx", Redirect("delZone.aspx?zone=" + zone + "&order=0&nZones=1"));
 			Assert.DoesNotContain("'Web zone renamed'", Body("ManageZones.aspx"));
