@@ -91,6 +91,30 @@ namespace mHome.Tests.Client
 			}
 		}
 
+		[Fact]
+		public void AMacroRunReachesTheServerAndItsStatusFollows()
+		{
+			IAuServerExt other = OtherClient();
+			// The server skips a macro start within 2 s of the last one, and a fresh server counts
+			// that from its own start.
+			Thread.Sleep(2500);
+			int mac = other.AddMacro("Client macro", 0, "", true);
+			other.AddAction("DELAY", mac, "0:00:30|0");
+			using (Client c = new Client())
+			{
+				string before = c.Api.MacrosList[mac].Status;
+				Assert.True(c.Api.RunMacro(mac));
+				Assert.True(c.WaitFor(AuServerEventReason.MACRO_STARTED));
+				XmlDocument doc = new XmlDocument();
+				doc.LoadXml(c.Api.GetXmlDataSet());
+				string running = doc.SelectSingleNode("/mControlDatabase/Macros/Macro[id=" + mac + "]/status").InnerText;
+				Assert.NotEqual(before, running);
+				Assert.Equal(running, c.Api.MacrosList[mac].Status);
+			}
+			other.StopMacro(mac);
+			other.DeleteMacro(mac);
+		}
+
 		/// <summary>
 		/// With no server at the configured address, Initialize ends in the SocketException the
 		/// callers catch. Runs in its own application domain, whose config file names a free port.
