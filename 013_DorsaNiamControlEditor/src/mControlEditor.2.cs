@@ -211,7 +211,7 @@ namespace DorsaNia.mControlEditor
 			// 
 			// errorProvider
 			// 
-			this.errorProvider.BlinkRate = 0;
+			// BlinkRate keeps its default: Mono hands it to a timer even with NeverBlink, and a timer refuses 0.
 			this.errorProvider.BlinkStyle = System.Windows.Forms.ErrorBlinkStyle.NeverBlink;
 			this.errorProvider.ContainerControl = this;
 			// 

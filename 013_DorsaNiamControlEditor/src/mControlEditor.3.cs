@@ -429,7 +429,8 @@ namespace DorsaNia.mControlEditor
 
 
 			//find the node in the treeview and delete.
-			tvZones.Nodes.Remove(GetSecondLevelNode(zoneID,ZONE,tvZones));
+			// TreeNode.Remove: Mono's TreeNodeCollection.Remove ignores a node of another collection.
+			GetSecondLevelNode(zoneID,ZONE,tvZones).Remove();
 
 
 			// delete the zone and then find the datatable and remove the zone.
@@ -573,7 +574,7 @@ namespace DorsaNia.mControlEditor
 
 
 			//find node for removal.
-			tvZones.Nodes[0].Nodes.Remove(GetThirdLevelNode(devID,roomID,tvZones));
+			GetThirdLevelNode(devID,roomID,tvZones).Remove();
 
 			//deleting the node caused a bulk event to happen. You dont want this
 			//for this situation. The bulk event prevents the grid from trying to refresh

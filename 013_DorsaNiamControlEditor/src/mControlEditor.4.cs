@@ -44,7 +44,6 @@ namespace DorsaNia.mControlEditor
                 //prevent 2 calls when the form first loads
                 pnlAction.ActionType.SelectedIndexChanged -= eh;
                 pnlAction.ActionType.SelectedIndex = 0;
-                pnlAction.ActionType.SelectedIndexChanged += eh;
 
                 pnlAction.ActionDevice.Visible = true;
                 pnlAction.ActionType.SelectedIndex = 0;
@@ -52,6 +51,9 @@ namespace DorsaNia.mControlEditor
                 // index 0 below is the zones tab.
                 tcMain.TabPages.Remove(tpMacros);
                 tcMain.TabPages.Remove(tpConfiguration);
+                // The server's macro events reach the macro tree through BeginInvoke, which needs its
+                // handle; a tab removed before the form shows never creates it.
+                IntPtr macroTree = tvMacros.Handle;
 
                 tcMain.SelectedIndex = 0;
 

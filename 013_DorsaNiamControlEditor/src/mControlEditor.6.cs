@@ -418,9 +418,9 @@ namespace DorsaNia.mControlEditor
                 DataRow row = dataRows.Find(id);
                 if (row != null)
                 {
-                    // The handler is rebuilt from the delegate's Invoke so the -= and += below
-                    // match by target and method, detaching and reattaching the same callback.
-                    DataRowChangeEventHandler rowChanging = new DataRowChangeEventHandler(rowDeleting.Invoke);
+                    // The handler is rebuilt from the delegate's target and method so the -= and += below
+                    // match, detaching and reattaching the same callback.
+                    DataRowChangeEventHandler rowChanging = (DataRowChangeEventHandler)Delegate.CreateDelegate(typeof(DataRowChangeEventHandler), rowDeleting.Target, rowDeleting.Method);
                     // The RowDeleting callback is detached while the row is deleted here, so the
                     // delete does not fire it, and the finally below always reattaches it, even
                     // after a failure.

@@ -218,6 +218,9 @@ namespace DorsaNia.mControl.Lib
 
 		#region Server calls
 
+		/// <summary>The id the editor sends for a record that is new: the server wants Add* for it.</summary>
+		private const int NEW_ID = -999999;
+
 		public string GetXmlDataSet() { return _auServer.GetXmlDataSet(); }
 		public void SendCommand(int devId, string command) { _auServer.SendCommand(devId, command); }
 		public bool RunMacro(int macroId) { return _auServer.RunMacro(macroId); }
@@ -226,12 +229,14 @@ namespace DorsaNia.mControl.Lib
 		public bool IsDeleteZoneAllowed(int zoneId) { return _auServer.IsDeleteZoneAllowed(zoneId); }
 		public bool IsDeleteDeviceAllowed(int deviceId) { return _auServer.IsDeleteDeviceAllowed(deviceId); }
 
-		public int UpdateZone(int zoneId, string name) { return _auServer.UpdateZone(zoneId, name); }
+		public int UpdateZone(int zoneId, string name) { return zoneId == NEW_ID ? _auServer.AddZone(name) : _auServer.UpdateZone(zoneId, name); }
 		public int DeleteZone(int zoneId) { return _auServer.DeleteZone(zoneId); }
 
 		public int UpdateDevice(int deviceId, string name, string address, string module, string image, int zoneId,
 					string adapter, string protocol, string notify, string options)
 		{
+			if (deviceId == NEW_ID)
+				return _auServer.AddDevice(name, address, module, image, zoneId, adapter, protocol, notify, options);
 			return _auServer.UpdateDevice(deviceId, name, address, module, image, zoneId, adapter, protocol, notify, options);
 		}
 		public int DeleteDevice(int deviceId) { return _auServer.DeleteDevice(deviceId); }
@@ -239,28 +244,28 @@ namespace DorsaNia.mControl.Lib
 
 		public int UpdateMacro(int macroId, string name, int zoneId, string image, bool manual)
 		{
-			return _auServer.UpdateMacro(macroId, name, zoneId, image, manual);
+			return macroId == NEW_ID ? _auServer.AddMacro(name, zoneId, image, manual) : _auServer.UpdateMacro(macroId, name, zoneId, image, manual);
 		}
 		public int DeleteMacro(int macroId) { return _auServer.DeleteMacro(macroId); }
 
-		public int UpdateTrigger(int trigId, string name, int macroId) { return _auServer.UpdateTrigger(trigId, name, macroId); }
+		public int UpdateTrigger(int trigId, string name, int macroId) { return trigId == NEW_ID ? _auServer.AddTrigger(name, macroId) : _auServer.UpdateTrigger(trigId, name, macroId); }
 		public int DeleteTrigger(int trigId) { return _auServer.DeleteTrigger(trigId); }
 
 		public int UpdateCondition(int condId, string condType, int trigId, string condExpr)
 		{
-			return _auServer.UpdateCondition(condId, condType, trigId, condExpr);
+			return condId == NEW_ID ? _auServer.AddCondition(condType, trigId, condExpr) : _auServer.UpdateCondition(condId, condType, trigId, condExpr);
 		}
 		public int DeleteCondition(int condId) { return _auServer.DeleteCondition(condId); }
 
 		public int UpdateAction(int actionId, string type, int macroId, string command)
 		{
-			return _auServer.UpdateAction(actionId, type, macroId, command);
+			return actionId == NEW_ID ? _auServer.AddAction(type, macroId, command) : _auServer.UpdateAction(actionId, type, macroId, command);
 		}
 		public int DeleteAction(int actionId) { return _auServer.DeleteAction(actionId); }
 
 		public int UpdateCommand(int cmdId, string name, char ofType, string typeName, string command)
 		{
-			return _auServer.UpdateCommand(cmdId, name, ofType, typeName, command);
+			return cmdId == NEW_ID ? _auServer.AddCommand(name, ofType, typeName, command) : _auServer.UpdateCommand(cmdId, name, ofType, typeName, command);
 		}
 
 		#endregion
