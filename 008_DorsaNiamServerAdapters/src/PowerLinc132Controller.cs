@@ -324,7 +324,8 @@ namespace DorsaNia.mServer.Adapters
                              theCommand = "PDIM" + bX;
                              break;
                          case X10Constants.E1132FnCodes.PresetDim2:
-                             bX = X10Constants.PDimMap1132[(data[3] - (byte)'1')];
+                             // the second preset-dim code holds the upper 16 levels
+                             bX = (byte)(X10Constants.PDimMap1132[(data[3] - (byte)'A')] + 16);
                              pct = X10Constants.dbPDimPercent[bX - 1];
                              theCommand = "PDIM" + bX;
                              break;

@@ -120,7 +120,7 @@ namespace DorsaNia.mServer.Adapters
         /// </summary>
         public EPortStatus PortStatus()
         {
-            return EPortStatus.Connected;
+            return EPortStatus.Available;
         }
 
         public bool Connect(string port)
