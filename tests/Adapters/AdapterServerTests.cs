@@ -27,6 +27,7 @@ namespace mHome.Tests.Adapters
 				new[] { "CM15A", "X10_LAMP", "D2", "X10", "" },
 				new[] { "CM17A", "X10_APPLIANCE", "D3", "X10", "" },
 				new[] { "1132X", "X10_LAMP", "D4", "X10", "" },
+				new[] { "2414E", "EZRAIN", "1A.2B.3C", "INSTEON", "" },
 			};
 			int zone = _fx.Server.AddZone("Adapters zone");
 			foreach (string[] d in devices)
