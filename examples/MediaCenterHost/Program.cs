@@ -59,7 +59,7 @@ static class Program
                     case "camera":
                         var camera = new CameraSetup();
                         camera.initialize(DeviceObject.getItem(a[1]));
-                        Console.WriteLine("camera: " + camera.URL);
+                        Console.WriteLine("camera: " + camera.getCamImgUrl());
                         break;
                     case "settings": new automationCommand().gotoSettings(); break;
                 }
