@@ -104,6 +104,8 @@ namespace DorsaNia.mServer.Lib
 			}
 			finally
 			{
+				// delayed log writes are queued; they reach the file here
+				mServerManager.FlushLog();
 				Interlocked.Exchange(ref _inTick, 0);
 			}
 		}
