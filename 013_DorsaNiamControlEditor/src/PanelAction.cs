@@ -154,12 +154,12 @@ namespace DorsaNia.mControlEditor
 
         public TextBox ActionMailTo
         {
-            get { return pnlActionEmail.ActionMailServer; }
+            get { return pnlActionEmail.ActionMailTo; }
         }
 
         public TextBox ActionMailServer
         {
-            get { return pnlActionEmail.ActionMailTo; }
+            get { return pnlActionEmail.ActionMailServer; }
         }
 
         public ComboBox ActionIRDevice
