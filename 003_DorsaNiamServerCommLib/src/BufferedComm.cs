@@ -2,6 +2,7 @@
 
 using System;
 using System.Threading;
+using System.IO;
 using System.IO.Ports;
 using System.Text;
 using DorsaNia.mServer.Api;
@@ -77,7 +78,10 @@ namespace DorsaNia.mServer.CommLib
 		/// <returns>EPortStatus</returns>
 		public virtual EPortStatus PortStatus(string portName)
 		{
-			foreach(string name in SerialPort.GetPortNames())
+			string[] names = SerialPort.GetPortNames();
+			// Mono lists only /dev/ttyS*: a port that stands under its name (a device, or a link to one) is listed too.
+			if(File.Exists(portName)) names = new string[] { portName };
+			foreach(string name in names)
 			{
 				if(String.Compare(portName, name, true) == 0) 
 				{
@@ -135,6 +139,8 @@ namespace DorsaNia.mServer.CommLib
 				m_serPort.DataReceived += new SerialDataReceivedEventHandler(OnDataReceived);
 				m_serPort.ErrorReceived += new SerialErrorReceivedEventHandler(OnReceiveError);
 				m_serPort.PinChanged += new SerialPinChangedEventHandler(OnPinChang);
+				// Mono raises no DataReceived: a reader thread takes the bytes as they arrive.
+				if(Environment.OSVersion.Platform == PlatformID.Unix) new Thread(PollRx) { IsBackground = true }.Start(m_serPort);
 				m_rxException = null;
 				m_rxExceptionReported = false;
 				m_auto = false;
@@ -196,6 +202,21 @@ namespace DorsaNia.mServer.CommLib
 					return;
 			}
 
+			ReadRx();
+		}
+
+		private void PollRx(object port)
+		{
+			SerialPort p = (SerialPort)port;
+			while(p.IsOpen)
+			{
+				try { if(p == m_serPort && p.BytesToRead > 0) ReadRx(); else Thread.Sleep(5); }
+				catch(Exception) { Thread.Sleep(5); }
+			}
+		}
+
+		private void ReadRx()
+		{
 			// Only the bytes counted now are read, so Read does not wait for more.
 			int n = m_serPort.BytesToRead;
 			if(n > 0)

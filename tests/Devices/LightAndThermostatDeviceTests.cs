@@ -1,0 +1,78 @@
+using System.Net;
+using System.Net.Sockets;
+using DorsaNia.mHome.Api;
+using mHome.Tests.Server;
+using Xunit;
+
+namespace mHome.Tests.DeviceJobs
+{
+	/// <summary>
+	/// Lights and thermostats through the server, each against its stand-in (stubs/devices).
+	/// </summary>
+	[Collection("server")]
+	public class LightAndThermostatDeviceTests
+	{
+		private readonly ServerFixture _fx;
+		public LightAndThermostatDeviceTests(ServerFixture fx) { _fx = fx; }
+
+		[Fact]
+		public void Rako_channel_goes_on_from_a_macro_action_and_off_from_the_remote_api()
+		{
+			int dev = StandIn.AddDevice(_fx, "Rako light", "5:1", "RAKO_DIMMER", "RAV232", "RAKO", "");
+			int mac = _fx.Server.AddMacro("Rako on", 0, "", true);
+			_fx.Server.AddAction("DEVICE", mac, dev + "|ON");
+			using (StandIn bridge = new StandIn("rako", StandIn.Port(_fx, "COM4")))
+			{
+				_fx.Restart();
+				bridge.Expect("RX HOUSE 1", 30000);
+				ServerEvents ev = new ServerEvents(_fx.Server);
+				Assert.True(_fx.Server.RunMacro(mac));
+				bridge.Expect("RX LEVEL 255", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>100</status>", 5000));
+				_fx.Server.SendCommand(dev, "OFF");
+				bridge.Expect("RX OFF", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>-1</status>", 5000));
+			}
+		}
+
+		[Fact]
+		public void Proliphix_takes_set_points_and_a_mode_and_reports_them()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			using (StandIn thermostat = new StandIn("proliphix", port.ToString(), "admin:secret"))
+			{
+				ServerEvents ev = new ServerEvents(_fx.Server);
+				int dev = StandIn.AddDevice(_fx, "Proliphix", "127.0.0.1", "PROLIPHIX_THERMOSTAT", "PROLIPHIX", "PROLIPHIX", "|" + port + "|admin|secret");
+				thermostat.Expect("RX /get OID4.1.1=&", 10000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>F|70|68|68|76|HEAT|", 5000));
+				_fx.Server.SendCommand(dev, "SETSPH 70");
+				thermostat.Expect("RX /pdp OID4.1.5=700&submit=Submit", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>F|70|70|70|76|HEAT|", 5000));
+				_fx.Server.SendCommand(dev, "SETMODE COOL");
+				thermostat.Expect("RX /pdp OID4.1.1=3", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "|76|COOL|", 5000));
+			}
+		}
+
+		[Fact]
+		public void Hai_thermostat_takes_set_points_and_a_mode_over_its_serial_line()
+		{
+			int dev = StandIn.AddDevice(_fx, "HAI thermostat", "1", "HAIRC_THERMOSTAT", "HAIRC", "HAIRC", "");
+			using (StandIn thermostat = new StandIn("hai", StandIn.Port(_fx, "COM3")))
+			{
+				_fx.Restart();
+				thermostat.Expect("RX 012046046b", 30000);
+				ServerEvents ev = new ServerEvents(_fx.Server);
+				_fx.Server.SendCommand(dev, "SETSPH 70");
+				thermostat.Expect("RX 01513be8dc", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>F|70|70|70|76|HEAT|", 5000));
+				_fx.Server.SendCommand(dev, "SETMODE COOL");
+				thermostat.Expect("RX 01513be8dc02", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "|76|COOL|", 5000));
+			}
+		}
+	}
+}
