@@ -74,5 +74,23 @@ namespace mHome.Tests.DeviceJobs
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "|76|COOL|", 5000));
 			}
 		}
+
+		[Fact]
+		public void X10_lamp_goes_on_through_the_cm11a_and_follows_a_wall_switch()
+		{
+			int dev = StandIn.AddDevice(_fx, "X10 lamp", "A1", "X10_LAMP", "CM11A", "X10", "");
+			using (StandIn cm11a = new StandIn("cm11a", StandIn.Port(_fx, "COM5")))
+			{
+				_fx.Restart();
+				ServerEvents ev = new ServerEvents(_fx.Server);
+				_fx.Server.SendCommand(dev, "ON");
+				cm11a.Expect("RX 0466", 10000);
+				cm11a.Expect("RX 0662", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>100</status>", 5000));
+				cm11a.Event("A1 OFF");
+				cm11a.Expect("RX c3", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>-1</status>", 5000));
+			}
+		}
 	}
 }
