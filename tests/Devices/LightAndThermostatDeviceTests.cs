@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DorsaNia.mHome.Api;
 using mHome.Tests.Server;
 using Xunit;
@@ -38,10 +36,7 @@ namespace mHome.Tests.DeviceJobs
 		[Fact]
 		public void Proliphix_takes_set_points_and_a_mode_and_reports_them()
 		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
+			int port = StandIn.FreePort();
 			using (StandIn thermostat = new StandIn("proliphix", port.ToString(), "admin:secret"))
 			{
 				ServerEvents ev = new ServerEvents(_fx.Server);

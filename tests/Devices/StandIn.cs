@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using mHome.Tests.Server;
 using Xunit;
@@ -29,6 +31,16 @@ namespace mHome.Tests.DeviceJobs
 			_p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
 			_p.BeginOutputReadLine();
 			if (!WaitFor("READY", 10000)) throw new InvalidOperationException(name + " did not start");
+		}
+
+		/// <summary>A free TCP port on 127.0.0.1, for a network stand-in that the device's options point at.</summary>
+		public static int FreePort()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
 		}
 
 		/// <summary>The link a serial stand-in makes in the server's folder, named as the adapter's port setting.</summary>
