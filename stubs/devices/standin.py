@@ -2,12 +2,13 @@
 pseudo-terminal whose slave is linked under the name the adapter's port setting holds (serial), or
 one TCP connection on 127.0.0.1 (network). Each frame the device receives is printed on stdout as
 'RX <text>'; each line on stdin is an event at the device (a zone faults...), handed to its script."""
-import os, pty, select, socket, sys, tty
+import os, pty, select, socket, sys, time, tty
 
 
 def serve(where, split, answer, event=lambda line: b''):
     """where: a path (serial) or a port number (TCP). split(buf) -> (frame, rest) or (None, buf).
-    answer(frame) -> bytes to send back. event(stdin line) -> bytes to send."""
+    answer(frame) -> bytes to send back, or a list of them, sent apart as the device sends them.
+    event(stdin line) -> bytes to send."""
     if where.isdigit():
         srv = socket.socket()
         srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
@@ -45,7 +46,10 @@ def serve(where, split, answer, event=lambda line: b''):
                 if frame is None:
                     break
                 print('RX', frame.decode('latin-1').strip() if frame.isascii() and frame[:1].isalnum() else frame.hex(), flush=True)
-                write(answer(frame))
+                out = answer(frame)
+                for i, b in enumerate(out if isinstance(out, list) else [out]):
+                    time.sleep(0.1 if i else 0)
+                    write(b)
 
 
 def lines(end):

@@ -87,5 +87,23 @@ namespace mHome.Tests.DeviceJobs
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>-1</status>", 5000));
 			}
 		}
+
+		[Fact]
+		public void Insteon_dimmer_behind_the_ezbridge_goes_on_and_off()
+		{
+			int dev = StandIn.AddDevice(_fx, "INSTEON dimmer", "1A.2B.3C", "INSTEON_DIMMER", "2414E", "INSTEON", "");
+			using (StandIn bridge = new StandIn("ezbridge", "9761"))
+			{
+				_fx.Restart();
+				bridge.Expect("RX SndIns 1a 2b 3c 0f 19 00", 30000);
+				ServerEvents ev = new ServerEvents(_fx.Server);
+				_fx.Server.SendCommand(dev, "ON 50");
+				bridge.Expect("RX SndIns 1a 2b 3c 0f 11 80", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>50</status>", 5000));
+				_fx.Server.SendCommand(dev, "OFF");
+				bridge.Expect("RX SndIns 1a 2b 3c 0f 13", 5000);
+				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>-1</status>", 5000));
+			}
+		}
 	}
 }
