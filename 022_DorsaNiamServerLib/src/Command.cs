@@ -271,6 +271,7 @@ namespace DorsaNia.mServer.Lib
 					Insert(dev, adapter, protocol);
 					if (!dev.IsPersistent)
 						return NEW_ID;
+					dev.InitDevice();
 					drv.DeviceAdded(dev);
 					return dev.ID;
 				}
@@ -292,6 +293,7 @@ namespace DorsaNia.mServer.Lib
 					DeviceRemoved(old);
 					lock (mServerManager.DevicesList)
 						mServerManager.DevicesList[id] = dev;
+					dev.InitDevice();
 					drv.DeviceAdded(dev);
 				}
 				mServerManager._notifyClients(AuServerEventReason.CHANGE_DEVICE, dev.ToXml());

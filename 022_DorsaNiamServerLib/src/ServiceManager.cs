@@ -171,7 +171,10 @@ namespace DorsaNia.mServer.Lib
 					adapter.Startup();
 					var devices = mServerManager._getDevicesEnumerator(adapter);
 					while (devices.MoveNext())
+					{
+						devices.Current.InitDevice();
 						adapter.DeviceAdded(devices.Current);
+					}
 				}
 				catch (Exception ex)
 				{
