@@ -1,8 +1,9 @@
 """Stand-in for an IP camera's HTTP interface, as IpCameraDevice (002) uses it on 127.0.0.1: every
 request needs Basic authorization as USER:PASS; the snapshot path answers the picture the camera
 sees (the JPEG file given), the move, zoom and preset paths answer OK. Each request is printed as
-'RX GET path'. Usage: camera.py PORT USER:PASS SNAPSHOT-PATH JPEG-FILE"""
-import base64, sys
+'RX GET path'. Stdin 'motion STARTED|STOPPED PORT' sends the camera's motion notice to the server's
+TCP port on 127.0.0.1. Usage: camera.py PORT USER:PASS SNAPSHOT-PATH JPEG-FILE"""
+import base64, socket, sys, threading
 from http.server import BaseHTTPRequestHandler, HTTPServer
 
 
@@ -28,4 +29,8 @@ class Camera(BaseHTTPRequestHandler):
 
 srv = HTTPServer(('127.0.0.1', int(sys.argv[1])), Camera)
 print('READY', flush=True)
-srv.serve_forever()
+threading.Thread(target=srv.serve_forever, daemon=True).start()
+for line in sys.stdin:
+    w = line.split()
+    with socket.create_connection(('127.0.0.1', int(w[2]))) as c:
+        c.sendall(('camera|MOTION%s\r\n' % w[1]).encode())
