@@ -7,6 +7,7 @@
 #include <errno.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
+#include <unistd.h>
 
 static int lines[1024];
 
@@ -19,7 +20,7 @@ int ioctl(int fd, unsigned long rq, ...)
 	va_end(ap);
 	if (!real) real = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
 	int r = real(fd, rq, arg);
-	if (r != -1 || errno != ENOTTY || fd < 0 || fd >= 1024) return r;
+	if (r != -1 || errno != ENOTTY || fd < 0 || fd >= 1024 || !isatty(fd)) return r;
 	int *v = (int *)arg, *l = &lines[fd];
 	switch (rq) {
 	case TIOCMGET: *v = *l; return 0;
