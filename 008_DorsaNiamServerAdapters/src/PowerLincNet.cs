@@ -443,15 +443,14 @@ namespace DorsaNia.mServer.Adapters
         }
 
         /// <summary>
-        /// Handles only the text up to the first "&lt;/Response&gt;". Anything after it stays
-        /// buffered until the next read calls this again. An incomplete response waits in the
-        /// buffer.
+        /// Handles every complete response, up to the last "&lt;/Response&gt;". An incomplete
+        /// response after it waits in the buffer for the next read.
         /// </summary>
         private void GetBytesFromXml()
         {
             const string CLOSE_XML_TAG = "</Response>";
             string xml = _receivedBuffer.ToString();
-            int index = xml.IndexOf(CLOSE_XML_TAG);
+            int index = xml.LastIndexOf(CLOSE_XML_TAG);
             if (index < 0)
             {
                 return;

@@ -24,6 +24,8 @@ namespace mHome.Tests.DeviceJobs
 				_fx.Restart();
 				bridge.Expect("RX HOUSE 1", 30000);
 				ServerEvents ev = new ServerEvents(_fx.Server);
+				// a macro run within 2 s of the server's start is skipped (MacroRecord)
+				System.Threading.Thread.Sleep(2500);
 				Assert.True(_fx.Server.RunMacro(mac));
 				bridge.Expect("RX LEVEL 255", 5000);
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>100</status>", 5000));
@@ -60,6 +62,9 @@ namespace mHome.Tests.DeviceJobs
 			{
 				_fx.Restart();
 				thermostat.Expect("RX 012046046b", 30000);
+				// the set points the adapter writes back are the ones its first answers gave it
+				for (int i = 0; i < 50 && !_fx.Server.GetXmlDataSet().Contains("<status>F|70|68|68|76|HEAT|"); i++)
+					System.Threading.Thread.Sleep(100);
 				ServerEvents ev = new ServerEvents(_fx.Server);
 				_fx.Server.SendCommand(dev, "SETSPH 70");
 				thermostat.Expect("RX 01513be8dc", 5000);
