@@ -21,6 +21,8 @@ namespace mHome.Tests.DeviceJobs
 			{
 				_fx.Restart();
 				panel.Expect("RX 08as", 30000);
+				// the panel's first answers are read before the first command
+				StandIn.WaitStatus(_fx, dev, "1,0", 5000);
 				ServerEvents ev = new ServerEvents(_fx.Server);
 				_fx.Server.SendCommand(dev, "ARM AWAY 1234");
 				panel.Expect("RX 0Eaa001234003F", 5000);
@@ -40,6 +42,8 @@ namespace mHome.Tests.DeviceJobs
 			{
 				_fx.Restart();
 				panel.Expect("RX 00191", 30000);
+				// the panel's first answers are read before the first command
+				StandIn.WaitStatus(_fx, dev, "1,0", 5000);
 				ServerEvents ev = new ServerEvents(_fx.Server);
 				_fx.Server.SendCommand(dev, "ARM AWAY 1234");
 				panel.Expect("RX 0301C4", 5000);
@@ -60,6 +64,8 @@ namespace mHome.Tests.DeviceJobs
 			{
 				_fx.Restart();
 				panel.Expect("RX 06as", 30000);
+				// the panel's first answers are read before the first command
+				StandIn.WaitStatus(_fx, dev, "1,0", 5000);
 				ServerEvents ev = new ServerEvents(_fx.Server);
 				_fx.Server.SendCommand(dev, "ARM AWAY 1234");
 				panel.Expect("RX 0Da11001234003F", 5000);

@@ -63,8 +63,7 @@ namespace mHome.Tests.DeviceJobs
 				_fx.Restart();
 				thermostat.Expect("RX 012046046b", 30000);
 				// the set points the adapter writes back are the ones its first answers gave it
-				for (int i = 0; i < 50 && !_fx.Server.GetXmlDataSet().Contains("<status>F|70|68|68|76|HEAT|"); i++)
-					System.Threading.Thread.Sleep(100);
+				StandIn.WaitStatus(_fx, dev, "F|70|68|68|76|HEAT|", 5000);
 				ServerEvents ev = new ServerEvents(_fx.Server);
 				_fx.Server.SendCommand(dev, "SETSPH 70");
 				thermostat.Expect("RX 01513be8dc", 5000);

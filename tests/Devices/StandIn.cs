@@ -63,6 +63,19 @@ namespace mHome.Tests.DeviceJobs
 			return fx.Server.AddDevice(name, address, module, "", zone, adapter, protocol, "", options);
 		}
 
+		/// <summary>Waits until the device's status in the server's data set starts with text: the adapter has read the device's answers.</summary>
+		public static void WaitStatus(ServerFixture fx, int dev, string text, int ms)
+		{
+			for (DateTime end = DateTime.Now.AddMilliseconds(ms); DateTime.Now < end; Thread.Sleep(100))
+			{
+				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+				doc.LoadXml(fx.Server.GetXmlDataSet());
+				System.Xml.XmlNode st = doc.SelectSingleNode("/mControlDatabase/Devices/Device[id='" + dev + "']/status");
+				if (st != null && st.InnerText.StartsWith(text)) return;
+			}
+			Assert.True(false, "device " + dev + " never reported a status starting with " + text);
+		}
+
 		private bool WaitFor(string text, int ms)
 		{
 			DateTime end = DateTime.Now.AddMilliseconds(ms);
