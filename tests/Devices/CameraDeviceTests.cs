@@ -45,7 +45,7 @@ namespace mHome.Tests.DeviceJobs
 				cam.Expect("RX GET /preset?2", 5000);
 				_fx.Server.SendCommand(dev, "SNAPSHOT");
 				Assert.NotNull(Files(".jpg"));
-				_fx.Server.SendCommand(dev, "RECORD 2 1");
+				_fx.Server.SendCommand(dev, "RECORD 5 2");   // 5 fps for 2 s: a recording of one frame has no length and is not saved
 				string[] files = Files(".avi");
 				Assert.NotNull(files);
 				_fx.Server.DeleteCamFiles("IPCAMDRV", files);
