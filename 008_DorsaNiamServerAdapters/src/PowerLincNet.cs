@@ -80,14 +80,16 @@ namespace DorsaNia.mServer.Adapters
 
         private void DeleteSocket()
         {
-            if (_tcpClient != null)
+            // Closing the socket also ends its pending read, whose thread may get here at the
+            // same time: the reference is taken once.
+            ClientSocket tcpClient = Interlocked.Exchange(ref _tcpClient, null);
+            if (tcpClient != null)
             {
-                _tcpClient.OnConnected -= TcpClient_OnConnected;
-                _tcpClient.OnDisconnected -= TcpClient_OnDisconnected;
-                _tcpClient.OnError -= TcpClient_OnError;
-                _tcpClient.OnDataRead -= TcpClient_OnDataRead;
-                _tcpClient.OnDataWriten -= TcpClient_OnDataWritten;
-                _tcpClient = null;
+                tcpClient.OnConnected -= TcpClient_OnConnected;
+                tcpClient.OnDisconnected -= TcpClient_OnDisconnected;
+                tcpClient.OnError -= TcpClient_OnError;
+                tcpClient.OnDataRead -= TcpClient_OnDataRead;
+                tcpClient.OnDataWriten -= TcpClient_OnDataWritten;
             }
         }
 
@@ -175,11 +177,12 @@ namespace DorsaNia.mServer.Adapters
 
         public void Disconnect()
         {
-            if (_tcpClient != null)
+            ClientSocket tcpClient = _tcpClient;
+            if (tcpClient != null)
             {
                 // No wait handle is passed, so this returns without waiting. The disconnected
                 // handler then unhooks the events and drops the socket reference.
-                _tcpClient.Disconnect(null);
+                tcpClient.Disconnect(null);
             }
         }
 
