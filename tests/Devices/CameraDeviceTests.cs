@@ -34,7 +34,7 @@ namespace mHome.Tests.DeviceJobs
 			string seen = Path.Combine(_fx.Root, "seen.jpg");
 			using (Bitmap b = new Bitmap(8, 8)) b.Save(seen, ImageFormat.Jpeg);
 			int port = StandIn.FreePort();
-			using (StandIn cam = new StandIn("camera", port.ToString(), "admin:secret", "/snap.jpg", seen))
+			using (StandIn cam = new StandIn("camera", port.ToString(), "admin:secret", "/cgi-bin/video.jpg", seen))
 			{
 				int dev = StandIn.AddDevice(_fx, "Camera", "127.0.0.1", "IPCAM", "IPCAMDRV", "IPCAM", port + "|admin|secret");
 				_fx.Server.SendCommand(dev, "MOVE LEFT");
@@ -59,7 +59,7 @@ namespace mHome.Tests.DeviceJobs
 			string seen = Path.Combine(_fx.Root, "seen.jpg");
 			using (Bitmap b = new Bitmap(8, 8)) b.Save(seen, ImageFormat.Jpeg);
 			int port = StandIn.FreePort();
-			using (StandIn cam = new StandIn("camera", port.ToString(), "admin:secret", "/snap.jpg", seen))
+			using (StandIn cam = new StandIn("camera", port.ToString(), "admin:secret", "/cgi-bin/video.jpg", seen))
 			{
 				int dev = StandIn.AddDevice(_fx, "Camera", "127.0.0.1", "IPCAM", "IPCAMDRV", "IPCAM", port + "|admin|secret");
 				int mac = _fx.Server.AddMacro("On motion", 0, "", false);

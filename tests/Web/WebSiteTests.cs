@@ -132,6 +132,7 @@ namespace mHome.Tests.Web
 			Assert.DoesNotContain("'Web device'", Body("EditZone.aspx?zone=" + zone));
 			Assert.Equal("CameraList.aspx", Redirect("saveCamera.aspx?dev=&name=Web+cam&add=127.0.0.1&mod=IPCAM&zone=" + zone + "&url=@@@&port=80&uname=&pwd=&jpg=snap.jpg"));
 			string cam = IdOf(Body("CameraList.aspx"), "myDevice", "Web cam");
+			Assert.Contains("|http://127.0.0.1:80/cgi-bin/video.jpg|", Body("CameraView.aspx?cam=" + cam));   // the image the view shows
 			Assert.Equal("CameraList.aspx", Redirect("delDev.aspx?device=" + cam + "&zone=" + zone + "&url=CameraList.aspx&order=0&maxDev=1"));
 			Assert.Equal("ManageZones.aspx", Redirect("saveZoneOrder.aspx?s=" + zone + "&url=ManageZones.aspx"));
 			Assert.Equal("ManageZones.aspx", Redirect("delZone.aspx?zone=" + zone + "&order=0&nZones=1"));
