@@ -12,6 +12,7 @@ namespace DorsaNia.mServer.Adapters
     /// module (PowerLincNet, aparams IPAddress and IPPort). Sprinkler modules become EZRainDevice.
     /// Received INSTEON messages are 12 bytes (26 extended): 0x02, id, event, 3 source, 3
     /// destination, flags in 9, cmd1 in 10, cmd2 in 11, then the 14 extended data bytes.
+    /// Devices are enrolled through the PLM's linking mode, from Begin to the matching Abort.
     /// </summary>
     public sealed class InsteonManager : AbstractAdapterDriver
     {
@@ -33,6 +34,9 @@ namespace DorsaNia.mServer.Adapters
         private InsteonAddress _ackFrom;
         private byte _ackCmd1;
         private byte[] _ackData;
+        private bool _busyEnroll = false;
+        private bool _busyUnenroll = false;
+        private List<string> _linkedAddresses = new List<string>();
 
         public override string PluginName
         {
@@ -160,16 +164,13 @@ namespace DorsaNia.mServer.Adapters
             {
                 _ackFrom = thisDevice;
                 _ackCmd1 = cmd1;
-                _ackData = _echo = null;
-                _evEcho.Reset();
+                _ackData = null;
                 _evAck.Reset();
                 try
                 {
                     byte[] msg = new byte[] { 0x02, (byte)EPlmFunctions.SEND_INSTEON,
                         thisDevice.IdH, thisDevice.IdM, thisDevice.IdL, DIRECT_MSG, cmd1, cmd2 };
-                    if (DebugLevel >= 5)
-                        SrvUtil.mServer.LogDebug(string.Format("{0} sending: {1}", PluginName, SrvUtil.ConvertByteArrayToString(msg)));
-                    if (!_hwDriver.Write(msg) || !_evEcho.WaitOne(SERIAL_TIMEOUT, false) || _echo[_echo.Length - 1] != PLM_ACK)
+                    if (!WritePlmWaitEcho(msg))
                         return false;
                     if (!_evAck.WaitOne(ACK_EVENT_SLEEP, false))
                         return false;
@@ -181,6 +182,96 @@ namespace DorsaNia.mServer.Adapters
                     _ackFrom = null;
                 }
             }
+        }
+
+        /// <summary>
+        /// Sends a PLM command and waits for its echo, which must end in ACK.
+        /// </summary>
+        private bool WritePlmWaitEcho(byte[] msg)
+        {
+            lock (_sendLock)
+            {
+                _echo = null;
+                _evEcho.Reset();
+                if (DebugLevel >= 5)
+                    SrvUtil.mServer.LogDebug(string.Format("{0} sending: {1}", PluginName, SrvUtil.ConvertByteArrayToString(msg)));
+                return _hwDriver.Write(msg) && _evEcho.WaitOne(SERIAL_TIMEOUT, false) && _echo[_echo.Length - 1] == PLM_ACK;
+            }
+        }
+
+        public override bool CanEnroll
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// The addresses of the devices linked through enrollment, joined by commas.
+        /// </summary>
+        public override string DevicesAddressList
+        {
+            get { lock (_linkedAddresses) return string.Join(",", _linkedAddresses.ToArray()); }
+        }
+
+        public override void BeginDeviceEnrollment()
+        {
+            DoAddOrRemove(true);
+        }
+
+        public override void AbortDeviceEnrollment()
+        {
+            QuitRollment(_busyEnroll);
+        }
+
+        public override void BeginDeviceUnenrollment()
+        {
+            DoAddOrRemove(false);
+        }
+
+        public override void AbortDeviceUnenrollment()
+        {
+            QuitRollment(_busyUnenroll);
+        }
+
+        /// <summary>
+        /// The PLM takes start-linking with code 0x01 to link or 0xFF to unlink (group 1); the
+        /// rollment is busy once it acknowledges.
+        /// </summary>
+        private void DoAddOrRemove(bool isAdding)
+        {
+            if (State != EAdapterState.Initialized || (isAdding ? _busyEnroll : _busyUnenroll))
+                return;
+            if (WritePlmWaitEcho(new byte[] { 0x02, (byte)EPlmFunctions.START_LINKING, (byte)(isAdding ? 0x01 : 0xFF), 0x01 }))
+                lock (_linkedAddresses)
+                {
+                    _busyEnroll = isAdding;
+                    _busyUnenroll = !isAdding;
+                }
+        }
+
+        private void QuitRollment(bool busy)
+        {
+            if (busy && State == EAdapterState.Initialized && WritePlmWaitEcho(new byte[] { 0x02, (byte)EPlmFunctions.CANCEL_LINKING }))
+                lock (_linkedAddresses)
+                    _busyEnroll = _busyUnenroll = false;
+        }
+
+        /// <summary>
+        /// A link completed while linking: the device's address joins the list (or leaves it when
+        /// unlinking), and the clients are told the list.
+        /// </summary>
+        private void NotifyRollmentDone(InsteonAddress addr)
+        {
+            AuServerEventReason reason;
+            lock (_linkedAddresses)
+            {
+                if (!_busyEnroll && !_busyUnenroll)
+                    return;
+                _linkedAddresses.Remove(addr.Address);
+                if (_busyEnroll)
+                    _linkedAddresses.Add(addr.Address);
+                reason = _busyEnroll ? AuServerEventReason.MESSAGE_ENROLL : AuServerEventReason.MESSAGE_UNENROLL;
+            }
+            SrvUtil.mServer.NotifyClients(reason, DevicesAddressList);
         }
 
         /// <summary>
@@ -206,8 +297,9 @@ namespace DorsaNia.mServer.Adapters
 
         /// <summary>
         /// Splits what the PowerLinc hands on into frames (0x02, id, ...): the echo of a sent
-        /// message (9 bytes, 23 extended, the last one ACK 0x06 or NAK 0x15) wakes the sender; a
-        /// received INSTEON message either answers the waiting sender or reports a device's state.
+        /// message or linking command (the last byte ACK 0x06 or NAK 0x15) wakes the sender; a
+        /// completed link ends in NotifyRollmentDone; a received INSTEON message either answers
+        /// the waiting sender or reports a device's state.
         /// Other frames are skipped by their length; an unknown id drops the rest.
         /// </summary>
         private void ProcessPlxReceivedPacket(byte[] data)
@@ -229,10 +321,15 @@ namespace DorsaNia.mServer.Adapters
                 if (DebugLevel >= 5)
                     SrvUtil.mServer.LogDebug(string.Format("{0} received: {1}", PluginName, SrvUtil.ConvertByteArrayToString(frame)));
 
-                if (frame[1] == (byte)EPlmFunctions.SEND_INSTEON)
+                if (frame[1] == (byte)EPlmFunctions.SEND_INSTEON || frame[1] == (byte)EPlmFunctions.START_LINKING
+                    || frame[1] == (byte)EPlmFunctions.CANCEL_LINKING)
                 {
                     _echo = frame;
                     _evEcho.Set();
+                }
+                else if (frame[1] == (byte)EPlmFunctions.LNK_COMPLETE)
+                {
+                    NotifyRollmentDone(new InsteonAddress(frame[4], frame[5], frame[6]));
                 }
                 else if (len >= 12)
                 {
@@ -266,7 +363,12 @@ namespace DorsaNia.mServer.Adapters
                 case (byte)EPlmFunctions.GET_VERSION:
                     return 9;
                 case (byte)EPlmFunctions.SEND_X10:
+                case (byte)EPlmFunctions.START_LINKING:
                     return 5;
+                case (byte)EPlmFunctions.CANCEL_LINKING:
+                    return 3;
+                case (byte)EPlmFunctions.LNK_COMPLETE:
+                    return 10;
                 default:
                     return -1;
             }

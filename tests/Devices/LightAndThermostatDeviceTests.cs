@@ -109,5 +109,24 @@ namespace mHome.Tests.DeviceJobs
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>-1</status>", 5000));
 			}
 		}
+
+		[Fact]
+		public void Insteon_device_linked_while_enrolling_joins_the_adapters_address_list()
+		{
+			StandIn.AddDevice(_fx, "INSTEON switch", "1D.2E.3F", "INSTEON_DIMMER", "2414E", "INSTEON", "");
+			using (StandIn bridge = new StandIn("ezbridge", "9761"))
+			{
+				_fx.Restart();
+				bridge.Expect("RX SndIns 1d 2e 3f 0f 19 00", 30000);   // the adapter is up
+				ServerEvents ev = new ServerEvents(_fx.Server);
+				_fx.Server.BeginDeviceEnrollment("2414E");
+				bridge.Expect("RX StLnk 01 01", 5000);
+				bridge.Event("link 44.55.66");
+				Assert.True(ev.WaitFor(AuServerEventReason.MESSAGE_ENROLL, "<adapter-msg>44.55.66</adapter-msg>", 5000));
+				Assert.Matches(@"new myAdapterRecord\(\s*'2414E',[^;]*\s+true,\s+'44.55.66'\s*\);", _fx.Server.GetJsDataSet());
+				_fx.Server.AbortDeviceEnrollment("2414E");
+				bridge.Expect("RX CancelLnk", 5000);
+			}
+		}
 	}
 }

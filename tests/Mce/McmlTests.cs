@@ -147,7 +147,7 @@ namespace mHome.Tests.Mce
 		public void TheCameraSnapshotUrlPointsAtTheCamera()
 		{
 			int zone = _srv.AddZone("Mce cameras");
-			int cam = _srv.AddDevice("Mce cam", "127.0.0.1", "IPCAM", "", zone, "", "IPCAM", "", "8080|admin");
+			int cam = _srv.AddDevice("Mce cam", "127.0.0.1", "IPCAM", "", zone, "", "IPCAM", "", "8080|admin|admin");   // port|user|password, as the clients save a camera
 			string url = null;
 			OnUi(() =>
 			{
