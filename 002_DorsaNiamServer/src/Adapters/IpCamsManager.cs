@@ -207,7 +207,7 @@ namespace DorsaNia.mServer.Adapters
         public string[] GetCamFilesList(AbstractDevice device, ETimeRange timeRange, EImageType imgType)
         {
             if (device.DeviceModule.ModuleClass == EModuleClass.CAMERA)
-                return GetFiles("20* " + device.Name, timeRange, imgType);
+                return GetFiles("20* " + device.Name + ".*", timeRange, imgType);
 
             if (DebugLevel >= 5) SrvUtil.mServer.LogDebug(string.Format("[{0}] is not a camera.", device.Name));
             return null;
