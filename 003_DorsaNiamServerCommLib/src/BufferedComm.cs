@@ -226,7 +226,17 @@ namespace DorsaNia.mServer.CommLib
 				m_serPort.Read(datas, 0, n);
 				Interlocked.Exchange(ref m_lastRxTick, H.ElapsedMilliseconds);
 				if(DebugLevel >= 10) M.mServer.LogDebug(String.Format("{0}: received packet {1}", m_portname, M.ConvertByteArrayToString(datas, 0, n)));
-				QueuRxChars(datas);
+				try
+				{
+					QueuRxChars(datas);
+				}
+				catch(CommPortException ex)
+				{
+					// Kept for CheckOnline, since nothing catches on the serial event thread.
+					m_rxException = ex;
+					m_rxExceptionReported = false;
+					OnRxException(ex);
+				}
 			}
 		}
 
@@ -238,9 +248,9 @@ namespace DorsaNia.mServer.CommLib
 		private void OnReceiveError(object sender, SerialErrorReceivedEventArgs e)
 		{
 			if(DebugLevel >= 11) M.mServer.LogDebug(m_portname + ": SerialErrorReceivedEventArgs = SerialError." + e.EventType);
-			// Marks the error as already reported, so CheckOnline will not rethrow it. It is still
+			// Marks the error as pending, so CheckOnline will raise it once. It is also
 			// chained into later exceptions.
-			m_rxExceptionReported = true;
+			m_rxExceptionReported = false;
 			string info = String.Format("{0} port error: {1}", m_portname, e.EventType);
 			if(m_rxException == null)
 			{
