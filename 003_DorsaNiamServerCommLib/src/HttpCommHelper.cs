@@ -94,11 +94,11 @@ namespace DorsaNia.mServer.CommLib
 					        stream.Close();
 				        }
         
+						CreateReaponse();
 						if (null != ReadDoneCallback)
 						{
-							// The response is fetched and its read started only when there is
+							// The read of the response is started only when there is
 							// someone to receive the data.
-							CreateReaponse();
 							IAsyncResult result = BeginRead();
 	
 							// When the read finished synchronously the callback has already run,
@@ -122,6 +122,10 @@ namespace DorsaNia.mServer.CommLib
 					catch (WebException we)
 					{
 						RqStatus = we.Status;
+						if (null != we.Response)
+						{
+							we.Response.Close();
+						}
 						SrvUtil.mServer.LogException(we);
 					}
 					
