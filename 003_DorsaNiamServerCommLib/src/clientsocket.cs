@@ -158,6 +158,7 @@ namespace DorsaNia.mServer.CommLib
 			_mainSocket.SendTimeout = _mainSocket.ReceiveTimeout = TIMEOUT;
 			IPAddress ipAddress = IPAddress.Parse(ip);
 			_remoteEP = new IPEndPoint(ipAddress, port);
+			_remotePort = port;
 		}
 		
 		public bool Connect(Object state)
@@ -268,13 +269,12 @@ namespace DorsaNia.mServer.CommLib
 					// overwrites it.
 					_receivedBytes = _dataBuffer;
 					
-					// One extra char stays as a trailing '\0', so with iRx = 5 the text is 6 chars
-					// long; a new decoder per read means a multibyte UTF-8 character split across
-					// two reads is not rejoined.
+					// Only the decoded chars are kept in the text; a new decoder per read means a
+					// multibyte UTF-8 character split across two reads is not rejoined.
 					char[] chars = new char[iRx + 1];
 					System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
-					d.GetChars(_dataBuffer, 0, iRx, chars, 0);
-					_receivedText = new String(chars);
+					int charCount = d.GetChars(_dataBuffer, 0, iRx, chars, 0);
+					_receivedText = new String(chars, 0, charCount);
 					
 					if (_ondata != null) _ondata(_mainSocket, asyn.AsyncState);
 					WaitForData();
@@ -296,6 +296,12 @@ namespace DorsaNia.mServer.CommLib
     			ReportException(se);
 				if(!_mainSocket.Connected)
 					if (_ondiscon != null) _ondiscon(_mainSocket, asyn.AsyncState);
+    		}
+    		catch (System.IO.IOException ioex)
+    		{
+    			_mainSocket.Close();
+    			if (_ondiscon != null) _ondiscon(_mainSocket, asyn.AsyncState);
+    			ReportException(ioex);
     		}
 			catch (Exception e)
 			{
@@ -334,6 +340,14 @@ namespace DorsaNia.mServer.CommLib
 			catch (ObjectDisposedException ode)
 			{
 				ReportException(ode);
+			}
+			catch (InvalidOperationException ioe)
+			{
+				ReportException(ioe);
+			}
+			catch (System.IO.IOException ioex)
+			{
+				ReportException(ioex);
 			}
 			return false;
 		}
