@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Text;
 using System.IO.Ports;
 
@@ -448,7 +449,7 @@ namespace DorsaNia.mServer.Adapters
 						// When the keypad display shows an unset clock pattern, the panel clock is
 						// set again. The pattern must not be at index 0 to count.
 						if (msg.IndexOf("--/-- --:--") > 0)
-							SetSystemClock();
+							ThreadPool.QueueUserWorkItem(delegate { try { SetSystemClock(); } catch { } });
 						break;
 					default:
 						return;
@@ -464,7 +465,7 @@ namespace DorsaNia.mServer.Adapters
 				// but only in the RUNNING or FAILED states.
 				if (!_deviceFound)
 					if (State == EAdapterState.Initialized || State == EAdapterState.Offline)
-						InternalInit();
+						ThreadPool.QueueUserWorkItem(delegate { try { InternalInit(); } catch { } });
 			}
 		}
 
@@ -542,7 +543,7 @@ namespace DorsaNia.mServer.Adapters
 			if (rq != EAppOrigCmds.DUMMY_CODE)
 			{
 				msgw = new HardwareMessage(rq, data);
-				_commDrv.WriteToDevice(msgw, maskLog);
+				return _commDrv.WriteToDevice(msgw, maskLog);
 			}
 			return false;
 		}
@@ -648,11 +649,7 @@ namespace DorsaNia.mServer.Adapters
 					{
 						data = GetReceivedBytes();
 						if (OnAsynchMessageReceived != null)
-							OnAsynchMessageReceived.BeginInvoke(data, ar =>
-							{
-								try { OnAsynchMessageReceived.EndInvoke(ar); }
-								catch { }
-							}, null);
+							DispatchMessage(data);
 					}
 				}
 			}
@@ -663,11 +660,23 @@ namespace DorsaNia.mServer.Adapters
 				{
 					// The receive time is recorded so Send can space the next write after it.
 					Interlocked.Exchange(ref m_lastRxTick, ApiUtil.ElapsedMilliseconds);
-					OnAsynchMessageReceived.BeginInvoke(data, ar =>
+					DispatchMessage(data);
+				}
+			}
+
+			// Messages are handled one at a time, in the order they were received.
+			private void DispatchMessage(byte[] data)
+			{
+				AsynchMsgDelegate handler = OnAsynchMessageReceived;
+				if (handler == null)
+					return;
+				lock (_dispatchLock)
+				{
+					_dispatchTail = _dispatchTail.ContinueWith(t =>
 					{
-						try { OnAsynchMessageReceived.EndInvoke(ar); }
+						try { handler(data); }
 						catch { }
-					}, null);
+					}, TaskScheduler.Default);
 				}
 			}
 
@@ -852,6 +861,9 @@ namespace DorsaNia.mServer.Adapters
 			private bool _isSockOnline;
 
 			private object _syncLock = new System.Object();
+
+			private object _dispatchLock = new System.Object();
+			private Task _dispatchTail = Task.FromResult(0);
 
 			private byte[] _tcpDataIn;
 			private int _iNumRead;
