@@ -704,7 +704,7 @@ namespace DorsaNia.mServer.Adapters
          if (elkMsg.Length > 0)
          {
             HardwareMessage emsg = new HardwareMessage(elkMsg);
-            _commDrv.WriteToDevice(emsg, checkForAck);
+            return _commDrv.WriteToDevice(emsg, checkForAck);
          }
 
          return false;
@@ -968,7 +968,10 @@ namespace DorsaNia.mServer.Adapters
                }
                // Returns true only if some line arrives within the response timeout. The reply is
                // not matched to the request.
-               return _mngr._evRespRcvd.WaitOne(_mngr._iRespTimeout, false);
+               AutoResetEvent evResp = _mngr._evRespRcvd;
+               if (evResp == null)
+                  return false;
+               return evResp.WaitOne(_mngr._iRespTimeout, false);
             }
             finally
             {
@@ -1160,6 +1163,10 @@ namespace DorsaNia.mServer.Adapters
                   // thread for this connection.
                   if (!_isSockOnline)
                   {
+                     _socket.Close();
+                     _socket = new TcpClient();
+                     _socket.ReceiveBufferSize = BUFLEN;
+                     _socket.ReceiveTimeout = _socket.SendTimeout = _mngr._iRespTimeout;
                      _socket.Connect(IPAddress.Parse(_ipAddress), _ipPort);
                      _isSockOnline = true;
                      _iNumRead = 0;
