@@ -193,7 +193,7 @@ namespace DorsaNia.mServer.Adapters
                             }
                             break;
                         case "ON":
-                            nDim = dimging ? devrec.GetNextOnLevel() : 100;
+                            nDim = dimging ? nDim : devrec.GetNextOnLevel();
                             break;
                     }
                     command = String.Format("{0} {1} {2}", devrec.Address, command, nDim);
