@@ -170,7 +170,7 @@ namespace DorsaNia.mServer.Adapters
                             tgLvlVal |= (0x0100 << ((_currentStat & PROG_NUM_MASK) >> PROG_NUM_SHIFT));
                         }
                         //If there's some change in the states, report it
-                        if ((base.Level & LEVEL_DATA_MASK) != tgLvlVal)
+                        if ((base.Level & (LEVEL_DATA_MASK | LEVEL_PUMP_MASK)) != tgLvlVal)
                         {
                             base.Level = tgLvlVal;
                         }
@@ -499,9 +499,9 @@ namespace DorsaNia.mServer.Adapters
             if (change)
             {
                 ToggleTimersChange();
-                // One save covers all values changed in this call, and its result becomes the
-                // return value.
-                return MakePermanent();
+                // One save covers all values changed in this call. The call succeeds only if every
+                // write and the save succeed.
+                return MakePermanent() && retval;
             }
 
             return retval;
