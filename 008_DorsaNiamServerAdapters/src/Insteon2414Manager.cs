@@ -1839,7 +1839,7 @@ namespace DorsaNia.mServer.Adapters
 			if (IsPLM)
 			{
 				// A PLM edits links through the manage-link command: first a query with control
-				// 0x00, then an add or delete only if the query is acknowledged.
+				// 0x00, then an add, or a delete only if the query is acknowledged.
 				byte[] plmbuf = new byte[] {
 					0x00,							//	0:		link control
 					0x01,							//	1:		link group
@@ -1848,7 +1848,7 @@ namespace DorsaNia.mServer.Adapters
 					newAddr.IdM,				//	4:		devAddress idm
 					newAddr.IdL,					//	5:		devAddress idl
 					0x00, 0x00, 0x00 };
-				if (Download2PlmWaitResp((byte) EPlmFunctions.MANAGE_LINK, plmbuf))
+				if (Download2PlmWaitResp((byte) EPlmFunctions.MANAGE_LINK, plmbuf) || isAdding)
 				{
 					plmbuf[0] = (byte) (isAdding ? EPlmLinkCtlFlags.UPDATE_ADD_LINK : EPlmLinkCtlFlags.DELETE_LINK);
 					if (Download2PlmWaitResp((byte) EPlmFunctions.MANAGE_LINK, plmbuf))
@@ -2015,7 +2015,7 @@ namespace DorsaNia.mServer.Adapters
 										nextAddr = nextPtr;
 									break;
 								}	// while true link can be created
-								if (--errorCounter <= 0)	// * Must garantee a time stop
+								if (nextPtr == 0 && --errorCounter <= 0)	// * Must garantee a time stop
 									break;
 								continue;
 							}
@@ -2152,7 +2152,7 @@ namespace DorsaNia.mServer.Adapters
 			int rateCount = RampRateMapping.GetLength(RampRateMapping.Rank - 1);
 			for (int idx = rateCount-1; idx > 0 ; idx--)
 			{
-				if (instRamp <= RampRateMapping[1, idx])
+				if (instRamp >= RampRateMapping[1, idx])
 					return RampRateMapping[0, idx];
 			}
 			return RampRateMapping[0, 0];		// return fastest ramp rate
@@ -2965,9 +2965,9 @@ namespace DorsaNia.mServer.Adapters
 				plmRqCmd[0]	= 0x02;
 				do
 				{
-					// Each try resets the mode to PLC before choosing the id, so this always sends
-					// the PLC version request.
-					_hwDriver.IsPLM = _isPLM = false;
+					// Each try switches between PLC and PLM mode before choosing the id, so both
+					// version requests are tried in turn.
+					_hwDriver.IsPLM = _isPLM = !_isPLM;
 					plmRqCmd[1] = _isPLM ? (byte) EPlmFunctions.GET_VERSION : (byte) EPlcFunctions.GET_VERSION;
 					// Any partial input is dropped first so a stale fragment cannot absorb the
 					// version reply.
