@@ -249,7 +249,7 @@ namespace DorsaNia.mServer.Adapters
                         }
                     }
 
-                    return true;
+                    return false;
                 }
                 finally
                 {

@@ -78,6 +78,10 @@ namespace mHome.Tests.DeviceJobs
 		public void X10_lamp_goes_on_through_the_cm11a_and_follows_a_wall_switch()
 		{
 			int dev = StandIn.AddDevice(_fx, "X10 lamp", "A1", "X10_LAMP", "CM11A", "X10", "");
+			// with no CM11A on its port, nothing is sent and the lamp does not count as on
+			ServerEvents unplugged = new ServerEvents(_fx.Server);
+			_fx.Server.SendCommand(dev, "ON");
+			Assert.False(unplugged.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>100</status>", 2000));
 			using (StandIn cm11a = new StandIn("cm11a", StandIn.Port(_fx, "COM5")))
 			{
 				_fx.Restart();

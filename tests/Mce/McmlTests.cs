@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml;
 using DorsaNia.mHome.Api;
@@ -183,11 +184,22 @@ namespace mHome.Tests.Mce
 
 	/// <summary>
 	/// Runs in the server's AppDomain: a device's level changes, as an adapter reports it; the
-	/// delayed log is written out.
+	/// delayed log is written out, through the log file's 1 KB write buffer too.
 	/// </summary>
 	public sealed class ServerProbe : MarshalByRefObject
 	{
 		public void SetLevel(int devId, int level) { mServerManager.DevicesList[devId].Level = level; }
-		public void FlushLog() { mServerManager.FlushLog(); }
+		public void FlushLog()
+		{
+			mServerManager.FlushLog();
+			const BindingFlags All = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+			object logger = typeof(mServerManager).GetField("m_Logger", All).GetValue(null);
+			lock (logger)
+			{
+				for (int i = 0; i < 100 && (int)logger.GetType().GetField("m_pendingWrites", All).GetValue(logger) > 0; i++)
+					Thread.Sleep(5);
+				((FileStream)logger.GetType().GetField("m_logFile", All).GetValue(logger)).Flush();
+			}
+		}
 	}
 }
