@@ -219,6 +219,11 @@ namespace DorsaNia.mServer.Adapters
             internal bool WriteToDevice(HardwareMessage msg, bool doLogMsg)
             {
                 bool bRslt;
+                lock (_syncLock)
+                {
+                    while (_busy) Monitor.Wait(_syncLock);
+                    _busy = true;
+                }
                 try
                 {
                     if (!Online)
@@ -233,10 +238,9 @@ namespace DorsaNia.mServer.Adapters
                     {
                         try
                         {
-                            while (_busy) Thread.Sleep(15);
                             lock (_syncLock)
                             {
-                                _busy = true;
+                                _mngr._evRespRcvd.Reset();
                                 Send(msg.DataToSend);
                             }
                         }
@@ -275,7 +279,10 @@ namespace DorsaNia.mServer.Adapters
                     if (!_bKeepPortOpen)
                         Close();
                     lock (_syncLock)
+                    {
                         _busy = false;
+                        Monitor.PulseAll(_syncLock);
+                    }
                 }
 
                 return bRslt;
@@ -358,6 +365,7 @@ namespace DorsaNia.mServer.Adapters
                     // Room and channel must be selected on the hardware before the level command,
                     // because LEVEL and OFF carry no address. If either selection write fails,
                     // nothing else is sent and the device level is left unchanged.
+                    lock (mngr._syncLock)
                     if (SetRoomAndChannel(mngr))
                     {
                         HardwareMessage msg;
@@ -674,16 +682,21 @@ namespace DorsaNia.mServer.Adapters
 
         private void UpdateServerDeviceStatus(string extMsg)
         {
-            // While the lighting system is in programming mode every report is ignored, including
-            // the one that would end programming mode. The flag is otherwise cleared only when
+            // While the lighting system is in programming mode every report is ignored, except
+            // the one that ends programming mode. The flag is also cleared when
             // parameters are set again.
-            if (_isProgMode) return; // ignor all statuses while in prog mode.
 
             // parse received message
             string[] spl = extMsg.Split(":\r\n".ToCharArray());
             int room      = Int32.Parse(spl[0]);
             int channel   = Int32.Parse(spl[1]);
             int newStatus = Int32.Parse(spl[2]);
+
+            if (_isProgMode)
+            {
+                if (newStatus != 14) return; // ignor all statuses while in prog mode.
+                _isProgMode = false;
+            }
 
             // search and update statuses of alike objects
             IEnumerator<AbstractDevice> devices = SrvUtil.mServer.GetDevicesEnumerator(this);
@@ -694,9 +707,9 @@ namespace DorsaNia.mServer.Adapters
                 {
                     bool update;
                     // Channel 0 means the whole room, and in that case every device of this
-                    // adapter is updated, whatever its room.
+                    // adapter in that room is updated.
                     if (channel == 0)
-                        update = true;
+                        update = dev.Address.StartsWith(string.Format("{0}:", room));
                     else
                     {
                         string proper = string.Format("{0}:{1}", room, channel);

@@ -32,6 +32,17 @@ namespace mHome.Tests.DeviceJobs
 				_fx.Server.SendCommand(dev, "OFF");
 				bridge.Expect("RX OFF", 5000);
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>-1</status>", 5000));
+
+				// after programming mode (7) and back to run (14), a shutdown report (0) turns it off
+				_fx.Server.SendCommand(dev, "ON");
+				StandIn.WaitStatus(_fx, dev, "100", 5000);
+				ServerEvents later = new ServerEvents(_fx.Server);
+				foreach (string code in new[] { "7", "14", "0" })
+				{
+					bridge.Event("status 5 1 " + code);
+					System.Threading.Thread.Sleep(500);   // the stand-in reads one stdin line a wake-up
+				}
+				Assert.True(later.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>-1</status>", 5000));
 			}
 		}
 
