@@ -202,9 +202,12 @@ namespace API
 		{
 			// queue it for the client
 			_mustGetJs=true;
-			_eventsQ.Enqueue(args);
-			events_count=_eventsQ.Count;
-			System.Threading.Interlocked.Exchange(ref events_count, _eventsQ.Count);
+			lock(_eventsQ.SyncRoot)
+			{
+				_eventsQ.Enqueue(args);
+				events_count=_eventsQ.Count;
+				System.Threading.Interlocked.Exchange(ref events_count, _eventsQ.Count);
+			}
 
 			if(args.Reason==AuServerEventReason.AuSrvDown)
 			{
