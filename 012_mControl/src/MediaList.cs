@@ -52,7 +52,7 @@ namespace mControl
 
 					debugList += "//(extPath) " + extPath + " \n";
 
-					string	webPath = request.Url.AbsoluteUri;
+					string	webPath = request.Url.GetLeftPart(UriPartial.Path).Replace("'", "%27");
 
 					debugList += "//(webpath) " + webPath + " \n";
 
