@@ -64,10 +64,14 @@ namespace DorsaNia.mControlEditor
         {
             get
             {
-                // Builds "hours:minutes:seconds|random" from the texts as typed, for example
-                // "1:30:0|5". With no random choice the part after '|' is empty, for example
-                // "1:30:0|".
-                return String.Format("{0:##}:{1:##}:{2:##}|{3}", txtHour.Text, txtMinute.Text, txtSecond.Text, cboRandom.SelectedItem);
+                // Builds "hours:minutes:seconds|random" from the typed texts, carried into whole
+                // units, for example "1:30:0|5"; a delay of a day or more gets a "days." prefix.
+                // With no random choice the part after '|' is empty, for example "1:30:0|".
+                TimeSpan delay = new TimeSpan(int.Parse(txtHour.Text), int.Parse(txtMinute.Text), int.Parse(txtSecond.Text));
+                string time = delay.Days > 0
+                    ? String.Format("{0}.{1}:{2}:{3}", delay.Days, delay.Hours, delay.Minutes, delay.Seconds)
+                    : String.Format("{0}:{1}:{2}", delay.Hours, delay.Minutes, delay.Seconds);
+                return String.Format("{0}|{1}", time, cboRandom.SelectedItem);
             }
             set
             {
@@ -77,7 +81,7 @@ namespace DorsaNia.mControlEditor
 
                 TimeSpan tspan = TimeSpan.Parse(temp[0]);
 
-                txtHour.Text   = tspan.Hours.ToString();
+                txtHour.Text   = ((int)tspan.TotalHours).ToString();
                 txtMinute.Text = tspan.Minutes.ToString();
                 txtSecond.Text = tspan.Seconds.ToString();
 
