@@ -63,7 +63,7 @@ namespace DorsaNia.mControlEditor
                 // device selected the cast gives null and reading Id throws.
                 return string.Format("{0}|{1}",
                     ((Device)cboActionDevice.SelectedItem).Id.ToString(), 
-                    cboActionCommand.SelectedText);
+                    cboActionCommand.Text);
             }
             set
             {
