@@ -439,7 +439,7 @@ namespace DorsaNia.mControlEditor
             pnlConditionTime.Controls.Add(pnlConditionDeviceChange);
             pnlConditionTime.Location = new Point(155, 40);
             pnlConditionTime.Name = "pnlConditionTime";
-            pnlConditionTime.Size = new Size(199, 200);
+            pnlConditionTime.Size = new Size(338, 200);
             pnlConditionTime.TabIndex = 21;
             pnlConditionTime.Visible = false;
             // 
