@@ -683,6 +683,8 @@ namespace DorsaNia.mControlEditor
 
 			//find the node and delete it.
 			tvMacros.Nodes[0].Nodes.Remove(GetSecondLevelNode(macroID,MACRO,tvMacros));
+
+			DeleteTableRow(MACRO, macroID, new RowDeleting(Macro_RowDeleting));
 		}
 
 		
@@ -843,7 +845,7 @@ namespace DorsaNia.mControlEditor
 			userInitiated = false;
 
 			//find the node and delete it.
-			TreeNode nodeToDelete = FindTreeNode(root[ID].InnerText,TRIGGER,tvMacros.Nodes[0].Nodes);
+			TreeNode nodeToDelete = FindTreeNode(root[ID].InnerText,ACTION,tvMacros.Nodes[0].Nodes);
 			nodeToDelete.Remove();
 
 			DeleteTableRow(ACTION, root[ID].InnerText, new RowDeleting(Action_RowDeleting));
