@@ -412,6 +412,8 @@ namespace DorsaNia.mControlEditor
                     cNode.Tag = node;
                     pNode.Nodes.Add(cNode);
                 }
+                if (cNode == null)
+                    continue;
                 // ConfigGroups entries whose visible flag is false are taken back out after being
                 // added.
                 if (pNode.Text == "ConfigGroups" && !bool.Parse(node["visible"].InnerText))
