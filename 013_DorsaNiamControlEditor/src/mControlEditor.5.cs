@@ -90,8 +90,8 @@ namespace DorsaNia.mControlEditor
                     }
                     if (module.GetParamBool("SupportsRampRate", false) && options.Length > 2)
                     {
-                        // Ramp items end in " sec.", so "2" is matched as "2 sec.".
-                        cbRampRate.SelectedItem = options[2] + " sec.";
+                        // Ramp items end in " Seconds", so "2.0" is matched as "2.0 Seconds".
+                        cbRampRate.SelectedItem = options[2] + " Seconds";
                     }
                 }
             }
@@ -607,12 +607,12 @@ namespace DorsaNia.mControlEditor
                     break;
                 case "hairc":
                     // Accepts units 1 to 127.
-                    regexPattern = "^\\b(0*)(12[0-7]|1[0-1][0-9]|[1-9]|([1-9]){2})\\b$";
+                    regexPattern = "^\\b(0*)(12[0-7]|1[0-1][0-9]|[1-9]|([1-9][0-9]))\\b$";
                     break;
                 case "rako":
                     // Rako addresses are room:channel, with room 0 to 255 and channel 0 to 15, for
                     // example "12:3".
-                    regexPattern = "^\\b(0*)(25[0-5]|2[0-4]\\d|1\\d\\d|\\d){1}:(0*)(1[0-5]|\\d){1}\\b$";
+                    regexPattern = "^\\b(0*)(25[0-5]|2[0-4]\\d|1\\d\\d|[1-9]?\\d){1}:(0*)(1[0-5]|\\d){1}\\b$";
                     break;
                 default:
                     // An unknown protocol sets the error and returns early, leaving
