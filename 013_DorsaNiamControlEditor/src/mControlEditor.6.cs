@@ -112,9 +112,9 @@ namespace DorsaNia.mControlEditor
                 nodeDestination = ((TreeView)sender).GetNodeAt(point);
                 nodeSource = (System.Windows.Forms.TreeNode)e.Data.GetData(typeof(TreeNode));
 
-                // Drops are only handled when both nodes belong to the same tree; dropping on
-                // empty space leaves nodeDestination null and this line throws.
-                if (nodeDestination.TreeView == nodeSource.TreeView) 
+                // Drops are only handled on a node of the same tree; dropping on empty space
+                // leaves nodeDestination null.
+                if (nodeDestination != null && nodeDestination.TreeView == nodeSource.TreeView) 
                 {
                     ((TreeView)sender).BeginUpdate();
                     try
@@ -182,8 +182,14 @@ namespace DorsaNia.mControlEditor
             Point point = ((TreeView)sender).PointToClient(new Point(e.X, e.Y));
             TreeNode nodeHover = ((TreeView)sender).GetNodeAt(point);
             // Highlighting is shown only over macro nodes; anything else refuses the drop and
-            // clears the previous highlight. Hovering over empty space gives a null node, and this
-            // line then throws.
+            // clears the previous highlight. Hovering over empty space gives a null node, which
+            // also refuses the drop.
+            if (nodeHover == null)
+            {
+                e.Effect = DragDropEffects.None;
+                prevNode.BackColor = Color.Transparent;
+                return;
+            }
             if (((XmlNode)nodeHover.Tag).Name == MACRO)
             {
                 e.Effect = DragDropEffects.Move;
@@ -211,6 +217,12 @@ namespace DorsaNia.mControlEditor
             Point point = ((TreeView)sender).PointToClient(new Point(e.X, e.Y));
             TreeNode nodeHover = ((TreeView)sender).GetNodeAt(point);
             // Same highlight rule as the macro tree, but only zone nodes accept a dragged device.
+            if (nodeHover == null)
+            {
+                e.Effect = DragDropEffects.None;
+                prevNode.BackColor = Color.Transparent;
+                return;
+            }
             if (((XmlNode)nodeHover.Tag).Name == ZONE)
             {
                 e.Effect = DragDropEffects.Move;
