@@ -190,7 +190,7 @@ namespace DorsaNia.mControlEditor
 			{
 				tagZ = (XmlNode)tvMacros.SelectedNode.Parent.Parent.Tag;
 				tId = ((XmlNode)tvMacros.SelectedNode.Tag)[ID].InnerText;
-				cId = string.Empty;
+				cId = ((XmlNode)tvMacros.SelectedNode.Tag)["condition"].InnerText;
 			}
 
 			// A type with no case, or a null selection, does nothing.
