@@ -43,7 +43,7 @@ namespace DorsaNia.mControl.Lib
 			try {
 				// Non-numeric or out-of-range text makes int.Parse throw, which yields the
 				// default.
-				return int.Parse(GetParamStr(key, defaultVal.ToString()));
+				return int.Parse(new HashParams(_hashTbl).GetParamStr(key, defaultVal.ToString()));
 			} 
 			catch {
 				return defaultVal;
