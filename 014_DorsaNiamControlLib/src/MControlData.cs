@@ -251,9 +251,9 @@ namespace DorsaNia.mControl.Lib
 				{
 					usr = new UserAccount();
 					usr.Construct(child);
-					// The initial load stores the user name as the value, but AddReplaceUser
-					// stores the whole UserAccount, so readers of UserAccounts see either type.
-					this._usrAccts.Add(usr.UserId, usr.Name);
+					// The initial load stores the whole UserAccount as the value, as AddReplaceUser
+					// does, so readers of UserAccounts always see one type.
+					this._usrAccts.Add(usr.UserId, usr);
 				}
 			}
 
