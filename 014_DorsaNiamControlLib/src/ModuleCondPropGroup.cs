@@ -29,8 +29,7 @@ namespace DorsaNia.mControl.Lib
 				newProp.Construct(kid);
 
 				// The dictionary is created only when the first property arrives. With no
-				// properties, Properties stays null, and AllowedProps and PropertyExists will
-				// throw.
+				// properties, Properties stays null.
 				if (_properties == null) _properties = new Dictionary<string, ConditionProperty>(EXPECTED_COUNT);
 				// Two properties with the same name make Add throw. Name lookup is case-sensitive.
 				this._properties.Add(newProp.Name, newProp);
@@ -54,6 +53,7 @@ namespace DorsaNia.mControl.Lib
 		{
 		get
 			{
+			if (this._properties == null) return new string[0];
 			ICollection<string> myProps = this._properties.Keys;
 			string[] props = new string[myProps.Count];
 			myProps.CopyTo(props, 0);
@@ -63,7 +63,7 @@ namespace DorsaNia.mControl.Lib
 
 		public bool PropertyExists(string propName)
 		{
-		return this._properties.ContainsKey(propName);
+		return this._properties != null && this._properties.ContainsKey(propName);
 		} // PropertyExists
 
 
