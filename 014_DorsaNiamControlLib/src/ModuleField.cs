@@ -167,12 +167,12 @@ namespace DorsaNia.mControl.Lib
 		internal void FixRefModules(mSortedList<string, ModuleFieldsGroup> _fieldGrps)
 		{
 		// The address is taken over only when this group defines no components of its own. If
-		// there was no "address" child, _address is null here and this check throws.
-		if (this._address.Components.Count == 0 && !string.IsNullOrEmpty(_refAddrGrp))
+		// there was no "address" child, _address stays null here.
+		if (this._address != null && this._address.Components.Count == 0 && !string.IsNullOrEmpty(_refAddrGrp))
 			this._address = _fieldGrps[_refAddrGrp]._address;
-		// Unlike the address, options are taken over only when no "options" element was present at
-		// all.
-		if (this._options == null && !string.IsNullOrEmpty(_refOptGrp))
+		// Like the address, options are taken over only when this group defines no components of
+		// its own.
+		if ((this._options == null || this._options.Components.Count == 0) && !string.IsNullOrEmpty(_refOptGrp))
 			this._options = _fieldGrps[_refOptGrp]._options;
 		} // FixRefModules
 
