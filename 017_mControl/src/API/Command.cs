@@ -223,8 +223,11 @@ namespace API
         public static void BroadcastMessage(AuServerEventMsg args)
         {
             _mustGetJs = true; // force getting latest data on next time
-            _eventsQ.Enqueue(args);
-            Interlocked.Exchange(ref events_count, _eventsQ.Count); // just a memento of count accessible outside side queue locking-region
+            lock (_eventsQ.SyncRoot)
+            {
+                _eventsQ.Enqueue(args);
+                Interlocked.Exchange(ref events_count, _eventsQ.Count); // just a memento of count accessible outside side queue locking-region
+            }
 
             // very unfotunate special-handling lump needs to be here in order to 
             // avoid an indefinite block on Ctrl-C of client from mServer.exe end
