@@ -24,7 +24,7 @@ namespace mControl
 				string url = Request.QueryString["url"].ToString();
 
 				API.Command.saveAction(act, type, mac, cond);
-				if(url == "null")
+				if(url == "null" || !IsLocalUrl(url))
 				{
 					Response.Redirect("ActionList.aspx?mac=" + mac + "&scroller=A", false);
 				}
@@ -37,6 +37,22 @@ namespace mControl
 			{
 				Response.Redirect("Error.aspx");
 			}
+		}
+
+		private bool IsLocalUrl(string url)
+		{
+			foreach(char c in url)
+				if(c <= ' ')
+					return false;
+			if(url.StartsWith("//") || url.StartsWith("/\\") || url.StartsWith("\\"))
+				return false;
+			Uri target;
+			if(!Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out target))
+				return false;
+			if(!target.IsAbsoluteUri)
+				return true;
+			return (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps)
+				&& string.Compare(target.Host, Request.Url.Host, true) == 0;
 		}
 
 		#region Web Form Designer generated code
