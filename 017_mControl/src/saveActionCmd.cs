@@ -23,12 +23,32 @@ namespace mControl
 				string url = Request.QueryString["url"].ToString();
 
 				API.Command.saveActionCommand(act, name, 'A', "IR", command);
-				Response.Redirect(url, false);
+				if (IsLocalUrl(url))
+					Response.Redirect(url, false);
+				else
+					Response.Redirect("Error.aspx", false);
 			}
 			catch
 			{
 				Response.Redirect("Error.aspx");
 			}
+		}
+
+		private static bool IsLocalUrl(string url)
+		{
+			if (url == null || url.Length == 0)
+				return false;
+			foreach (char c in url)
+				if (c <= ' ')
+					return false;
+			if (url[0] == '/')
+				return url.Length == 1 || (url[1] != '/' && url[1] != '\\');
+			if (url[0] == '~')
+				return url.Length == 1 || url[1] == '/';
+			if (url[0] == '\\' || Char.IsWhiteSpace(url[0]) || Char.IsControl(url[0]))
+				return false;
+			Uri absolute;
+			return !Uri.TryCreate(url, UriKind.Absolute, out absolute);
 		}
 
 		#region Web Form Designer generated code
