@@ -105,8 +105,7 @@ namespace DorsaNia.mHome.Api
         { get { return _eventTime; } }
 
         /// <summary>
-        /// Prints local time but appends a literal 'Z', so the text looks like UTC without being
-        /// UTC.
+        /// Appends a literal 'Z', so callers convert the time to UTC before formatting with it.
         /// </summary>
         private const string TIME_FORMAT = "yyyy-MM-ddTHH:mm:ss.fffZ";
 
@@ -154,10 +153,10 @@ namespace DorsaNia.mHome.Api
 
         public override string ToString()
         {
-            // Throws if _eventMsg is null, which the first constructor allows.
+            // A null _eventMsg, which the first constructor allows, is written as empty.
             return string.Format("{0}|{1}|{2}",
-                            Reason.ToString(), _eventTime.ToString(TIME_FORMAT),
-                            _eventMsg.Length == 0 ? string.Empty : _eventMsg);
+                            Reason.ToString(), _eventTime.ToUniversalTime().ToString(TIME_FORMAT),
+                            string.IsNullOrEmpty(_eventMsg) ? string.Empty : _eventMsg);
         }
 
         #region Overrides from object
@@ -198,7 +197,7 @@ namespace DorsaNia.mHome.Api
 
             sb.AppendFormat(ApiUtil.XML_ELEMENT_OPEN, XmlElementName);
             sb.AppendFormat(ApiUtil.XML_ELEMENT_FMT, "event-reason", Reason.ToString());
-            sb.AppendFormat(ApiUtil.XML_ELEMENT_FMT, "event-time", _eventTime.ToString(TIME_FORMAT));
+            sb.AppendFormat(ApiUtil.XML_ELEMENT_FMT, "event-time", _eventTime.ToUniversalTime().ToString(TIME_FORMAT));
             // The message, often XML already, is inserted raw inside event-msg.
             sb.AppendFormat(ApiUtil.XML_ELEMENT_FMT, "event-msg", _eventMsg);
             sb.AppendFormat(ApiUtil.XML_ELEMENT_CLOSE, XmlElementName);
