@@ -166,7 +166,7 @@ namespace DorsaNia.mControl.MSASAddIn
                     }
                     OpenLog();
                 }
-                catch {}
+                catch { OpenLog(); }
         }
 
         string GetDateTimeString()
