@@ -38,12 +38,14 @@ namespace DorsaNia.mControl.MSASAddIn
 
         public MediaStatusSession()
         {
-            MediaStatusSink.Logger.AddToLog("MediaStatusSession created - SID=" + _sid);
+            if (MediaStatusSink.Logger != null)
+                MediaStatusSink.Logger.AddToLog("MediaStatusSession created - SID=" + _sid);
         }
 
         public void Close()
         {
-            MediaStatusSink.Logger.AddToLog("MediaStatusSession closed - SID=" + _sid);
+            if (MediaStatusSink.Logger != null)
+                MediaStatusSink.Logger.AddToLog("MediaStatusSession closed - SID=" + _sid);
         }
 
         // Provides brief info about object
@@ -117,11 +119,13 @@ namespace DorsaNia.mControl.MSASAddIn
                 }
                 catch (Exception ex)
                 {
-                    MediaStatusSink.Logger.LogException("MediaStatusChange - MediaStatusChange error.", ex);
+                    if (MediaStatusSink.Logger != null)
+                        MediaStatusSink.Logger.LogException("MediaStatusChange - MediaStatusChange error.", ex);
                 }
             }
             // Writes one entry with a summary and every tag and value on its own line.
-            MediaStatusSink.Logger.AddToLog(string.Format("MediaStatusChange - {0} {1}", ToString(), sb));
+            if (MediaStatusSink.Logger != null)
+                MediaStatusSink.Logger.AddToLog(string.Format("MediaStatusChange - {0} {1}", ToString(), sb));
         }
     }
 }

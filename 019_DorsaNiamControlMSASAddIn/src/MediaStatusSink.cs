@@ -79,7 +79,8 @@ namespace DorsaNia.mControl.MSASAddIn
                 _sBasePath = _sBasePath.Substring(0, _sBasePath.LastIndexOf("."));
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
                 StartLogger();
-                _logmgr.AddToLog("Running under MCE version " + _mceVersion.ToString("#.#0"));
+                if (_logmgr != null)
+                    _logmgr.AddToLog("Running under MCE version " + _mceVersion.ToString("#.#0"));
                 mServerInitialize();
             }
         }
@@ -98,7 +99,8 @@ namespace DorsaNia.mControl.MSASAddIn
 
         public void Initialize()
         {
-            _logmgr.AddToLog("MediaStatusSink - Initialized.");
+            if (_logmgr != null)
+                _logmgr.AddToLog("MediaStatusSink - Initialized.");
         }
 
         public IMediaStatusSession CreateSession()
@@ -109,7 +111,8 @@ namespace DorsaNia.mControl.MSASAddIn
             }
             catch (Exception ex)
             {
-                _logmgr.LogException("MediaStatusSink - CreateSession error.", ex);
+                if (_logmgr != null)
+                    _logmgr.LogException("MediaStatusSink - CreateSession error.", ex);
                 return null;
             }
         }
@@ -157,11 +160,13 @@ namespace DorsaNia.mControl.MSASAddIn
                             // The handler is attached only after Initialize succeeds, so a failed
                             // attempt leaves no subscription.
                             _mServer.MessageArrived += new MessageArrivedHandler(On_mServerEvent);
-                            _logmgr.AddToLog("Connected to mServer.");
+                            if (_logmgr != null)
+                                _logmgr.AddToLog("Connected to mServer.");
                         }
                         catch (Exception ex)
                         {
-                            _logmgr.LogException("MediaStatusSink - Initialize error.", ex);
+                            if (_logmgr != null)
+                                _logmgr.LogException("MediaStatusSink - Initialize error.", ex);
                             _mServer = null;
                         }
                 }
@@ -172,7 +177,8 @@ namespace DorsaNia.mControl.MSASAddIn
         {
             if (args.Reason == AuServerEventReason.SHUTTING_DOWN)
             {
-                _logmgr.AddToLog("mServer is shutting down. Will try to reconnect in the background.");
+                if (_logmgr != null)
+                    _logmgr.AddToLog("mServer is shutting down. Will try to reconnect in the background.");
                 // Only drops the connection. The next NotifyServer call reconnects once the
                 // back-off interval has passed.
                 mServerUninitialize();
@@ -190,7 +196,8 @@ namespace DorsaNia.mControl.MSASAddIn
                         _mServer.Dispose();
                         _mServer = null;
 
-                        _logmgr.AddToLog("Disconnected from mServer.");
+                        if (_logmgr != null)
+                            _logmgr.AddToLog("Disconnected from mServer.");
                     }
                 }
                 finally {}
@@ -252,7 +259,8 @@ namespace DorsaNia.mControl.MSASAddIn
         {
             try
             {
-                _logmgr.AddToLog("Message to mServer: " + msg.ToString());
+                if (_logmgr != null)
+                    _logmgr.AddToLog("Message to mServer: " + msg.ToString());
 
                 // Every notification is a chance to reconnect, subject to the back-off in
                 // mServerInitialize.
@@ -268,13 +276,15 @@ namespace DorsaNia.mControl.MSASAddIn
                     {
                         // Only socket errors drop the connection. Other errors are logged with the
                         // connection kept.
-                        _logmgr.AddToLog("MediaStatusSink - NotifyServer error: mServer may be down.", ELogMsgType.ERROR);
+                        if (_logmgr != null)
+                            _logmgr.AddToLog("MediaStatusSink - NotifyServer error: mServer may be down.", ELogMsgType.ERROR);
                         mServerUninitialize();
                     }
             }
             catch (Exception ex)
             {
-                _logmgr.LogException("MediaStatusSink - NotifyServer error.", ex);
+                if (_logmgr != null)
+                    _logmgr.LogException("MediaStatusSink - NotifyServer error.", ex);
             }
         }
 
