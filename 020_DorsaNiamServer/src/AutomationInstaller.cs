@@ -221,8 +221,8 @@ namespace DorsaNia.mServer
             try
             {
                 string strInetCahce = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
-                string tempBatch = Path.Combine(Path.GetTempPath(), "temp.bat");
-                using (StreamWriter bw = new StreamWriter(tempBatch))
+                string tempBatch = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bat");
+                using (StreamWriter bw = new StreamWriter(new FileStream(tempBatch, FileMode.CreateNew, FileAccess.Write, FileShare.None)))
                 {
                     string strTemplate = "del \"{0}\" /s /q > nul";
                     string[] filesToDelete = new string[] { "*.as?x", "*.htc", "*.css", "*.xml", "*.js" };
@@ -284,10 +284,10 @@ namespace DorsaNia.mServer
             if (Environment.OSVersion.Version.Major < 6)
                 return;
             DirectoryInfo dinfo = new DirectoryInfo(
-                Environment.GetFolderPath(Environment.SpecialFolder.System)
+                Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System))
                 + @"\Microsoft.NET\Framework\v");
-            CreateTempDir(new DirectoryInfo(dinfo.Parent.FullName + Environment.Version.ToString(3)));
-            CreateTempDir(new DirectoryInfo(dinfo.Parent.FullName + Environment.Version.ToString(4)));
+            CreateTempDir(new DirectoryInfo(dinfo.FullName + Environment.Version.ToString(3)));
+            CreateTempDir(new DirectoryInfo(dinfo.FullName + Environment.Version.ToString(4)));
             CreateTempDir(new DirectoryInfo(Path.Combine(dinfo.Root.FullName, @"ProgramData")));
         }
         private void CreateTempDir(DirectoryInfo parentDir)
