@@ -278,6 +278,7 @@ namespace DorsaNia.mServer.Api
 						if(_currentLevel != value)
 						{
 							int eventProperLevel = _currentLevel;
+							_currentLevel = value;
 
 							// region below will search all clones of this instance and will synchronize their levels.
 							if(_onUpdateEvent != null)
@@ -299,6 +300,10 @@ namespace DorsaNia.mServer.Api
 										clones.Add(tmpDevice);
 									}
 								}
+
+								// This device is told too when its adapter's protocols leave it out of the list.
+								if(!clones.Contains(this))
+									clones.Add(this);
 							}
 
 							// this is how device change event will be fired

@@ -139,6 +139,7 @@ namespace mHome.Tests.Mce
 			Assert.True(changed.WaitOne(10000));
 			string status = null;
 			OnUi(() => status = tiles[0].Status);
+			Assert.Equal("100", status);
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(_srv.GetXmlDataSet());
 			Assert.Equal(doc.SelectSingleNode("/mControlDatabase/Devices/Device[id=" + lamp + "]/status").InnerText, status);
