@@ -92,6 +92,14 @@ namespace DorsaNia.mServer.Api
 			get { return SrvUtil.GetParamStr(_parameters, "PORT", string.Empty); }
 			set
 			{
+				// An existing ConfigParam entry keeps its type; only its value changes.
+				ConfigParam portParam = _parameters["PORT"] as ConfigParam;
+				if (portParam != null)
+				{
+					portParam.Val = value;
+					return;
+				}
+				
 				try
 				{
 					// Removing first lets the Add below succeed even when a PORT entry already
@@ -103,9 +111,8 @@ namespace DorsaNia.mServer.Api
 					
 				}
 				
-				// Stores a plain string while Initialize and ToXml treat every entry as a
-				// ConfigParam, so a port set this way breaks the cast in Initialize.
-				_parameters.Add("PORT", value);
+				// Initialize and ToXml treat every entry as a ConfigParam.
+				_parameters.Add("PORT", new ConfigParam("PORT", value, string.Empty, string.Empty));
 			}
 		}
 
