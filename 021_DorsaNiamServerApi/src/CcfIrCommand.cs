@@ -138,7 +138,7 @@ namespace DorsaNia.mServer.Api
           }
         }
       }
-      catch { }
+      catch { isClose = false; }
       return isClose;
     }
 
@@ -272,11 +272,11 @@ namespace DorsaNia.mServer.Api
 
         // Rewritten only when the native string holds at least the 4 header words plus every
         // normalized pair.
-        if (_ccfNativeStr.Length >= _normStr.Length * 10 + 19)
+        if (_normStr.Length > 0 && _ccfNativeStr.Length >= _normStr.Length * 10 + 19)
           FixNativeCode();
 
       }
-      catch { }  // silently accept parsing errors
+      catch { throw; }  // parsing errors are reported by the constructor
     }
 
     // It's easier to just forward the end of the string (with the on/off pairs) instead of rebuilding it.
