@@ -249,8 +249,10 @@ namespace DorsaNia.mServer.Api
 						}
 					}
 
-					// current_level is updated only inside the loop above, so with no update
-					// subscribers the comparison below still sees the old level.
+					current_level = value;
+
+					// current_level now holds the new level, so the comparison below sees the old
+					// level against the new one.
 					if (OnTriggerEvent != null && this._adptrDrv.State == EAdapterState.Initialized)
 					{
 						
@@ -382,11 +384,14 @@ namespace DorsaNia.mServer.Api
 			set
 			{
 				// Upper-cased so the change test below ignores case. A real protocol change looks
-				// the adapter up again before the new protocol is stored.
+				// the adapter up again after the new protocol is stored.
 				value = value.ToUpper();
 				
 				if (_adptprotocol != value)
+				{
+					_adptprotocol = value;
 					_adptrDrv = _mServer.GetDeviceAdapter(this);
+				}
 					
 				_adptprotocol = value;
 			}
