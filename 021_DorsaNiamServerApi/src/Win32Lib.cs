@@ -331,7 +331,7 @@ namespace DorsaNia.mServer.Api
             public int cbSize;
             public System.Guid InterfaceClassGuid;
             public int Flags;
-            public int Reserved;
+            public IntPtr Reserved;
         }
         public struct SP_DEVICE_INTERFACE_DETAIL_DATA
         {
@@ -527,13 +527,13 @@ namespace DorsaNia.mServer.Api
 			        // length in the second call.
 			        IntPtr DeviceInterfaceDetailDataBuffer = Marshal.AllocHGlobal(bufferSize);
                     // The cbSize written at offset 0 must be the size of the fixed header, not of
-                    // the whole buffer: 4 bytes for the field plus one character, e.g. 4 + 2 = 6
-                    // when the system character size is 2.
+                    // the whole buffer: in a 32-bit process 4 bytes for the field plus one character,
+                    // e.g. 4 + 2 = 6 when the system character size is 2; in a 64-bit process 8.
                     try
                     {
                         // Store cbSize in the first 4 bytes of the array. The cbSize is the
 			            // offset 0. DevicePath is offset 4
-			            Marshal.WriteInt32(DeviceInterfaceDetailDataBuffer, (4 + Marshal.SystemDefaultCharSize));
+			            Marshal.WriteInt32(DeviceInterfaceDetailDataBuffer, (IntPtr.Size == 8) ? 8 : (4 + Marshal.SystemDefaultCharSize));
 
                         // Call the function again to get the device details.
 					    Result = SetupDiGetDeviceInterfaceDetail(hDevInfo, 
@@ -543,9 +543,9 @@ namespace DorsaNia.mServer.Api
 						    ref bufferSize, 
 						    IntPtr.Zero);
                         // Skip over cbsize (4 bytes) to get the address of the devicePathName.
-                        IntPtr pDevicePathName = new IntPtr(DeviceInterfaceDetailDataBuffer.ToInt32() + 4);
+                        IntPtr pDevicePathName = new IntPtr(DeviceInterfaceDetailDataBuffer.ToInt64() + 4);
                         // Get the String containing the devicePathName.
-                        string devicePathName = Marshal.PtrToStringAuto(pDevicePathName);
+                        string devicePathName = (Result != 0) ? Marshal.PtrToStringAuto(pDevicePathName) : String.Empty;
                         // Empty paths are not added but still count toward blnResult and
                         // memberIndex.
                         if ((devicePathName.Length > 0))
