@@ -46,6 +46,9 @@ namespace DorsaNia.mServer.Api {
     }
 
     public override bool Equals(object obj) {
+      if (obj is WorkerThread) {
+        return _threadObj.Equals(((WorkerThread)obj)._threadObj);
+      }
       return _threadObj.Equals(obj);
     }
 
@@ -125,7 +128,7 @@ namespace DorsaNia.mServer.Api {
     public void Kill() {
       // Killing a thread that is no longer alive returns at once, without calling BeforeKill or
       // AfterKill.
-      if (!this.IsAlive) {
+      if (!_threadObj.IsAlive || !this.IsAlive) {
         return;
       }
 
@@ -203,7 +206,7 @@ namespace DorsaNia.mServer.Api {
     public bool IsAlive {
       get {
         bool signaled = _threadHandle.WaitOne(TimeSpan.Zero, true);
-        while (signaled == _threadObj.IsAlive) {
+        while (signaled && _threadObj.IsAlive) {
           System.Threading.Thread.Sleep(0);
         }
         return _threadObj.IsAlive;
