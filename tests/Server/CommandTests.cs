@@ -77,6 +77,8 @@ namespace mHome.Tests.Server
 			Assert.Equal(cond, _srv.UpdateCondition(cond, "TIMEOFDAY", trig, "1111111|04:05:06"));
 			Assert.Equal("1111111|04:05:06", Node("Conditions/Condition[id=" + cond + "]/condition").InnerText);
 			int a1 = _srv.AddAction("DELAY", mac, "0:00:01|0"), a2 = _srv.AddAction("DELAY", mac, "0:00:02|0");
+			int app = _srv.AddAction("RUNAPP", mac, "/bin/echo|Tom & Jerry");
+			Assert.Equal("/bin/echo|Tom & Jerry", Node("Actions/Action[id=" + app + "]/command").InnerText);
 
 			Assert.True(_srv.SaveActionOrder(mac, a1 + "," + a2, "true,false", a2 + "," + a1));
 			Assert.Equal(new[] { "1", "false" }, new[] { Node("Actions/Action[id=" + a1 + "]/order").InnerText, Node("Actions/Action[id=" + a2 + "]/enabled").InnerText });

@@ -61,9 +61,8 @@ namespace DorsaNia.mServer.Lib.Actions
                 sb.AppendFormat("\t<{0}>{1}</{0}>\n", "action-type", this.ActionType.ToString());
                 sb.AppendFormat("\t<{0}>{1}</{0}>\n", "enabled", ApiUtil.BoolToStr(_enabled));
                 sb.AppendFormat("\t<{0}>{1}</{0}>\n", "order", Order);
-                // The command text is written without passing through GetValidXmlText, unlike the
-                // name.
-                sb.AppendFormat("\t<{0}>{1}</{0}>\n", "command", _command);
+                // The command text is passed through GetValidXmlText, like the name.
+                sb.AppendFormat("\t<{0}>{1}</{0}>\n", "command", SrvUtil.GetValidXmlText(_command));
             }
             catch (Exception ex) { mServerManager.LogEx(ex); }
             finally { sb.AppendFormat("</{0}>\n", XmlElementName); }
@@ -427,16 +426,16 @@ namespace DorsaNia.mServer.Lib.Actions
             get
             {
                 // The command record is looked up once and kept, as with the device.
-                if(_acrec==null)
-                    _acrec = mServerManager.CommandsList[CmdId];
                 try
                 {
+                    if(_acrec==null)
+                        _acrec = mServerManager.CommandsList[CmdId];
                     return String.Format("{0} - {1}", ActDevice.Name, _acrec.Name);
                 }
                 catch
                 {
                     // If the device cannot be resolved, the name still shows the command's name.
-                    return String.Format("[unloaded-device] {0}", _acrec.Name);
+                    return String.Format("[unloaded-device] {0}", _acrec != null ? _acrec.Name : _actCmd);
                 }
             }
         }
