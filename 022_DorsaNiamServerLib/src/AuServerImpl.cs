@@ -83,8 +83,8 @@ namespace DorsaNia.mServer.Lib
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void BeginMultiUpdateProcess()
 		{
-			Interlocked.Increment(ref _updateTrackNum);
-			_hasUpdateEvents = false;
+			if (Interlocked.Increment(ref _updateTrackNum) == 1)
+				_hasUpdateEvents = false;
 		}
 
 		//
