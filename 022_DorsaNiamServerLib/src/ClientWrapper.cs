@@ -65,6 +65,20 @@ namespace DorsaNia.mServer.Lib {
                 _client.BeginReceive(_data, 0, PACKET_SIZE, SocketFlags.None, StreamReceive, null);
             } catch(Exception ex) {
                 mServerManager.LogEx("Error receiving data.", ex);
+                if(_client != null) {
+                    try {
+                        OnDisconnected(this);
+                    } catch {
+                        // ignored
+                    }
+                    try {
+                        _client.Close();
+                    } catch {
+                        // ignored
+                    } finally {
+                        _client = null;
+                    }
+                }
             }
         }
     }
