@@ -62,7 +62,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 			{
 				if (_acrec == null)
 					_acrec = mServerManager.CommandsList[int.Parse(Condition)];
-				return string.Format("IR - {0}", _acrec.Name);
+				return string.Format("IR - {0}", _acrec != null ? _acrec.Name : Condition);
 			}
 		}
 
