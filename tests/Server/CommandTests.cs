@@ -76,6 +76,8 @@ namespace mHome.Tests.Server
 			Assert.Equal(-999999, _srv.AddCondition("NO_SUCH_TYPE", trig, "x"));
 			Assert.Equal(cond, _srv.UpdateCondition(cond, "TIMEOFDAY", trig, "1111111|04:05:06"));
 			Assert.Equal("1111111|04:05:06", Node("Conditions/Condition[id=" + cond + "]/condition").InnerText);
+			int every = _srv.AddCondition("RECURRINGTIMER", trig, "1111111|08:00:00|0:15:00|3");
+			Assert.Equal("08:00@15:00,3x", Node("Conditions/Condition[id=" + every + "]/name").InnerText);
 			int a1 = _srv.AddAction("DELAY", mac, "0:00:01|0"), a2 = _srv.AddAction("DELAY", mac, "0:00:02|0");
 			int app = _srv.AddAction("RUNAPP", mac, "/bin/echo|Tom & Jerry");
 			Assert.Equal("/bin/echo|Tom & Jerry", Node("Actions/Action[id=" + app + "]/command").InnerText);

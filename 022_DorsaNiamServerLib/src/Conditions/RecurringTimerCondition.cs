@@ -166,7 +166,7 @@ namespace DorsaNia.mServer.Lib.Conditions
         {
             get
             {
-                return String.Format("{0:HH:mm}@{1:mm:ss},{2}x", this._lowerT, this._oneInterval, this._repeatCount,this.GetDaysStr());
+                return String.Format("{0:HH:mm}@{1:mm\\:ss},{2}x", this._lowerT, this._oneInterval, this._repeatCount,this.GetDaysStr());
             }
          }
 
