@@ -101,7 +101,7 @@ namespace DorsaNia.mServer.Lib.Db
 						// with.
 						if (!isFirstTime)
 						{
-							for (int ii = 0; ii < partitions.Length; ii++)
+							for (int ii = partID - 1; ii < partID; ii++)
 							{
 								if (_pInfo[ii].armLogicalStatus != partitions[ii].armLogicalStatus)
 								{
@@ -145,10 +145,11 @@ namespace DorsaNia.mServer.Lib.Db
 								}
 							}
 
-							//update partition info
-							CreateLocalPInfoCopy(partitions, true);
 						}
 					}
+
+					//update partition info
+					CreateLocalPInfoCopy(partitions, true);
 				}
 				catch (Exception x)
 				{
