@@ -266,6 +266,7 @@ namespace DorsaNia.mServer.Lib.Db
                 bool fanChanged = false;
                 bool heatChanged = false;
                 bool coolChanged = false;
+                EHvacMode origMode = HvacMode;
                 if (newMode.HeatSp != -999 && (int)newMode.HeatSp != (int)HeatSpTemp)
                 {
                     // Change to HEAT mode first
@@ -293,6 +294,12 @@ namespace DorsaNia.mServer.Lib.Db
                     // Change to the new mode
                     AdapterDriver.SendCommand(this, "SETMODE " + newMode.HvacMode, 1);
                     modeChanged = true;
+                }
+                if (newMode.HvacMode == (EHvacMode)(-1) && modeChanged && origMode != (EHvacMode)(-1) && origMode != HvacMode)
+                {
+                    // Restore the mode that was active before the setpoint changes
+                    AdapterDriver.SendCommand(this, "SETMODE " + origMode, 1);
+                    HvacMode = origMode;
                 }
                 if (newMode.FanMode != (EFanMode)(-1) && newMode.FanMode != FanMode)
                 {
