@@ -117,7 +117,7 @@ namespace DorsaNia.mServer.Lib.Db
 
 			if (mServerManager.execNonQuery(sSql) == true)
 			{
-				UserAccount ua = RemoveUser(name);
+				UserAccount ua = RemoveUser(ApiUtil.TruncateStr(name, MAX_NAME_LEN));
 				if (ua != null)
 				{	// Notify all clients
 					mServerManager._notifyClients(AuServerEventReason.DELETE_USER, ua.ToXml());
