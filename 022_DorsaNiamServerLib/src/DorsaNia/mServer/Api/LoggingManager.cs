@@ -152,11 +152,11 @@ namespace DorsaNia.mServer.Api
                             File.Move(path1, path2);
                         }
                     }
-                    // If rotation throws part way through, OpenLog is skipped and m_logFile is
-                    // left closed but not null.
+                    // If rotation throws part way through, the log is reopened in the catch
+                    // below.
                     OpenLog();
                 }
-                catch { }
+                catch { OpenLog(); }
             }
         }
 		#endregion
