@@ -43,9 +43,9 @@ namespace DorsaNia.mServer.Lib
             }
             internal static string PrepLineRegx(string var, bool isLast) {
                 // The value is written unescaped as a regular expression literal between slashes;
-                // only null is replaced by a default pattern, while an empty string is written as
-                // it stands.
-                return String.Format("  /{0}/{1}\n", (var == null) ? "^\b.*{0,30}\b$" : var, isLast ? String.Empty : ",");
+                // null is replaced by a default pattern, and an empty string by (?:), which
+                // matches anything, as two slashes would start a comment.
+                return String.Format("  /{0}/{1}\n", (var == null) ? "^.{0,30}$" : (var.Length == 0 ? "(?:)" : var), isLast ? String.Empty : ",");
             }
         }
 
