@@ -102,6 +102,7 @@ namespace mHome.Tests.Server
 			int mac = _srv.AddMacro("Auto manual", 0, "", true);
 			_srv.AddAction("DELAY", mac, "0:00:30|0");
 			Assert.True(Started(ev, mac, delegate { Assert.True(_srv.RunMacro(mac)); }));
+			Assert.False(_srv.RunMacro(mac));
 			Assert.True(_srv.PauseMacro(mac));
 			Assert.True(ev.WaitFor(AuServerEventReason.MACRO_PAUSED, ServerEvents.Id(mac), 5000));
 			Assert.True(_srv.StopMacro(mac));
