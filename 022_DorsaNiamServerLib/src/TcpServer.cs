@@ -77,16 +77,23 @@ namespace DorsaNia.mServer.Lib {
         }
 
         private void _Accept_() {
-            _listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
-                ProtocolType.Tcp);
-            _listener.Bind(new IPEndPoint(IPAddress.Any, _port));
-            _listener.Listen(_maxConnections);
+            Socket listener;
+            try {
+                listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
+                    ProtocolType.Tcp);
+                _listener = listener;
+                listener.Bind(new IPEndPoint(IPAddress.Any, _port));
+                listener.Listen(_maxConnections);
+            } catch(SocketException e) {
+                mServerManager.LogEx("External TCP server could not listen on the configured port.", e);
+                return;
+            }
 
             bool exit = false;
             while(!exit) {
                 try {
                     // accept a new connection
-                    Socket client = _listener.Accept();
+                    Socket client = listener.Accept();
                     var wrappedClient = new ClientWrapper(client);
                     wrappedClient.OnDisconnected += Listener_OnDisconnected;
                     wrappedClient.OnDataReceived += Listener_OnDataReceived;
@@ -105,6 +112,8 @@ namespace DorsaNia.mServer.Lib {
                     if(mServerManager._isRunning) {
                         mServerManager.LogEx("External TCP client socket exception.", e);
                     }
+                } catch(ObjectDisposedException) {
+                    exit = true;
                 } catch(ThreadInterruptedException) {
                     exit = true;
                 } catch(ThreadAbortException) {
