@@ -855,6 +855,8 @@ namespace DorsaNia.mServer.DevicePlugins
 						}
 						else
 						{
+							if( wex.Response!=null )
+								wex.Response.Close();
 							throw; // re-raise exception...
 						}
 					}
