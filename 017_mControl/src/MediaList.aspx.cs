@@ -55,7 +55,7 @@ namespace mControl
 					debugMsg += "//(extPath) " + webBasePath + " \n";
 					
 
-					string webpath = request.Url.AbsoluteUri;
+					string webpath = request.Url.GetLeftPart(UriPartial.Path).Replace("'", "%27");
 					debugMsg += "//(webpath) " + webpath + " \n";
 					string rootPath = request.ApplicationPath;
 					debugMsg += "//(temp) " + rootPath + " \n";
