@@ -1362,7 +1362,7 @@ namespace DorsaNia.mServer.Adapters
 								newLevel |= 1 << (((_currentStat & PROG_NUM_MASK) >> PROG_NUM_SHIFT) + TOT_VALVES);
 							// Only the state bits are compared, so a pending timer toggle in bit
 							// 15 does not force a redundant update.
-							if ((Level & LEVEL_DATA_MASK) != newLevel)
+							if ((Level & (LEVEL_DATA_MASK | LEVEL_PUMP_MASK)) != newLevel)
 								Level = newLevel;
 						}
 				    }
@@ -1594,7 +1594,7 @@ namespace DorsaNia.mServer.Adapters
 				if (bSet)
 				{
 				    ToggleTimersChange();
-				    return MakePermanent();
+				    return MakePermanent() && bContinue;
 				}
 				else
 					return bContinue;
