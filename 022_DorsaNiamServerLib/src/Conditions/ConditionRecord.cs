@@ -43,9 +43,8 @@ namespace DorsaNia.mServer.Lib.Conditions
                 sb.AppendFormat("\t<{0}>{1}</{0}>\n", "name", SrvUtil.GetValidXmlText(this.Name));
                 sb.AppendFormat("\t<{0}>{1}</{0}>\n", "triggerid", this.TriggerID);
                 sb.AppendFormat("\t<{0}>{1}</{0}>\n", "condition-type", this.ConditionType.ToString());
-                // The raw rule text is written without escaping, while the name goes through
-                // GetValidXmlText.
-                sb.AppendFormat("\t<{0}>{1}</{0}>\n", "condition", this._condition);
+                // The rule text is passed through GetValidXmlText, like the name.
+                sb.AppendFormat("\t<{0}>{1}</{0}>\n", "condition", SrvUtil.GetValidXmlText(this._condition));
                 sb.AppendFormat("</{0}>\n", this.XmlElementName);
 
                 return sb.ToString();
