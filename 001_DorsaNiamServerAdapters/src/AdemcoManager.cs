@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO.Ports;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using DorsaNia.mHome.Api;
 using DorsaNia.mServer.CommLib;
@@ -32,6 +33,9 @@ namespace DorsaNia.mServer.Adapters
 
             private Object _syncLock = new Object();
             private Boolean _bKeepPortOpen = true;
+
+            private Object _dispatchLock = new Object();
+            private Task _dispatchTail = Task.FromResult(0);
 
             public HardwareDrvr(AdemcoManager admManager) : base(admManager.DebugLevel)
             {
@@ -66,15 +70,27 @@ namespace DorsaNia.mServer.Adapters
                         if (OnAsynchMessageReceived != null && bRespBuffer.Length > 0)
                         {
                            // The handler runs on a thread-pool thread so the serial receive thread
-                           // is never blocked by parsing or server updates. EndInvoke swallows
-                           // handler exceptions so they cannot escape the callback.
-                           OnAsynchMessageReceived.BeginInvoke(bRespBuffer, (ar) =>
-                           {
-                              try { OnAsynchMessageReceived.EndInvoke(ar); }
-                              catch { }
-                           }, null);
+                           // is never blocked by parsing or server updates. Handler exceptions are
+                           // swallowed so they cannot escape the callback.
+                           DispatchMessage(bRespBuffer);
                         }
                      }
+               }
+            }
+
+            // Messages are handled one at a time, in the order they were received.
+            private void DispatchMessage(Byte[] data)
+            {
+               AsynchMsgDelegate handler = OnAsynchMessageReceived;
+               if (handler == null)
+                  return;
+               lock (_dispatchLock)
+               {
+                  _dispatchTail = _dispatchTail.ContinueWith(t =>
+                  {
+                     try { handler(data); }
+                     catch { }
+                  }, TaskScheduler.Default);
                }
             }
 
