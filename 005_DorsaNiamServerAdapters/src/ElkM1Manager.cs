@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
@@ -828,6 +829,9 @@ namespace DorsaNia.mServer.Adapters
          private bool _bKeepPortOpen = true;
          private bool _isSerial = true;   // Shared CommPortName with Buffered Comm class--base class.
 
+         private object _dispatchLock = new object();
+         private Task _dispatchTail = Task.FromResult(0);
+
          public HardwareDrvr(ElkM1Manager elkManager) : base(elkManager.DebugLevel)
          {
             _mngr = elkManager;
@@ -905,14 +909,10 @@ namespace DorsaNia.mServer.Adapters
                   // collected here inside lock. Instance of received data for each subscriber is a must and subscribers
                   // should handle their own copy of data.
                   byte[] chgata = GetReceivedBytes();
-                  // Each message is delivered on a thread-pool thread. EndInvoke errors are
+                  // Each message is delivered on a thread-pool thread. Handler errors are
                   // swallowed so a failing handler cannot stop reception.
                   if (OnAsynchMessageReceived != null)
-                     OnAsynchMessageReceived.BeginInvoke(chgata, (ar) =>
-                     {
-                        try { OnAsynchMessageReceived.EndInvoke(ar); }
-                        catch { }
-                     }, null);
+                     DispatchMessage(chgata);
                }
             }
          }
@@ -923,11 +923,23 @@ namespace DorsaNia.mServer.Adapters
             {
                // Records the receive time that Send uses to pace the next write.
                Interlocked.Exchange(ref m_lastRxTick, ApiUtil.ElapsedMilliseconds);
-               OnAsynchMessageReceived.BeginInvoke(data, (ar) =>
+               DispatchMessage(data);
+            }
+         }
+
+         // Messages are handled one at a time, in the order they were received.
+         private void DispatchMessage(byte[] data)
+         {
+            AsynchMsgDelegate handler = OnAsynchMessageReceived;
+            if (handler == null)
+               return;
+            lock (_dispatchLock)
+            {
+               _dispatchTail = _dispatchTail.ContinueWith(t =>
                {
-                  try { OnAsynchMessageReceived.EndInvoke(ar); }
+                  try { handler(data); }
                   catch { }
-               }, null);
+               }, TaskScheduler.Default);
             }
          }
          public bool WriteToDevice(HardwareMessage msg)
