@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using System.IO.Ports;
 using DorsaNia.mHome.Api;
 using DorsaNia.mServer.Api;
@@ -123,6 +124,9 @@ namespace DorsaNia.mServer.Adapters
             private HaiRcDevice _device;
             public HaiAsynchMsgDelegate OnAsynchMessageReceived;
 
+            private object _dispatchLock = new object();
+            private Task _dispatchTail = Task.FromResult(0);
+
             public void ReportUnavailable()
             {
                 SrvUtil.mServer.LogError(String.Format("{0}: Serial port [{1}] is not available!",
@@ -172,15 +176,27 @@ namespace DorsaNia.mServer.Adapters
                         if (OnAsynchMessageReceived != null)
                         {
                             //make it asynchronous event to unlock the serial port
-                            OnAsynchMessageReceived.BeginInvoke(device, data, ar =>
-                            {
-                                try { OnAsynchMessageReceived.EndInvoke(ar); } catch { }
-                            }, null);
+                            DispatchMessage(device, data);
                         }
                         // The response event is set as soon as a complete frame is in, before the
                         // handler has run, so a caller may continue before registers are updated.
                         _mngr._evRespRcvd.Set();
                     }
+                }
+            }
+
+            // Messages are handled one at a time, in the order they were received.
+            private void DispatchMessage(HaiRcDevice device, byte[] data)
+            {
+                HaiAsynchMsgDelegate handler = OnAsynchMessageReceived;
+                if (handler == null)
+                    return;
+                lock (_dispatchLock)
+                {
+                    _dispatchTail = _dispatchTail.ContinueWith(t =>
+                    {
+                        try { handler(device, data); } catch { }
+                    }, TaskScheduler.Default);
                 }
             }
 
