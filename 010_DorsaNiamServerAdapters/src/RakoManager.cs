@@ -6,6 +6,7 @@ namespace DorsaNia.mServer.Adapters
     using System.Collections.Generic;
     using System.IO.Ports;
     using System.Threading;
+    using System.Threading.Tasks;
     using System.Text;
 
     using DorsaNia.mHome.Api;
@@ -150,6 +151,9 @@ namespace DorsaNia.mServer.Adapters
 
             private readonly object _syncLock = new object();
 
+            private readonly object _dispatchLock = new object();
+            private Task _dispatchTail = Task.FromResult(0);
+
             public bool IsAvailable
             { get { return (PortStatus(CommPortName) == EPortStatus.Available); } }
 
@@ -194,20 +198,29 @@ namespace DorsaNia.mServer.Adapters
                         if (OnAsynchMessageReceived != null)
                         {
                             // The handler runs on a pool thread so the receive path is not blocked
-                            // by parsing and logging. Any handler exception is swallowed in
-                            // EndInvoke so it cannot escape onto that thread.
-                            OnAsynchMessageReceived.BeginInvoke(buffer, ar =>
-                                                                    	{
-                                                                    		try
-                                                                    		{
-                                                                    			OnAsynchMessageReceived.EndInvoke(ar);
-                                                                    		}
-                                                                    		catch {}
-                                                                    	}, null);
+                            // by parsing and logging. Any handler exception is swallowed so it
+                            // cannot escape onto that thread.
+                            DispatchMessage(buffer);
                         }
                         else
                             _mngr._evRespRcvd.Set();
                     }
+                }
+            }
+
+            // Messages are handled one at a time, in the order they were received.
+            private void DispatchMessage(byte[] data)
+            {
+                AsynchMsgDelegate handler = OnAsynchMessageReceived;
+                if (handler == null)
+                    return;
+                lock (_dispatchLock)
+                {
+                    _dispatchTail = _dispatchTail.ContinueWith(t =>
+                    {
+                        try { handler(data); }
+                        catch {}
+                    }, TaskScheduler.Default);
                 }
             }
 
