@@ -570,7 +570,7 @@ namespace DorsaNia.mServer.Adapters
                             {
                                // One ASCII digit per zone gives the zone's partition number. This
                                // value is later used directly as the _partitions index in
-                               // AnalyzeEventNotiication.
+                               // AnalyzeEventNotification.
                                _zones[iZone].partition = (byte)(strFrame[j++] - 0x30);
                                iZone++;
                             }
@@ -605,7 +605,7 @@ namespace DorsaNia.mServer.Adapters
                 //-----
                         case 'N':   // notifications from the server
                             if (cSecondChar == 'Q')
-                                bPropertyChanged = AnalyzeEventNotiication(strFrame);
+                                bPropertyChanged = AnalyzeEventNotification(strFrame);
                             break;
             }
             //-----
@@ -618,7 +618,7 @@ namespace DorsaNia.mServer.Adapters
         }
         }
 
-        private Boolean AnalyzeEventNotiication(String strNQEvent)
+        private Boolean AnalyzeEventNotification(String strNQEvent)
         {
             Boolean bPropertyChanged = false;
             // Notice layout: the event type is two hex digits at index 2 and the target number is
