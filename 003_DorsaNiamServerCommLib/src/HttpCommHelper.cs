@@ -94,7 +94,7 @@ namespace DorsaNia.mServer.CommLib
 					        stream.Close();
 				        }
         
-						CreateReaponse();
+						CreateResponse();
 						if (null != ReadDoneCallback)
 						{
 							// The read of the response is started only when there is
@@ -196,18 +196,18 @@ namespace DorsaNia.mServer.CommLib
 			}
 		}		
 		
-		private void CreateReaponse()
+		private void CreateResponse()
 		{
 			lock(_syncLock)
 			{
 				Response = (HttpWebResponse)Request.GetResponse();
 	
 				RqCallTicks = ApiUtil.ElapsedMilliseconds;
-				CreateReaponseStream();
+				CreateResponseStream();
 			}
 		}
 
-		private void CreateReaponseStream()
+		private void CreateResponseStream()
 		{
 			lock(_syncLock)
 			{
