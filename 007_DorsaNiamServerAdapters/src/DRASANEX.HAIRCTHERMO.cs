@@ -454,7 +454,7 @@ namespace DorsaNia.mServer.Adapters
                 _initDone = true;
                 // Values are pushed to the server only once all chunks have answered, since
                 // conversion needs the display options register for the temperature scale.
-                UpdateDeviecValues();
+                UpdateDeviceValues();
                 return true;    //happy end, we are done
             }
 
@@ -642,7 +642,7 @@ namespace DorsaNia.mServer.Adapters
                                 if ((regStart <= (int)EHaiRegisters.CURRENT_SP_COOL && (int)EHaiRegisters.CURRENT_SP_COOL <= regEnd) ||
                                     (regStart <= (int)EHaiRegisters.CURRENT_TEMP && (int)EHaiRegisters.CURRENT_TEMP <= regEnd))
                                 {
-                                    UpdateDeviecValues();
+                                    UpdateDeviceValues();
                                 }
                             }
                             break;
@@ -673,7 +673,7 @@ namespace DorsaNia.mServer.Adapters
                                         try
                                         {
                                             Buffer.BlockCopy(data, srcStart, _registers, dstStart, dataLen);
-                                            UpdateDeviecValues();
+                                            UpdateDeviceValues();
                                         }
                                         catch (ArgumentException ae)
                                         {
@@ -687,7 +687,7 @@ namespace DorsaNia.mServer.Adapters
                 }
             }
 
-            private void UpdateDeviecValues()
+            private void UpdateDeviceValues()
             {
                 switch (_registers[(int)EHaiRegisters.CURRENT_SYS_MODE])
                 {
