@@ -15,7 +15,7 @@ namespace DorsaNia.mControlEditor
     {
         public abstract void ResetControls();
         protected abstract void CreateControls();
-        public abstract string ActionGommand
+        public abstract string ActionCommandText
         {
             set;
             get;

@@ -55,7 +55,7 @@ namespace DorsaNia.mControlEditor
         }
 		#endregion
         #region Public methods
-        public override string ActionGommand
+        public override string ActionCommandText
         {
             get
             {

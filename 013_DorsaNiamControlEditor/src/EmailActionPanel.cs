@@ -56,7 +56,7 @@ namespace DorsaNia.mControlEditor
 		#endregion
 
         #region Public Methods
-        public override string ActionGommand
+        public override string ActionCommandText
         {
             get
             {
@@ -78,7 +78,7 @@ namespace DorsaNia.mControlEditor
         #endregion
         #region Properties
         /// <summary>
-        /// Only the server and To boxes are exposed. CC is reached only through ActionGommand.
+        /// Only the server and To boxes are exposed. CC is reached only through ActionCommandText.
         /// </summary>
         public TextBox ActionMailServer
         {

@@ -49,7 +49,7 @@ namespace DorsaNia.mControlEditor
         }
 		#endregion
         #region Public Methods
-        public override string ActionGommand
+        public override string ActionCommandText
         {
             get
             {

@@ -353,7 +353,7 @@ namespace DorsaNia.mControlEditor
 				MessageBox.Show(this, "This device does not support actions", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.DEVICE.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.DEVICE.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionCommandText);
 		}
 
 		private void AddDelayAction(XmlNode xNode, string id)
@@ -366,7 +366,7 @@ namespace DorsaNia.mControlEditor
 				this.hourIsValid = false;
 				this.minuteIsValid = false;
 				this.secondIsValid = false;
-				_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.DELAY.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+				_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.DELAY.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionCommandText);
 			}
 		}
 
@@ -382,17 +382,17 @@ namespace DorsaNia.mControlEditor
 				MessageBox.Show(this, "Please connect the GC-100 to mControl", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.IR.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.IR.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionCommandText);
 		}
 
 		private void AddMacroAction(XmlNode xNode, string id)
 		{
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.MACRO.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.MACRO.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionCommandText);
 		}
 
 		private void AddRunAppAction(XmlNode xNode, string id)
 		{
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.RUNAPP.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.RUNAPP.ToString(), Convert.ToInt32(xNode[ID].InnerText), this.pnlAction.PnlActionDevice.ActionCommandText);
 		}
 
 		private void AddSendMailAction(XmlNode xNode, string id)
@@ -421,7 +421,7 @@ namespace DorsaNia.mControlEditor
 				MessageBox.Show(this, "Please specify a valid email address for the recipient", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.EMAIL.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionGommand);
+			_mServer.UpdateAction(IdStrToInt(id), EMacroActionType.EMAIL.ToString(), Convert.ToInt32(xNode[ID].InnerText), pnlAction.PnlActionDevice.ActionCommandText);
 		}
 		#endregion
 
