@@ -154,7 +154,7 @@ namespace DorsaNia.mServer.Lib
 			}
 			AbstractAdapterDriver drv = mServerManager._getAdapter(dev.Adapter);
 			if (drv == null || !drv.IsLoaded)
-				drv = mServerManager._getAlternateApadter(drv, dev.DProtocol) ?? drv ?? mServerManager._getAdapter(string.Empty);
+				drv = mServerManager._getAlternateAdapter(drv, dev.DProtocol) ?? drv ?? mServerManager._getAdapter(string.Empty);
 			mServerManager.Log(string.Format("[{0}] {1} {2}", dev.Name, drv.MaskedLogCommand(cmd), arg).TrimEnd(), logType);
 			drv.SendCommand(dev, cmd, repeat);
 		}

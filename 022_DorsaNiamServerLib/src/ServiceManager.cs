@@ -61,7 +61,7 @@ namespace DorsaNia.mServer.Lib
 		/// <summary>
 		/// An empty name is the server's own driver; an unknown name gives null.
 		/// </summary>
-		public AbstractAdapterDriver getApadter(string uniqueName)
+		public AbstractAdapterDriver getAdapter(string uniqueName)
 		{
 			AbstractAdapterDriver adapter = _adapters[uniqueName];
 			return adapter == null && uniqueName.Length == 0 ? NullAdapterDriver.NullDriver : adapter;
@@ -70,7 +70,7 @@ namespace DorsaNia.mServer.Lib
 		/// <summary>
 		/// Another loaded adapter that supports the device's protocol, or the given one.
 		/// </summary>
-		public AbstractAdapterDriver getAlternateApadter(AbstractAdapterDriver adapter, string devProtocol)
+		public AbstractAdapterDriver getAlternateAdapter(AbstractAdapterDriver adapter, string devProtocol)
 		{
 			foreach (AbstractAdapterDriver other in _adapters.Values)
 				if (other != adapter && other.IsLoaded && Array.IndexOf(other.SupportedProtocols, devProtocol) >= 0)

@@ -44,8 +44,8 @@ namespace DorsaNia.mServer
 		/// </summary>
 		internal static bool _isService { get { return _svcHandle != IntPtr.Zero; } }
 
-		internal static AbstractAdapterDriver _getAdapter(string uniqueName) { return m_ServiceManager.getApadter(uniqueName); }
-		internal static AbstractAdapterDriver _getAlternateApadter(AbstractAdapterDriver adapter, string devProtocol) { return m_ServiceManager.getAlternateApadter(adapter, devProtocol); }
+		internal static AbstractAdapterDriver _getAdapter(string uniqueName) { return m_ServiceManager.getAdapter(uniqueName); }
+		internal static AbstractAdapterDriver _getAlternateAdapter(AbstractAdapterDriver adapter, string devProtocol) { return m_ServiceManager.getAlternateAdapter(adapter, devProtocol); }
 		internal static mSortedList<string, AbstractAdapterDriver> LoadedAdapters { get { return m_ServiceManager.LoadedAdapters; } }
 		internal static mSortedList<string, IKnownModule> KnownModules { get { return m_ServiceManager.KnownModules; } }
 		internal static mSortedList<string, IProtocol> ProtocolsList { get { return m_ServiceManager.ProtocolsList; } }
