@@ -447,7 +447,8 @@ namespace DorsaNia.mServer.Adapters
 						int strlen = Convert.ToInt32(final.Substring(3, 2));
 						string msg = final.Substring(5, strlen);
 						// When the keypad display shows an unset clock pattern, the panel clock is
-						// set again. The pattern must not be at index 0 to count.
+						// set again. The pattern must not be at index 0 to count. It is sent off the
+						// message chain, as the panel's answer comes back through this handler.
 						if (msg.IndexOf("--/-- --:--") > 0)
 							ThreadPool.QueueUserWorkItem(delegate { try { SetSystemClock(); } catch { } });
 						break;
@@ -462,7 +463,7 @@ namespace DorsaNia.mServer.Adapters
 				// The last two bytes, CR LF, are left out of the logged text.
 				SrvUtil.mServer.LogError($"{_driverName} invalid message rcvd (R): {Encoding.ASCII.GetString(data, 0, data.Length - 2)}");
 				// A bad message before the panel has answered a poll starts initialization again,
-				// but only in the RUNNING or FAILED states.
+				// but only in the RUNNING or FAILED states, off the message chain as above.
 				if (!_deviceFound)
 					if (State == EAdapterState.Initialized || State == EAdapterState.Offline)
 						ThreadPool.QueueUserWorkItem(delegate { try { InternalInit(); } catch { } });
