@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO.Ports;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Collections.Generic;
 using DorsaNia.mHome.Api;
 using DorsaNia.mServer.CommLib;
@@ -34,8 +33,7 @@ namespace DorsaNia.mServer.Adapters
             private Object _syncLock = new Object();
             private Boolean _bKeepPortOpen = true;
 
-            private Object _dispatchLock = new Object();
-            private Task _dispatchTail = Task.FromResult(0);
+            private readonly InOrderDispatcher _dispatcher = new InOrderDispatcher();
 
             public HardwareDrvr(AdemcoManager admManager) : base(admManager.DebugLevel)
             {
@@ -82,16 +80,8 @@ namespace DorsaNia.mServer.Adapters
             private void DispatchMessage(Byte[] data)
             {
                AsynchMsgDelegate handler = OnAsynchMessageReceived;
-               if (handler == null)
-                  return;
-               lock (_dispatchLock)
-               {
-                  _dispatchTail = _dispatchTail.ContinueWith(t =>
-                  {
-                     try { handler(data); }
-                     catch { }
-                  }, TaskScheduler.Default);
-               }
+               if (handler != null)
+                  _dispatcher.Post(() => handler(data));
             }
 
             public Boolean WriteToDevice(HardwareMessage msg)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Text;
 using System.IO.Ports;
 
@@ -669,16 +668,8 @@ namespace DorsaNia.mServer.Adapters
 			private void DispatchMessage(byte[] data)
 			{
 				AsynchMsgDelegate handler = OnAsynchMessageReceived;
-				if (handler == null)
-					return;
-				lock (_dispatchLock)
-				{
-					_dispatchTail = _dispatchTail.ContinueWith(t =>
-					{
-						try { handler(data); }
-						catch { }
-					}, TaskScheduler.Default);
-				}
+				if (handler != null)
+					_dispatcher.Post(() => handler(data));
 			}
 
 			public bool WriteToDevice(HardwareMessage msg)
@@ -863,8 +854,7 @@ namespace DorsaNia.mServer.Adapters
 
 			private object _syncLock = new System.Object();
 
-			private object _dispatchLock = new System.Object();
-			private Task _dispatchTail = Task.FromResult(0);
+			private readonly InOrderDispatcher _dispatcher = new InOrderDispatcher();
 
 			private byte[] _tcpDataIn;
 			private int _iNumRead;

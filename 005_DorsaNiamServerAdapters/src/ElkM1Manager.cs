@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
@@ -829,8 +828,7 @@ namespace DorsaNia.mServer.Adapters
          private bool _bKeepPortOpen = true;
          private bool _isSerial = true;   // Shared CommPortName with Buffered Comm class--base class.
 
-         private object _dispatchLock = new object();
-         private Task _dispatchTail = Task.FromResult(0);
+         private readonly InOrderDispatcher _dispatcher = new InOrderDispatcher();
 
          public HardwareDrvr(ElkM1Manager elkManager) : base(elkManager.DebugLevel)
          {
@@ -931,16 +929,8 @@ namespace DorsaNia.mServer.Adapters
          private void DispatchMessage(byte[] data)
          {
             AsynchMsgDelegate handler = OnAsynchMessageReceived;
-            if (handler == null)
-               return;
-            lock (_dispatchLock)
-            {
-               _dispatchTail = _dispatchTail.ContinueWith(t =>
-               {
-                  try { handler(data); }
-                  catch { }
-               }, TaskScheduler.Default);
-            }
+            if (handler != null)
+               _dispatcher.Post(() => handler(data));
          }
          public bool WriteToDevice(HardwareMessage msg)
          {

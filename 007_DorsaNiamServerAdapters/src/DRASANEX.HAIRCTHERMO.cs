@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using System.Threading.Tasks;
 using System.IO.Ports;
 using DorsaNia.mHome.Api;
 using DorsaNia.mServer.Api;
@@ -124,8 +123,7 @@ namespace DorsaNia.mServer.Adapters
             private HaiRcDevice _device;
             public HaiAsynchMsgDelegate OnAsynchMessageReceived;
 
-            private object _dispatchLock = new object();
-            private Task _dispatchTail = Task.FromResult(0);
+            private readonly InOrderDispatcher _dispatcher = new InOrderDispatcher();
 
             public void ReportUnavailable()
             {
@@ -189,15 +187,8 @@ namespace DorsaNia.mServer.Adapters
             private void DispatchMessage(HaiRcDevice device, byte[] data)
             {
                 HaiAsynchMsgDelegate handler = OnAsynchMessageReceived;
-                if (handler == null)
-                    return;
-                lock (_dispatchLock)
-                {
-                    _dispatchTail = _dispatchTail.ContinueWith(t =>
-                    {
-                        try { handler(device, data); } catch { }
-                    }, TaskScheduler.Default);
-                }
+                if (handler != null)
+                    _dispatcher.Post(() => handler(device, data));
             }
 
             public bool WriteToDevice(HaiRcDevice device, HardwareMessage haim)  { return WriteToDevice(device, haim, 5); }

@@ -6,7 +6,6 @@ namespace DorsaNia.mServer.Adapters
     using System.Collections.Generic;
     using System.IO.Ports;
     using System.Threading;
-    using System.Threading.Tasks;
     using System.Text;
 
     using DorsaNia.mHome.Api;
@@ -151,8 +150,7 @@ namespace DorsaNia.mServer.Adapters
 
             private readonly object _syncLock = new object();
 
-            private readonly object _dispatchLock = new object();
-            private Task _dispatchTail = Task.FromResult(0);
+            private readonly InOrderDispatcher _dispatcher = new InOrderDispatcher();
 
             public bool IsAvailable
             { get { return (PortStatus(CommPortName) == EPortStatus.Available); } }
@@ -212,16 +210,8 @@ namespace DorsaNia.mServer.Adapters
             private void DispatchMessage(byte[] data)
             {
                 AsynchMsgDelegate handler = OnAsynchMessageReceived;
-                if (handler == null)
-                    return;
-                lock (_dispatchLock)
-                {
-                    _dispatchTail = _dispatchTail.ContinueWith(t =>
-                    {
-                        try { handler(data); }
-                        catch {}
-                    }, TaskScheduler.Default);
-                }
+                if (handler != null)
+                    _dispatcher.Post(() => handler(data));
             }
 
             internal bool WriteToDevice(HardwareMessage msg)
