@@ -290,7 +290,7 @@ namespace DorsaNia.mServer.Adapters
                    try
                    {
                        InitTheSystem();
-                       State = EAdapterState.Initialized;
+                       State = _deviceFound ? EAdapterState.Initialized : EAdapterState.Offline;
                    }
                    catch (Exception e)
                    {
@@ -558,9 +558,9 @@ namespace DorsaNia.mServer.Adapters
                         {
                             for (Int32 iZone = 0; iZone < TOTAL_ZONES; )
                             {
-                               // One ASCII digit per zone gives the zone's partition number. This
-                               // value is later used directly as the _partitions index in
-                               // AnalyzeEventNotification.
+                               // One ASCII digit per zone gives the zone's partition number, 1 to 8
+                               // (0: none); AnalyzeEventNotification turns it into a _partitions
+                               // index.
                                _zones[iZone].partition = (byte)(strFrame[j++] - 0x30);
                                iZone++;
                             }
@@ -681,9 +681,9 @@ namespace DorsaNia.mServer.Adapters
                    if (0 <= iTargetNumber && iTargetNumber < TOTAL_ZONES)
                    {
                       bPropertyChanged = true;
-                      // The owning partition comes from the last "zp" reply; zones not yet
-                      // reported read as partition 0.
-                      Int32 iPartNumber = _zones[iTargetNumber].partition;
+                      // The owning partition comes from the last "zp" reply and is 1-based;
+                      // zones not yet reported (partition 0) count as partition 1.
+                      Int32 iPartNumber = Math.Max(_zones[iTargetNumber].partition - 1, 0);
                       switch (byEventType)
                       {
                          case EHaiEventType.Audible_Panic_Alarm:

@@ -69,7 +69,7 @@ namespace DorsaNia.mServer.Adapters
 					try
 					{
 						InitTheSystem();
-						State = EAdapterState.Initialized;
+						State = _deviceFound ? EAdapterState.Initialized : EAdapterState.Offline;
 					}
 					catch (Exception e)
 					{

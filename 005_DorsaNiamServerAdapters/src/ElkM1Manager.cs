@@ -142,7 +142,7 @@ namespace DorsaNia.mServer.Adapters
                try
                {
                   InitTheSystem();
-                  State = EAdapterState.Initialized;
+                  State = _deviceFound ? EAdapterState.Initialized : EAdapterState.Offline;
 
                }
                catch (Exception e)

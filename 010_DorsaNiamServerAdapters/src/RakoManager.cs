@@ -532,7 +532,7 @@ namespace DorsaNia.mServer.Adapters
                     try
                     {
                         InitTheSystem();
-                        State = EAdapterState.Initialized;
+                        State = _deviceFound ? EAdapterState.Initialized : EAdapterState.Offline;
                     }
                     catch (Exception ex)
                     {
@@ -574,8 +574,7 @@ namespace DorsaNia.mServer.Adapters
                     break;
 
                 // After the last failed poll the method returns without setting the device-found
-                // flag, so the adapter still becomes Active but later commands retry
-                // initialisation.
+                // flag, so the adapter goes offline and later commands retry initialisation.
                 if (attmpts == 0)
                 {
                     SrvUtil.mServer.LogError(String.Concat(_driverName, ": error communicating with the system!"));

@@ -1,3 +1,6 @@
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using DorsaNia.mHome.Api;
 using DorsaNia.mServer.Adapters;
@@ -29,6 +32,12 @@ namespace mHome.Tests.Adapters
 			Assert.Equal(EArmingStatus.Armed_Away, parts[0].armLogicalStatus);
 			Assert.Equal(EArmingStatus.Armed_Stay, parts[1].armLogicalStatus);
 			Assert.Equal(EArmingStatus.Disarmed, parts[2].armLogicalStatus);
+
+			// zones of partition 8 ("zp" numbers partitions from 1): a fire alarm on zone 5 is partition 8's
+			Priv.Call(mgr, "MessageArrived", Bytes("68ZP" + new string('8', 96) + "0088\r\n"));
+			Priv.Call(mgr, "MessageArrived", Bytes("0CNQ060500C3\r\n"));
+			parts = (SPartitionInfo[])Priv.Get(mgr, "_partitions");
+			Assert.Equal(EArmState.Fire_Alarm, parts[7].armPhysicalState);
 		}
 
 		[Fact]
@@ -65,6 +74,27 @@ namespace mHome.Tests.Adapters
 			Assert.Equal(EArmingStatus.Armed_Away, parts[0].armLogicalStatus);
 			Assert.Equal(EArmUpState.Armed_with_Exit_Timer_working, parts[0].armUpState);
 			Assert.Equal(EArmingStatus.Disarmed, parts[1].armLogicalStatus);
+
+			// a panel that takes the connection but never answers the clock set is not found: offline
+			TcpListener mute = new TcpListener(IPAddress.Loopback, 0);
+			mute.Start();
+			mgr = new ElkM1Manager();
+			Hashtable p = new Hashtable();
+			p["ConnectUsing"] = new ConfigParam("ConnectUsing", "ETHERNET", "", "");
+			p["IPAddress"] = new ConfigParam("IPAddress", "127.0.0.1", "", "");
+			p["IPPort"] = new ConfigParam("IPPort", ((IPEndPoint)mute.LocalEndpoint).Port.ToString(), "", "");
+			p["ResponseTimeout"] = new ConfigParam("ResponseTimeout", "300", "", "");
+			Priv.Call(mgr, "SetParameters", p);
+			try
+			{
+				Priv.Call(mgr, "InternalStartup");
+				Assert.Equal(EAdapterState.Offline, mgr.State);
+			}
+			finally
+			{
+				Priv.Call(mgr, "InternalShutdown");
+				mute.Stop();
+			}
 		}
 	}
 }
