@@ -123,7 +123,7 @@ namespace DorsaNia.mServer.Adapters
             private HaiRcDevice _device;
             public HaiAsynchMsgDelegate OnAsynchMessageReceived;
 
-            private readonly InOrderDispatcher _dispatcher = new InOrderDispatcher();
+            internal readonly InOrderDispatcher _dispatcher = new InOrderDispatcher();
 
             public void ReportUnavailable()
             {
@@ -201,20 +201,20 @@ namespace DorsaNia.mServer.Adapters
                     int temp_dbgLvl = DebugLevel;
                     try
                     {
-                        //wait for logger to release the port
-                        while (_busy)
-                        {
-                            Thread.Sleep(15);
-                        }
-
                         lock (_syncLock)	//makes sure the user-initiated command sending can't overlap with polling
                         {
+                            //wait for logger to release the port; the wait lets go of the lock meanwhile
+                            while (_busy)
+                            {
+                                Monitor.Wait(_syncLock, 15);
+                            }
                             _busy = true;
                             // The receive counters are reset for every send, since OnRxChar uses
                             // them to find the header byte of the reply.
                             _rcvNum = 0;
                             _expectedNum = 0;
                             _device = device;
+                            _mngr._evRespRcvd.Reset();  //a reply that came after an earlier exchange's timeout is not this one's
                             Send(haim.DataToSend);
                         }
                     }
@@ -443,9 +443,10 @@ namespace DorsaNia.mServer.Adapters
                     posInReg += bytesToRead;
                 }
                 _initDone = true;
-                // Values are pushed to the server only once all chunks have answered, since
-                // conversion needs the display options register for the temperature scale.
-                UpdateDeviceValues();
+                // Values are pushed to the server only once all chunks have answered and their
+                // handlers (queued behind this device's lock) have copied them, since conversion
+                // needs the display options register for the temperature scale.
+                mngr._commDrv._dispatcher.Post(UpdateDeviceValues);
                 return true;    //happy end, we are done
             }
 
@@ -538,15 +539,15 @@ namespace DorsaNia.mServer.Adapters
                 double conversion;
                 if (ETemperatureScale.Fahrenheit == TempScale)
                 {
-                    conversion = 0.5d;
+                    conversion = 0.9d;
                 }
                 else
                 {
-                    conversion = 0.9d;
+                    conversion = 0.5d;
                 }
 
-                // Raw values are steps above -40: half degrees in Fahrenheit, 0.9 degree in
-                // Celsius; e.g. 200 gives 0.5 * 200 - 40 = 60 F.
+                // Raw values are steps above -40: half degrees in Celsius, that is 0.9 degree in
+                // Fahrenheit; e.g. 200 gives 0.9 * 200 - 40 = 140 F, or 0.5 * 200 - 40 = 60 C.
                 return Math.Round((conversion * temp) - 40.0d, 0);
             }
 
@@ -556,14 +557,14 @@ namespace DorsaNia.mServer.Adapters
                 double coversion;
                 if (ETemperatureScale.Fahrenheit == TempScale)
                 {
-                    coversion = 2.0d;
+                    coversion = 1.1111111111111111111111111111111d;
                 }
                 else
                 {
-                    coversion = 1.1111111111111111111111111111111d;
+                    coversion = 2.0d;
                 }
-                // This is the inverse of OmniToRealTemp; e.g. 72 F gives 2 * (72 + 40) = 224, and
-                // 20 C gives 1.111 * 60 = 67.
+                // This is the inverse of OmniToRealTemp; e.g. 72 F gives 1.111 * (72 + 40) = 124,
+                // and 20 C gives 2 * 60 = 120.
                 int result = (int)Math.Round(coversion * (temp + 40.0d), 0);
                 // Values outside one byte throw, so a far out-of-range setpoint aborts the whole
                 // SetAll call.

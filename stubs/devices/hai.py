@@ -3,12 +3,12 @@ HaiRcsThermoManager (007) speaks to it: binary frames [address][length<<4 | type
 POLL (type 0) [start, count] answers GET_REGS (2) with those registers; SET_REGS (1)
 [start, values] stores them and answers ACK (0); POLL_GRP1 (2) answers GET_GRP1 (3) with the
 registers from 0x3B (cool and heat set points, mode, fan, hold, temperature), in the thermostat's
-units (degrees F = value / 2 - 40). Usage: hai.py PORTLINK"""
+units (half degrees C above -40: degrees F = value * 0.9 - 40). Usage: hai.py PORTLINK"""
 import sys
 from standin import serve
 
 regs = bytearray(74)
-regs[0x3B:0x41] = bytes([232, 216, 1, 0, 0, 220])   # cool 76 F, heat 68 F, HEAT, fan AUTO, no hold, 70 F
+regs[0x3B:0x41] = bytes([129, 120, 1, 0, 0, 122])   # cool 76 F, heat 68 F, HEAT, fan AUTO, no hold, 70 F
 
 
 def split(buf):

@@ -77,11 +77,16 @@ namespace mHome.Tests.DeviceJobs
 				StandIn.WaitStatus(_fx, dev, "F|70|68|68|76|HEAT|", 5000);
 				ServerEvents ev = new ServerEvents(_fx.Server);
 				_fx.Server.SendCommand(dev, "SETSPH 70");
-				thermostat.Expect("RX 01513be8dc", 5000);
+				thermostat.Expect("RX 01513b817a", 5000);
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>F|70|70|70|76|HEAT|", 5000));
 				_fx.Server.SendCommand(dev, "SETMODE COOL");
-				thermostat.Expect("RX 01513be8dc02", 5000);
+				thermostat.Expect("RX 01513b817a02", 5000);
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "|76|COOL|", 5000));
+				// a thermostat added while the adapter runs reports the values it read, never the empty registers
+				int second = StandIn.AddDevice(_fx, "HAI thermostat 2", "2", "HAIRC_THERMOSTAT", "HAIRC", "HAIRC", "");
+				StandIn.WaitStatus(_fx, second, "F|70|", 5000);
+				Assert.False(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "|-40|", 0));
+				_fx.Server.DeleteDevice(second);
 			}
 		}
 
