@@ -142,8 +142,9 @@ namespace DorsaNia.mServer.Adapters
             if (inByte == INTERFACE_CQ || inByte == CM11_CLOCK_REQ)
             {
                 // Set before the work item is queued so the next received byte cannot queue a
-                // second handler for the same request.
+                // second handler for the same request, the RING that let it through included.
                 _iamBusy = true;
+                _ringStatusChanged = false;
                 ThreadPool.QueueUserWorkItem(AsynchHandleRq, inByte);
             }
         }

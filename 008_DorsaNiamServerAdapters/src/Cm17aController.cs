@@ -20,7 +20,7 @@ namespace DorsaNia.mServer.Adapters
         /// Every frame is a 16-bit header, a 16-bit command word and an 8-bit footer, each sent
         /// most significant bit first.
         /// </summary>
-        private const ushort HEADER = 0xD6AA; //1101011010101010 : Set - ok
+        private const ushort HEADER = 0xD5AA; //1101010110101010 : Set - ok
         private const byte FOOTER = 0xAD; //10101101 : Set - ok
 
         // selectable truth table for AM12/SP554 (per mfg.)

@@ -108,7 +108,7 @@ namespace DorsaNia.mServer.Adapters
 
         public bool IsConnected
         {
-            get { return _tcpClient.Connected; }
+            get { ClientSocket tcpClient = _tcpClient; return tcpClient != null && tcpClient.Connected; }
         }
 
         public EPortStatus PortStatus(string port)
@@ -498,7 +498,7 @@ namespace DorsaNia.mServer.Adapters
         {
             // If the socket is not connected, one reconnect is tried. The frame is dropped and
             // false is returned if that fails.
-            if (!_tcpClient.Connected && !Connect())
+            if (!IsConnected && !Connect())
             {
                 return false;
             }

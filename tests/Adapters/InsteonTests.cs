@@ -60,6 +60,35 @@ namespace mHome.Tests.Adapters
 		}
 
 		[Fact]
+		public void The_EZBridge_link_is_not_connected_before_it_connects_and_a_write_connects_it()
+		{
+			Priv.QuietServer();
+			TcpListener bridge = new TcpListener(IPAddress.Loopback, 0);
+			bridge.Start();
+			object link = Priv.New(Priv.Type(typeof(InsteonManager), "PowerLincNet"), new InsteonManager(), "127.0.0.1", ((IPEndPoint)bridge.LocalEndpoint).Port);
+			try
+			{
+				Assert.False((bool)Priv.Get(link, "IsConnected"));
+				Assert.True((bool)Priv.Call(link, "Write", new byte[] { 0x02, 0x60 }));
+				using (TcpClient c = bridge.AcceptTcpClient())
+				{
+					StringBuilder text = new StringBuilder();
+					byte[] buf = new byte[1024];
+					int n;
+					c.ReceiveTimeout = 5000;
+					while (!text.ToString().Contains("<command>GetVersion") && (n = c.GetStream().Read(buf, 0, buf.Length)) > 0)
+						text.Append(Encoding.ASCII.GetString(buf, 0, n));
+					Assert.Contains("<command>GetVersion", text.ToString());
+				}
+			}
+			finally
+			{
+				((IDisposable)link).Dispose();
+				bridge.Stop();
+			}
+		}
+
+		[Fact]
 		public void PowerLinc_1132_second_preset_dim_code_reports_the_upper_16_levels()
 		{
 			Priv.QuietServer();
