@@ -72,6 +72,16 @@ namespace mHome.Tests.Server
 			Assert.False(ev.WaitFor(AuServerEventReason.MACRO_STARTED, ServerEvents.Id(mac), 1500));
 			Assert.True(Started(ev, mac, delegate { probe.Report(dev, "STATUS", "ON"); }));
 			_srv.DeleteMacro(mac);
+
+			// a status condition on a numeric property compares values: 60 is not below 50, 9 is
+			int lamp = _srv.AddDevice("Auto dimmer", "C4", "X10_LAMP", "", zone, "CM11A", "X10", "32767", "");
+			mac = Macro("Auto level", "DEVICESTATUS", lamp + "|LEVEL|LT|50", out trig);
+			ev = new ServerEvents(_srv);
+			probe.Report(lamp, "LEVEL", "60");
+			Assert.False(ev.WaitFor(AuServerEventReason.MACRO_STARTED, ServerEvents.Id(mac), 1500));
+			Assert.True(Started(ev, mac, delegate { probe.Report(lamp, "LEVEL", "9"); }));
+			_srv.DeleteMacro(mac);
+			_srv.DeleteDevice(lamp);
 			_srv.DeleteDevice(dev);
 			_srv.DeleteZone(zone);
 		}

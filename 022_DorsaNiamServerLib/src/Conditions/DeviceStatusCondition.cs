@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using DorsaNia.mHome.Api;
 using DorsaNia.mServer.Api;
 
@@ -48,6 +49,7 @@ namespace DorsaNia.mServer.Lib.Conditions
 						if (dmcpg.PropertyExists(TrigProp))
 						{
 							_cprop = dmcpg.Properties[TrigProp];
+							_isNumericProp = _cprop.IsNumeric;
 							// Ordering operators need a numeric property; only Equal and NotEqual
 							// pass for text values.
 							if (!_cprop.IsNumeric)
@@ -88,8 +90,8 @@ namespace DorsaNia.mServer.Lib.Conditions
 			{
 				try
 				{
-					// Numeric comparisons are still string CompareTo calls, so the order is by
-					// text, not by value.
+					// Numeric properties are ordered by value: the event value is the left operand,
+					// so LessThan holds when it is below the stored value.
 					if (_isNumericProp)
 					{
 						switch (_op)
@@ -101,18 +103,16 @@ namespace DorsaNia.mServer.Lib.Conditions
 								trigStatus = (!TrigCmd.Equals(de.Value));
 								break;
 							case EComparisonOp.LT:
-								// TrigCmd is the left operand, so LessThan holds when the stored
-								// value sorts before the event value.
-								trigStatus = (TrigCmd.CompareTo(de.Value) < 0);
+								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) < double.Parse(TrigCmd, CultureInfo.InvariantCulture));
 								break;
 							case EComparisonOp.LE:
-								trigStatus = (TrigCmd.CompareTo(de.Value) <= 0);
+								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) <= double.Parse(TrigCmd, CultureInfo.InvariantCulture));
 								break;
 							case EComparisonOp.GT:
-								trigStatus = (TrigCmd.CompareTo(de.Value) > 0);
+								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) > double.Parse(TrigCmd, CultureInfo.InvariantCulture));
 								break;
 							case EComparisonOp.GE:
-								trigStatus = (TrigCmd.CompareTo(de.Value) >= 0);
+								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) >= double.Parse(TrigCmd, CultureInfo.InvariantCulture));
 								break;
 						}
 					}
