@@ -19,17 +19,20 @@ namespace mControl
 		{
 			try
 			{
-				string  dev = Request.QueryString["dev"].ToString();
-				string	mydev = Request.QueryString["name"].ToString();
-				string	add1 = Request.QueryString["add"].ToString();
-				string	mod1 = Request.QueryString["mod"].ToString();
+				string  dev = Request.Form["dev"].ToString();
+				string	mydev = Request.Form["name"].ToString();
+				string	add1 = Request.Form["add"].ToString();
+				string	mod1 = Request.Form["mod"].ToString();
 				string	icon = "Camera.gif";
-				string	zone = Request.QueryString["zone"].ToString();
-				string	returnURL = Request.QueryString["url"].ToString();
-				string	port = Request.QueryString["port"].ToString();
-				string	uname = Request.QueryString["uname"].ToString();
-				string	pwd = Request.QueryString["pwd"].ToString();
-				string	jpg = Request.QueryString["jpg"].ToString();
+				string	zone = Request.Form["zone"].ToString();
+				string	returnURL = Request.Form["url"].ToString();
+				string	port = Request.Form["port"].ToString();
+				string	uname = Request.Form["uname"].ToString();
+				string	pwd = Request.Form["pwd"].ToString();
+				string	jpg = Request.Form["jpg"].ToString();
+				// the options are joined with '|', so no field may hold one
+				if( (port + uname + pwd + jpg).IndexOf('|') >= 0 )
+					throw new ArgumentException("A camera option holds '|'.");
 
 				// FORCE THE CAMERAS to A PROTOCOL=IPCAMDRV, TYPE=IPCAM for SERVER SUPPORT
 				API.Command.saveDevice(dev, mydev, add1, mod1, icon, zone, "IPCAMDRV", "", "IPCAM", "32767",

@@ -40,10 +40,13 @@ namespace DorsaNia.mControlEditor
         /// <summary>
         /// This packs the fields into one pipe-separated string: port, user, password, then two
         /// fixed fields. For example, port 8080, user "cam" and password "pw" give
-        /// "8080|cam|pw|false|00". A '|' typed into any box shifts every field after it.
+        /// "8080|cam|pw|false|00". A '|' typed into any box would shift every field after it, so
+        /// it is refused.
         /// </summary>
         public string GetOptions()
         {
+            if ((tbCameraPort.Text + tbUser.Text + tbPassword.Text).IndexOf('|') >= 0)
+                throw new System.ArgumentException("The camera's port, user and password can't hold '|'.");
             return string.Format("{0}|{1}|{2}|false|00",
                 tbCameraPort.Text, tbUser.Text, tbPassword.Text);
         }

@@ -1,6 +1,7 @@
 // The site's plain client script: the record constructors that the server's JavaScript data set
 // (API.Command.viewzones_data_js) calls, and the helpers the pages use to list the records and to
-// build the GET forms whose field names are the query-string names the save/del pages read.
+// build the forms (GET, or POST where they carry a password) whose field names are the names the
+// save/del pages read.
 function myZone(id, name, order) { this.id = id; this.name = name; this.order = order; }
 function myDevice(id, zone, name, address, split, module, protocol, image, notify, visible, adapter, status, order, options, camOpts) {
 	this.id = id; this.zone = zone; this.name = name; this.address = address; this.module = module; this.protocol = protocol; this.image = image;
@@ -28,9 +29,9 @@ function find(list, id) { for (var i = 0; i < list.length; i++) if (list[i] && l
 function where(list, key, val) { return list.filter(function (x) { return x && (key == null || x[key] == val); }).sort(function (a, b) { return a.order - b.order; }); }
 function ids(list, key) { return list.map(function (x) { return x[key || 'id']; }).join(','); }
 function link(page, fields, text) { return '<a href="' + page + '?' + new URLSearchParams(fields) + '">' + h(text) + '</a>'; }
-// a GET form to a handler page: fields are text inputs, hidden are hidden inputs
-function form(page, fields, hidden, button) {
-	var s = '<form action="' + page + '" method="get">', k;
+// a form to a handler page (GET unless method says): fields are text inputs, hidden are hidden inputs
+function form(page, fields, hidden, button, method) {
+	var s = '<form action="' + page + '" method="' + (method || 'get') + '">', k;
 	for (k in fields) s += '<label>' + k + ' <input name="' + k + '" value="' + h(fields[k]) + '"></label> ';
 	for (k in hidden) s += '<input type="hidden" name="' + k + '" value="' + h(hidden[k]) + '">';
 	return s + '<input type="submit" value="' + (button || 'Save') + '"></form>';

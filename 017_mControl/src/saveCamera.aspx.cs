@@ -15,19 +15,21 @@ namespace mControl
 			// Put user code to initialize the page here
 			try
 			{
-				string dev = Request.QueryString["dev"].ToString();
-				string name = Request.QueryString["name"].ToString();
-				string add = Request.QueryString["add"].ToString();
-				string mod = Request.QueryString["mod"].ToString();
+				string dev = Request.Form["dev"].ToString();
+				string name = Request.Form["name"].ToString();
+				string add = Request.Form["add"].ToString();
+				string mod = Request.Form["mod"].ToString();
 				string img = "Camera.gif";
-				string zone = Request.QueryString["zone"].ToString();
-				string url = Request.QueryString["url"].ToString(); //url to redirect to after save 
+				string zone = Request.Form["zone"].ToString();
+				string url = Request.Form["url"].ToString(); //url to redirect to after save 
 				
-				string port = Request.QueryString["port"].ToString();
-				string uName = Request.QueryString["uname"].ToString();
-				string pwd = Request.QueryString["pwd"].ToString();
-				string jpg = Request.QueryString["jpg"].ToString();
-				//store values
+				string port = Request.Form["port"].ToString();
+				string uName = Request.Form["uname"].ToString();
+				string pwd = Request.Form["pwd"].ToString();
+				string jpg = Request.Form["jpg"].ToString();
+				//store values; the options are joined with '|', so no field may hold one
+				if ((port + uName + pwd + jpg).IndexOf('|') >= 0)
+					throw new ArgumentException("A camera option holds '|'.");
 				
 				//variables for saveDevice
 				string devId = dev;

@@ -170,6 +170,11 @@ namespace mHome.Tests.Editor
 				Call(editor, "tbAddress_Validating", device.Address, e);
 				Assert.Equal("a05", device.Address.Text);
 				Assert.True((bool)Get(editor, "devAddressIsValid"));
+
+				// a camera's options are joined with '|': a password holding one is refused
+				PanelCamera camera = (PanelCamera)Get(editor, "pnlCamera");
+				((TextBox)Get(camera, "tbPassword")).Text = "pw|1";
+				Assert.Throws<ArgumentException>(() => camera.GetOptions());
 			}
 		}
 	}

@@ -34,7 +34,7 @@ namespace mHome.Tests.Web
 			throw new TimeoutException("the web site did not start");
 		}
 
-		public HttpWebResponse Request(string pathAndQuery, string acceptEncoding)
+		public HttpWebResponse Request(string pathAndQuery, string acceptEncoding, string form = null)
 		{
 			HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Port + "/" + pathAndQuery);
 			req.AllowAutoRedirect = false;
@@ -42,6 +42,13 @@ namespace mHome.Tests.Web
 			req.UserAgent = "Mozilla/5.0 (X11; Linux x86_64; rv:115.0) Gecko/20100101 Firefox/115.0";
 			if (acceptEncoding != null)
 				req.Headers["Accept-Encoding"] = acceptEncoding;
+			if (form != null)
+			{
+				req.Method = "POST";
+				req.ContentType = "application/x-www-form-urlencoded";
+				using (StreamWriter w = new StreamWriter(req.GetRequestStream()))
+					w.Write(form);
+			}
 			try { return (HttpWebResponse)req.GetResponse(); }
 			catch (WebException e) when (e.Response != null) { return (HttpWebResponse)e.Response; }
 		}
@@ -79,9 +86,9 @@ namespace mHome.Tests.Web
 		}
 
 		/// <summary>Where a handler page redirects to (the path and query after the host).</summary>
-		private string Redirect(string pathAndQuery)
+		private string Redirect(string pathAndQuery, string form = null)
 		{
-			using (HttpWebResponse r = _site.Request(pathAndQuery, null))
+			using (HttpWebResponse r = _site.Request(pathAndQuery, null, form))
 			{
 				Assert.Equal(HttpStatusCode.Found, r.StatusCode);
 				return new Uri(new Uri("http://127.0.0.1:" + _site.Port + "/"), r.Headers["Location"]).PathAndQuery.TrimStart('/');
@@ -130,7 +137,11 @@ namespace mHome.Tests.Web
 			Assert.Equal("EditZone.aspx?zone=" + zone, Redirect("saveDevOrder.aspx?s=" + dev + "&zone=" + zone + "&zname=&nchange=false&url=EditZone.aspx%3Fzone%3D" + zone));
 			Assert.Equal("EditZone.aspx?zone=" + zone, Redirect("delDev.aspx?device=" + dev + "&zone=" + zone + "&url=EditZone.aspx&order=0&maxDev=1"));
 			Assert.DoesNotContain("'Web device'", Body("EditZone.aspx?zone=" + zone));
-			Assert.Equal("CameraList.aspx", Redirect("saveCamera.aspx?dev=&name=Web+cam&add=127.0.0.1&mod=IPCAM&zone=" + zone + "&url=@@@&port=80&uname=&pwd=&jpg=snap.jpg"));
+			// the camera's form is posted: its password stays out of the URL, and no option may hold the '|' that joins them
+			string camForm = "dev=&name=Web+cam&add=127.0.0.1&mod=IPCAM&zone=" + zone + "&url=@@@&port=80&uname=admin&jpg=snap.jpg&pwd=";
+			Assert.Equal("Error.aspx", Redirect("saveCamera.aspx?" + camForm + "secret"));
+			Assert.Equal("Error.aspx", Redirect("saveCamera.aspx", camForm + "se%7Ccret"));
+			Assert.Equal("CameraList.aspx", Redirect("saveCamera.aspx", camForm + "secret"));
 			string cam = IdOf(Body("CameraList.aspx"), "myDevice", "Web cam");
 			Assert.Contains("|http://127.0.0.1:80/cgi-bin/video.jpg|", Body("CameraView.aspx?cam=" + cam));   // the image the view shows
 			Assert.Equal("CameraList.aspx", Redirect("delDev.aspx?device=" + cam + "&zone=" + zone + "&url=CameraList.aspx&order=0&maxDev=1"));
