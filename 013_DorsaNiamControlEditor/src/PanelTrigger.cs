@@ -63,7 +63,7 @@ namespace DorsaNia.mControlEditor
         {
             get { return txtTriggerName; }
         }
-        private System.Windows.Forms.CheckBox TriggerEnabled
+        public System.Windows.Forms.CheckBox TriggerEnabled
         {
             get { return chkTriggerEnabled; }
         }

@@ -977,6 +977,7 @@ namespace DorsaNia.mServer.DevicePlugins
 			}
 			else
 			{
+				imgStream.Position=0;
 				using( Bitmap image=new Bitmap( imgStream ) )
 				{
 					image.Save( fname, _imgFormat );
@@ -1021,6 +1022,7 @@ namespace DorsaNia.mServer.DevicePlugins
 							amtRead=camRq.streamResponse.Read( camRq.ReadingBuf, 0, camRq.ReadingBuf.Length );
 						}
 						
+						memStream.Position=0;
 						using( Bitmap image=new Bitmap( memStream ) )
 						{
 							// The recorder is created on the first decoded frame, so the clip time

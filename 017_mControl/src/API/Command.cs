@@ -802,7 +802,7 @@ namespace API
                 XsltArgumentList args = new XsltArgumentList();
                 int length = request.PhysicalPath.LastIndexOf(Path.DirectorySeparatorChar);
                 string webDirName = request.PhysicalPath.Substring(0, length);
-                string client = clientPlatform;
+                string client = identifyClient(request);
                 string currStyle = validateCSSPlatform(client, webDirName);
                 // declare the base names needed to form the XSLT, XML, and XPath for reading
                 // disk stored XML
