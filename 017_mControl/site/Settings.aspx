@@ -2,7 +2,7 @@
 <html><head><title>mControl - Settings</title><script src="mControl.js"></script><script><%= API.Command.viewzones_data_js %></script></head>
 <body><h2>Settings</h2><script>nav();</script>
 <script><%= API.Command.config_data_js %></script>
-<% API.Command.identifyClient(Request); %><%= API.Command.readData("Settings", Request) %>
+<%= API.Command.readData("Settings", Request) %>
 <p>Registered user: <span id="user"><%= HttpUtility.HtmlEncode(getUser()) %></span></p>
 <script>
 function cfg(key) { var i = CfgItemKey.indexOf(key); return i < 0 ? '' : CfgItemValue[i]; }
