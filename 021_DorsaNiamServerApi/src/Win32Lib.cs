@@ -277,16 +277,16 @@ namespace DorsaNia.mServer.Api
         {
             public short UsagePage;
             public byte ReportID;
-            public int IsAlias;
+            public byte IsAlias;
             public short BitField;
             public short LinkCollection;
             public short LinkUsage;
             public short LinkUsagePage;
-            public int IsRange;
-            public int IsStringRange;
-            public int IsDesignatorRange;
-            public int IsAbsolute;
-            public int HasNull;
+            public byte IsRange;
+            public byte IsStringRange;
+            public byte IsDesignatorRange;
+            public byte IsAbsolute;
+            public byte HasNull;
             public byte Reserved;
             public short BitSize;
             public short ReportCount;
@@ -295,6 +295,8 @@ namespace DorsaNia.mServer.Api
             public short Reserved4;
             public short Reserved5;
             public short Reserved6;
+            public int UnitsExp;
+            public int Units;
             public int LogicalMin;
             public int LogicalMax;
             public int PhysicalMin;
@@ -310,16 +312,16 @@ namespace DorsaNia.mServer.Api
         }
         public struct OVERLAPPED
         {
-            public int Internal;
-            public int InternalHigh;
+            public IntPtr Internal;
+            public IntPtr InternalHigh;
             public int Offset;
             public int OffsetHigh;
-            public int hEvent;
+            public IntPtr hEvent;
         }
         public struct SECURITY_ATTRIBUTES
         {
             public int nLength;
-            public int lpSecurityDescriptor;
+            public IntPtr lpSecurityDescriptor;
             public int bInheritHandle;
         }
         public struct SP_DEVICE_INTERFACE_DATA
