@@ -51,8 +51,8 @@ namespace DorsaNia.mServer.CommLib
 				ReadDoneCallback = readDoneCallback;
 				
 				// Retries happen only when RqStatus is Timeout; any other outcome, success
-				// included, ends the loop after one pass. A retryTimes of zero or less skips the
-				// loop and still returns true.
+				// included, ends the loop after one pass. The result is true only when the last
+				// attempt succeeded; a retryTimes of zero or less skips the loop and returns true.
 				int tries = retryTimes;
 				while(!Stop && (tries > 0))
 				{
@@ -151,7 +151,7 @@ namespace DorsaNia.mServer.CommLib
 					}
 				}
 				
-				return true;
+				return WebExceptionStatus.Success == RqStatus;
 			}
 			catch (Exception ex)
 			{

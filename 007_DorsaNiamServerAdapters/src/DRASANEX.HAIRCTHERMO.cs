@@ -919,13 +919,16 @@ namespace DorsaNia.mServer.Adapters
                     (dev.Adapter == PluginName) &&
                     (dev.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT))
                 {
-                    // A device created here has no Init call, so its QueryStatus returns false
-                    // until registers are read.
+                    // A thermostat not found yet (created here, or silent at its Init) is
+                    // initialized again; a found one is polled.
                     if ((dev.DriverExtension == null) || !(dev.DriverExtension is HaiRcDevice))
                     {
                         dev.DriverExtension = new HaiRcDevice((IThermostat)dev);
                     }
-                    ((HaiRcDevice)dev.DriverExtension).QueryStatus(this);
+                    if (((HaiRcDevice)dev.DriverExtension).InstanceFound)
+                        ((HaiRcDevice)dev.DriverExtension).QueryStatus(this);
+                    else
+                        ((HaiRcDevice)dev.DriverExtension).Init(this);
                 }
             }
         }

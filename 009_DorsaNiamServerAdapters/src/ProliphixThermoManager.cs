@@ -199,14 +199,17 @@ namespace DorsaNia.mServer.Adapters
                 AbstractDevice item = devenum.Current;
                 if (item is IThermostat && item.Adapter == PluginName && item.DeviceModule.ModuleClass == EModuleClass.THERMOSTAT)
                 {
-                    // Unlike InitMyDevices, an extension created here is not Init'ed. Its port
-                    // stays 0 and its credentials stay empty until DeviceAdded or the midnight
-                    // re-init calls Init.
+                    // A thermostat not found yet (created here, or not answering at its Init)
+                    // is initialized again, which reads its options and queries it; a found one
+                    // is polled.
                     if (item.DriverExtension == null || (!(item.DriverExtension is PrlxNtDevice)))
                     {
                         item.DriverExtension = new PrlxNtDevice(this, (IThermostat)item);
                     }
-                    ((PrlxNtDevice)item.DriverExtension).QueryStatus();
+                    if (((PrlxNtDevice)item.DriverExtension).InstanceFound)
+                        ((PrlxNtDevice)item.DriverExtension).QueryStatus();
+                    else
+                        ((PrlxNtDevice)item.DriverExtension).Init();
                 } // is a Thermostat device
             } // while
         }

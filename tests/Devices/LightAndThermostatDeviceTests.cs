@@ -56,8 +56,14 @@ namespace mHome.Tests.DeviceJobs
 				int dev = StandIn.AddDevice(_fx, "Proliphix", "127.0.0.1", "PROLIPHIX_THERMOSTAT", "PROLIPHIX", "PROLIPHIX", "|" + port + "|admin|secret");
 				thermostat.Expect("RX /get OID4.1.1=&", 10000);
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>F|70|68|68|76|HEAT|", 5000));
+				// one whose password the thermostat refuses is not found, so its commands are not sent
+				int locked = StandIn.AddDevice(_fx, "Proliphix locked", "127.0.0.1", "PROLIPHIX_THERMOSTAT", "PROLIPHIX", "PROLIPHIX", "|" + port + "|admin|wrong");
+				System.Threading.Thread.Sleep(1000);
+				_fx.Server.SendCommand(locked, "SETSPH 71");
 				_fx.Server.SendCommand(dev, "SETSPH 70");
 				thermostat.Expect("RX /pdp OID4.1.5=700&submit=Submit", 5000);
+				Assert.False(thermostat.WaitFor("RX /pdp OID4.1.5=710", 1000));
+				_fx.Server.DeleteDevice(locked);
 				Assert.True(ev.WaitFor(AuServerEventReason.DEVICE_CHANGE_STATUS, "<status>F|70|70|70|76|HEAT|", 5000));
 				_fx.Server.SendCommand(dev, "SETMODE COOL");
 				thermostat.Expect("RX /pdp OID4.1.1=3", 5000);
@@ -71,8 +77,13 @@ namespace mHome.Tests.DeviceJobs
 			int dev = StandIn.AddDevice(_fx, "HAI thermostat", "1", "HAIRC_THERMOSTAT", "HAIRC", "HAIRC", "");
 			using (StandIn thermostat = new StandIn("hai", StandIn.Port(_fx, "COM3")))
 			{
+				// a thermostat that is off when the adapter starts is read once it answers
+				thermostat.Event("mute");
 				_fx.Restart();
-				thermostat.Expect("RX 012046046b", 30000);
+				thermostat.Expect("RX 0120000e", 30000);
+				System.Threading.Thread.Sleep(2000);
+				thermostat.Event("answer");
+				thermostat.Expect("RX 012046046b", 75000);   // at the next poll, 60 s after the start
 				// the set points the adapter writes back are the ones its first answers gave it
 				StandIn.WaitStatus(_fx, dev, "F|70|68|68|76|HEAT|", 5000);
 				ServerEvents ev = new ServerEvents(_fx.Server);

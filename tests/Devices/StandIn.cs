@@ -76,7 +76,8 @@ namespace mHome.Tests.DeviceJobs
 			Assert.True(false, "device " + dev + " never reported a status starting with " + text);
 		}
 
-		private bool WaitFor(string text, int ms)
+		/// <summary>Whether a line starting with text comes within ms.</summary>
+		public bool WaitFor(string text, int ms)
 		{
 			DateTime end = DateTime.Now.AddMilliseconds(ms);
 			lock (_lines)
