@@ -396,8 +396,8 @@ namespace DorsaNia.mServer.Adapters
             /*Set initial values of the registers*/
             public void Init(HaiRcsThermoManager mngr)
             {
-                // _initDone stays false if reading registers fails, which blocks SetClock, SetAll
-                // and QueryStatus for this device.
+                // _initDone stays false if reading registers fails, which blocks SetAll and
+                // QueryStatus for this device; SetClock waits for the thermostat to be found.
                 _initDone = false;
                 lock (_syncLock)
                 {
@@ -442,17 +442,17 @@ namespace DorsaNia.mServer.Adapters
                     }
                     posInReg += bytesToRead;
                 }
-                _initDone = true;
-                // Values are pushed to the server only once all chunks have answered and their
-                // handlers (queued behind this device's lock) have copied them, since conversion
-                // needs the display options register for the temperature scale.
-                mngr._commDrv._dispatcher.Post(UpdateDeviceValues);
+                // Values are pushed to the server, and SetAll may write them back, only once all
+                // chunks have answered and their handlers (queued behind this device's lock) have
+                // copied them, since conversion needs the display options register for the
+                // temperature scale.
+                mngr._commDrv._dispatcher.Post(() => { _initDone = true; UpdateDeviceValues(); });
                 return true;    //happy end, we are done
             }
 
             private bool SetClock(HaiRcsThermoManager mngr)
             {
-                if (_thermostatFound && _initDone && (mngr._commDrv != null))
+                if (_thermostatFound && (mngr._commDrv != null))
                 {
                     DateTime time = DateTime.Now;
                     byte[] param = new byte[4];
