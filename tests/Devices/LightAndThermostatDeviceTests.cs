@@ -77,13 +77,15 @@ namespace mHome.Tests.DeviceJobs
 			int dev = StandIn.AddDevice(_fx, "HAI thermostat", "1", "HAIRC_THERMOSTAT", "HAIRC", "HAIRC", "");
 			using (StandIn thermostat = new StandIn("hai", StandIn.Port(_fx, "COM3")))
 			{
-				// a thermostat that is off when the adapter starts is read once it answers
+				// a thermostat that is off when the adapter starts is read once it answers, at the next poll (every 5 s here)
+				string defs = System.IO.Path.Combine(_fx.Root, "server", "mServer.exe.xml");
+				System.IO.File.WriteAllText(defs, System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(defs), "(base=\"HAIRC\"[^$]*?PollingSeconds\" value=\")60", "${1}5"));
 				thermostat.Event("mute");
 				_fx.Restart();
 				thermostat.Expect("RX 0120000e", 30000);
 				System.Threading.Thread.Sleep(2000);
 				thermostat.Event("answer");
-				thermostat.Expect("RX 012046046b", 75000);   // at the next poll, 60 s after the start
+				thermostat.Expect("RX 012046046b", 15000);
 				// the set points the adapter writes back are the ones its first answers gave it
 				StandIn.WaitStatus(_fx, dev, "F|70|68|68|76|HEAT|", 5000);
 				ServerEvents ev = new ServerEvents(_fx.Server);

@@ -109,7 +109,8 @@ namespace mHome.Tests.Mce
 		{
 			int second = _srv.AddZone("Mce zone 2"), first = FirstZone("Mce zone 1");
 			List<string> ids = null;
-			OnUi(() => { new Zones(); ids = ZoneObject.ZoneItems.Cast<ZoneItem>().Select(z => z.ID).ToList(); });
+			// the client library learns of the new zones and the order from the server's events
+			WaitOnUi(() => { new Zones(); ids = ZoneObject.ZoneItems.Cast<ZoneItem>().Select(z => z.ID).ToList(); return ids.Count > 0 && ids[0] == first.ToString() && ids.IndexOf(second.ToString()) > 0; });
 			Assert.Equal(first.ToString(), ids[0]);
 			Assert.True(ids.IndexOf(second.ToString()) > 0);
 
@@ -134,7 +135,8 @@ namespace mHome.Tests.Mce
 			Assert.Equal("http://localhost:29990/images/mce/mcml/device/Lamp.png", tiles[0].Image);
 
 			ManualResetEvent changed = new ManualResetEvent(false);
-			tiles[0].PropertyChanged += (s, e) => { if (e.PropertyName == "Status") changed.Set(); };
+			// an earlier report of the new lamp may still come first
+			tiles[0].PropertyChanged += (s, e) => { if (e.PropertyName == "Status" && ((DeviceItem)s).Status == "100") changed.Set(); };
 			Probe.SetLevel(lamp, 100);
 			Assert.True(changed.WaitOne(10000));
 			string status = null;
