@@ -1,7 +1,8 @@
 // Plain stand-in for Video for Windows (avifil32.dll), the AVI file library that AviRecorder calls.
 // Only the members AviRecorder and IpCamsManager call. Streams hold their frames in memory; a file
 // opened to be created is made empty at once, and is written as an uncompressed RIFF AVI (one video
-// stream, DIB frames, idx1 index) when it is released or saved. There is no codec here: a "compressed" stream hands on the frames as they are.
+// stream, DIB frames, idx1 index) when it is released or saved. There is no codec here: a
+// "compressed" stream hands on the frames as they are.
 using System;
 using System.Collections.Generic;
 using System.IO;

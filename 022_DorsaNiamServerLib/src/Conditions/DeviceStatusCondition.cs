@@ -77,6 +77,12 @@ namespace DorsaNia.mServer.Lib.Conditions
 			}
 		}
 
+		/// <summary>A numeric property value, written with a "." decimal point whatever the culture.</summary>
+		private static double Number(string value)
+		{
+			return double.Parse(value, CultureInfo.InvariantCulture);
+		}
+
 		public override void Evaluate(AbstractDevice devrec, Object o)
 		{
 			// Only the device this condition watches can change its status; other devices return
@@ -103,16 +109,16 @@ namespace DorsaNia.mServer.Lib.Conditions
 								trigStatus = (!TrigCmd.Equals(de.Value));
 								break;
 							case EComparisonOp.LT:
-								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) < double.Parse(TrigCmd, CultureInfo.InvariantCulture));
+								trigStatus = (Number(de.Value) < Number(TrigCmd));
 								break;
 							case EComparisonOp.LE:
-								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) <= double.Parse(TrigCmd, CultureInfo.InvariantCulture));
+								trigStatus = (Number(de.Value) <= Number(TrigCmd));
 								break;
 							case EComparisonOp.GT:
-								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) > double.Parse(TrigCmd, CultureInfo.InvariantCulture));
+								trigStatus = (Number(de.Value) > Number(TrigCmd));
 								break;
 							case EComparisonOp.GE:
-								trigStatus = (double.Parse(de.Value, CultureInfo.InvariantCulture) >= double.Parse(TrigCmd, CultureInfo.InvariantCulture));
+								trigStatus = (Number(de.Value) >= Number(TrigCmd));
 								break;
 						}
 					}
